@@ -1,0 +1,5 @@
+namespace AldaRio.Shared;
+
+public class Class1
+{
+}

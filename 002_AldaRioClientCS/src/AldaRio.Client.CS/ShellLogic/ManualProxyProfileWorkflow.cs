@@ -1,0 +1,8 @@
+namespace AldaRio.Client.CS;
+
+public sealed record SavedProxyProfileState(
+    string Name,
+    string ProxyAddress,
+    bool UseDefaultCredentials,
+    string Username,
+    string Password);

@@ -1,0 +1,8 @@
+namespace AldaRio.Client.CS;
+
+internal enum AccessKeySaveDecision
+{
+    Cancel,
+    Replace,
+    AddToList
+}

@@ -1,0 +1,9 @@
+namespace AldaRio.Client.CS;
+
+public enum AgreementDialogDecision
+{
+    None,
+    Accepted,
+    Deferred,
+    Declined
+}

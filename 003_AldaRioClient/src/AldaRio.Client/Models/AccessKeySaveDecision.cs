@@ -1,0 +1,8 @@
+namespace AldaRio.Client;
+
+internal enum AccessKeySaveDecision
+{
+    Cancel,
+    Replace,
+    AddToList,
+}

@@ -1,0 +1,9 @@
+namespace AldaRio.Client;
+
+public enum AgreementDialogDecision
+{
+    None,
+    Accepted,
+    Deferred,
+    Declined,
+}

@@ -1,0 +1,43 @@
+using AldaRio.Shared;
+
+namespace AldaRio.Client;
+
+public sealed record ClientLatestReleaseInfo(
+    string ServedVersionId,
+    string ServedVersion,
+    string DownloadPath,
+    string ServerVersion,
+    string? DownloadUrl = null,
+    ClientServiceEndpoints? ServiceEndpoints = null);
+
+public sealed record ClientAgreementPromptContext(
+    string RevisionId,
+    string RevisionLabel,
+    DateTimeOffset? PublishedAtUtc,
+    DateTimeOffset? GraceDeadlineUtc,
+    bool CanDefer,
+    int AutoCloseSeconds,
+    string Markdown,
+    string Html,
+    string Message);
+
+public sealed record ClientAgreementPromptDecision(
+    bool Accepted,
+    bool Deferred);
+
+public sealed class AccessKeyValidationException : InvalidOperationException
+{
+    public AccessKeyValidationException(string code, string message, string? actionUrl, string? email)
+        : base(message)
+    {
+        Code = code;
+        ActionUrl = actionUrl;
+        Email = email;
+    }
+
+    public string Code { get; }
+
+    public string? ActionUrl { get; }
+
+    public string? Email { get; }
+}
