@@ -35,3 +35,27 @@ public sealed record ServerHelloMessage(
 
 public sealed record RegisterNodeMessage(NodeDescriptor Node);
 public sealed record RegisterRoutesMessage(IReadOnlyList<RouteRegistration> Routes);
+
+public sealed record OpenTunnelRequestMessage(
+    Guid TunnelId,
+    string RouteKey,
+    string ConsumerNodeId,
+    string ClientEndpoint,
+    TransportKind Transport = TransportKind.Tcp);
+
+public sealed record OpenTunnelCommandMessage(
+    Guid TunnelId,
+    string RouteKey,
+    string ConsumerNodeId,
+    string ClientEndpoint,
+    TransportKind Transport = TransportKind.Tcp);
+
+public sealed record TunnelOpenedMessage(
+    Guid TunnelId,
+    bool Accepted,
+    bool IsQueued = false,
+    string? Error = null);
+
+public sealed record TunnelDataMessage(Guid TunnelId, string Data);
+public sealed record HalfCloseTunnelMessage(Guid TunnelId);
+public sealed record CloseTunnelMessage(Guid TunnelId, string? Reason = null);

@@ -10,7 +10,6 @@ using Forms = System.Windows.Forms;
 using System.Threading.Channels;
 using System.Linq;
 using AldaRio.Shared;
-using AldaRio.Client.Platform;
 
 namespace AldaRio.Client;
 

@@ -11,7 +11,6 @@ using System.Text.RegularExpressions;
 using System.Text.Json;
 using System.Threading.Channels;
 using AldaRio.Shared;
-using AldaRio.Client.Platform;
 
 namespace AldaRio.Client;
 

@@ -9,15 +9,10 @@ using System.Windows.Media.Animation;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.IO.Compression;
-using static AldaRio.Client.ClientNativeMethods;
 using Forms = System.Windows.Forms;
 using Microsoft.Win32;
-using Json = AldaRio.Shared.Json;
-using Text = AldaRio.Shared.Text;
 using Forms2 = System.Windows.Forms;
-using Force.Crc32;
 using AldaRio.Client;
-using AldaRio.Client.Services;
 using AldaRio.Shared;
 
 namespace AldaRio.Client;

@@ -11,7 +11,6 @@ using System.Net.Http;
 using System.Security.Cryptography;
 using Forms = System.Windows.Forms;
 using AldaRio.Shared;
-using AldaRio.Client.Platform;
 
 namespace AldaRio.Client;
 

@@ -6,7 +6,6 @@ using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using AldaRio.Client.Native;
 using AldaRio.Shared;
 
 namespace AldaRio.Client;

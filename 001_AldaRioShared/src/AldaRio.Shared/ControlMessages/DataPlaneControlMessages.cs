@@ -5,7 +5,9 @@ public enum TunnelDataPlaneMode
     WebSocket = 0,
     Stun = 1,
     Turn = 2,
-    Relay = 3
+    Relay = 3,
+    ControlPlane = 4,
+    RelayCore = 5
 }
 
 public sealed record SwitchTunnelDataPlaneMessage(

@@ -54,12 +54,6 @@ namespace AldaRio.Shared
         Udp
     }
 
-    public enum TunnelDataPlaneMode
-    {
-        Server,
-        RelayCore
-    }
-
     public enum NodeControlAction
     {
         Disconnect,

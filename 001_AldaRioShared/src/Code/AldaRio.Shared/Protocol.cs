@@ -182,6 +182,8 @@ namespace AldaRio.Shared
         }
     }
 
+    public sealed record TunnelBinaryFrame(Guid TunnelId, byte[] Payload);
+
     public sealed class ReceivedEnvelope
     {
         private ReceivedEnvelope(ProxyMessageKind kind, JsonElement? payload, TunnelBinaryFrame? binaryTunnelData)

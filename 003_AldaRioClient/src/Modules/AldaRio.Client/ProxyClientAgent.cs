@@ -315,7 +315,7 @@ public sealed partial class ProxyClientAgent : IAsyncDisposable
                 var ackSource = new TaskCompletionSource<RelayDataPlaneHelloAckMessage>(TaskCreationOptions.RunContinuationsAsynchronously);
                 _pendingAcks[tunnelId] = ackSource;
                 await SendAsync(
-                    ProxyMessageKind.RelayDataPlaneHelloClient,
+                    ProxyMessageKind.RelayDataPlaneHello,
                     new RelayDataPlaneHelloMessage(tunnelId, participantToken, _nodeId, _appId),
                     cancellationToken);
                 var ack = await ackSource.Task.WaitAsync(TimeSpan.FromSeconds(15), cancellationToken);

@@ -7,10 +7,6 @@ using System.Text.Json;
 using System.Windows;
 using System.Windows.Media;
 using Microsoft.Win32;
-using AldaRio.Client.Diagnostics;
-using AldaRio.Client.Updates;
-using AldaRio.Shared.Diagnostics;
-using AldaRio.Shared.Serialization;
 
 namespace AldaRio.Client;
 

@@ -1,7 +1,6 @@
 using System.IO.Compression;
 using System.IO.Pipes;
 using System.Text.Json;
-using AldaRio.Client.Update;
 using AldaRio.Shared;
 
 namespace AldaRio.Client;

@@ -4,7 +4,6 @@ using System.Net.Http;
 using System.Net.WebSockets;
 using System.Text.Json;
 using System.Threading.Channels;
-using AldaRio.Client.Transport;
 using AldaRio.Shared;
 
 namespace AldaRio.Client;
@@ -244,7 +243,7 @@ public sealed partial class ProxyClientAgent : IAsyncDisposable
                     case ProxyMessageKind.PublicHttpRequestBody:
                         await HandlePublicHttpRequestBodyAsync(envelope.Deserialize<PublicHttpRequestBodyMessage>(), cancellationToken);
                         break;
-                    case ProxyMessageKind.PublicHttpRequestAbort:
+                    case ProxyMessageKind.PublicHttpAbort:
                         HandlePublicHttpAbort(envelope.Deserialize<PublicHttpAbortMessage>());
                         break;
                     case ProxyMessageKind.PublicTcpOpen:
@@ -271,10 +270,10 @@ public sealed partial class ProxyClientAgent : IAsyncDisposable
                             new TunnelBinaryFrame(tunnelData.TunnelId, Convert.FromBase64String(tunnelData.Data)),
                             cancellationToken);
                         break;
-                    case ProxyMessageKind.TunnelHalfClose:
+                    case ProxyMessageKind.HalfCloseTunnel:
                         await EnqueueInboundTunnelHalfCloseAsync(envelope.Deserialize<HalfCloseTunnelMessage>(), cancellationToken);
                         break;
-                    case ProxyMessageKind.TunnelClose:
+                    case ProxyMessageKind.CloseTunnel:
                         await EnqueueInboundTunnelCloseAsync(envelope.Deserialize<CloseTunnelMessage>(), cancellationToken);
                         break;
                     case ProxyMessageKind.DeleteRoute:
@@ -287,7 +286,7 @@ public sealed partial class ProxyClientAgent : IAsyncDisposable
                         RouteSaveRequested?.Invoke(saveRouteMessage);
                         Log($"Route save command received for {saveRouteMessage.Route.Kind} '{saveRouteMessage.Route.RouteKey}' on node '{saveRouteMessage.NodeId}'.");
                         break;
-                    case ProxyMessageKind.ClientPublicEndpointAck:
+                    case ProxyMessageKind.PublicEndpointAck:
                         var publicEndpointAck = envelope.Deserialize<ClientPublicEndpointAckMessage>();
                         PublicEndpointAckReceived?.Invoke(publicEndpointAck);
                         Log(publicEndpointAck.Message);
