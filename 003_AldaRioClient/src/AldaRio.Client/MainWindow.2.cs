@@ -547,7 +547,7 @@ public partial class MainWindow
         return string.IsNullOrWhiteSpace(value) ? Environment.MachineName : value.Trim();
     }
 
-    private static string MaskAccessKey(string? value)
+    internal static string MaskAccessKey(string? value)
     {
         value = value?.Trim() ?? string.Empty;
         if (value.Length <= 10)

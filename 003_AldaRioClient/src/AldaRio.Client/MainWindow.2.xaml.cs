@@ -274,14 +274,14 @@ public partial class MainWindow
             NotifyClientUpdateUi();
             SaveLocalSettings();
 
-            await _agent.RollbackToPreviousVersionAsync(
+            await _agent.RollbackClientAsync(
                 ServerUrl.Trim(),
                 GetEffectiveAccessKey(),
                 NodeId.Trim(),
                 AppId.Trim(),
                 GetAppliedNodeName(),
-                BuildEffectiveRoutes(),
                 BuildProxySettings(),
+                BuildEffectiveRoutes(),
                 CancellationToken.None);
         }
         catch (Exception ex)
@@ -316,12 +316,12 @@ public partial class MainWindow
 
         route.TargetProxyMode = Enum.TryParse(NewRouteTargetProxyMode, true, out RouteTargetProxyMode targetMode)
             ? targetMode
-            : RouteTargetProxyMode.InheritNode;
+            : RouteTargetProxyMode.CurrentSettings;
         route.TargetProxyProfileName = string.IsNullOrWhiteSpace(NewRouteTargetProxyProfileName) ? string.Empty : NewRouteTargetProxyProfileName.Trim();
         route.IsEnabled = NewRouteEnabled;
         ClearRouteProxyFieldsWhenUnused(route);
 
-        if (route.Kind == RouteKind.Server && route.TargetProxyMode == RouteTargetProxyMode.Manual)
+        if (route.Kind == RouteKind.Publish && route.TargetProxyMode == RouteTargetProxyMode.Manual)
         {
             if (string.IsNullOrWhiteSpace(route.TargetProxyProfileName))
             {
@@ -676,7 +676,7 @@ public partial class MainWindow
     {
         var targetMode = Enum.TryParse(route.TargetProxyMode, true, out RouteTargetProxyMode parsedMode)
             ? parsedMode
-            : RouteTargetProxyMode.InheritNode;
+            : RouteTargetProxyMode.CurrentSettings;
         return new LocalRouteEntry
         {
             Kind = route.Kind,
@@ -688,8 +688,8 @@ public partial class MainWindow
             RemoteRouteKey = route.RemoteRouteKey ?? string.Empty,
             Notes = route.Notes ?? string.Empty,
             IsEnabled = route.Enabled,
-            TargetProxyMode = route.Kind == RouteKind.Server ? targetMode : RouteTargetProxyMode.InheritNode,
-            TargetProxyProfileName = route.Kind == RouteKind.Server ? route.TargetProxyProfileName ?? string.Empty : string.Empty,
+            TargetProxyMode = route.Kind == RouteKind.Publish ? targetMode : RouteTargetProxyMode.CurrentSettings,
+            TargetProxyProfileName = route.Kind == RouteKind.Publish ? route.TargetProxyProfileName ?? string.Empty : string.Empty,
         };
     }
 

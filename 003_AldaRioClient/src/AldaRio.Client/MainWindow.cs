@@ -65,14 +65,6 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     private bool _newRouteEnabled = true;
     private string _newRouteTargetProxyMode = "CurrentSettings";
     private string _newRouteTargetProxyProfileName = string.Empty;
-    internal System.Windows.Controls.PasswordBox AccessKeyPasswordBox;
-    internal System.Windows.Controls.PasswordBox ProxyPasswordBox;
-    internal System.Windows.Controls.ScrollViewer RoutingScrollViewer;
-    internal System.Windows.Controls.Grid RouteKeyEditorHost;
-    internal System.Windows.Controls.TextBox RouteKeyTextBox;
-    internal System.Windows.Controls.Primitives.Popup RouteKeySuggestionsPopup;
-    internal System.Windows.Controls.ListBox RouteKeySuggestionsListBox;
-    internal System.Windows.Controls.PasswordBox TargetProxyProfilePasswordBox;
     private bool _isRouteKeyEditorFocused;
     private bool _isRouteKeySuggestionsPopupOpen;
     private int _routeKeySuggestionSelectedIndex = -1;
@@ -152,7 +144,6 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     private SavedAccessKeyOption? _selectedSavedAccessKey;
     private SessionView? _selectedSession;
     private bool _writeActivityLog = true;
-    internal System.Windows.Controls.TextBox ActivityLogTextBox;
     private long _renderedLogRevision = -1;
     private string _logsText = string.Empty;
     private bool _showActivityLog = true;
@@ -236,7 +227,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         UpdateActivationBrokerState();
         RefreshUpdateHistory();
         _clientUpdateTimer.Start();
-        _ = RefreshClientUpdateAvailabilityAsync(force: true);
+        _ = RefreshClientUpdateAvailabilityAsync(silent: true);
     }
 
     public ObservableCollection<LocalRouteEntry> Routes { get; }
@@ -332,7 +323,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                 return;
             }
 
-            ApplyLanguage(normalizedLanguage, notify: true);
+            ApplyLanguage(normalizedLanguage, persist: true);
         }
     }
 
@@ -500,7 +491,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                 PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(NewRouteEffectiveKey)));
                 if (!_isUpdatingRouteKeyText)
                 {
-                    UpdateFilteredRouteKeySuggestions(showPopup: false);
+                    UpdateFilteredRouteKeySuggestions(forceOpen: false);
                 }
             }
         }
@@ -533,7 +524,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                 PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(NewRouteEffectiveKey)));
                 if (!_isUpdatingRouteKeyText)
                 {
-                    UpdateFilteredRouteKeySuggestions(showPopup: false);
+                    UpdateFilteredRouteKeySuggestions(forceOpen: false);
                 }
             }
         }

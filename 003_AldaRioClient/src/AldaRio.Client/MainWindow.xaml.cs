@@ -253,12 +253,12 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     private List<string> BuildKnownAppIdsSnapshot()
     {
         var snapshot = new List<string>();
-        AppendKnownAppId(snapshot, _settingsStore.DefaultAppId);
-        AppendKnownAppId(snapshot, _appLease?.AppId);
-        AppendKnownAppId(snapshot, AppId);
+        AddDistinctLowercase(snapshot, _settingsStore.DefaultAppId);
+        AddDistinctLowercase(snapshot, _appLease?.AppId);
+        AddDistinctLowercase(snapshot, AppId);
         foreach (var knownAppId in _knownAppIds)
         {
-            AppendKnownAppId(snapshot, knownAppId);
+            AddDistinctLowercase(snapshot, knownAppId);
         }
 
         _knownAppIds.Clear();
@@ -290,7 +290,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                 continue;
             }
 
-            AppendSavedAccessKey(snapshot, savedKey);
+            AddDistinctTrimmed(snapshot, savedKey);
         }
 
         foreach (var savedKey in _savedAccessKeys)
@@ -300,10 +300,10 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                 continue;
             }
 
-            AppendSavedAccessKey(snapshot, savedKey);
+            AddDistinctTrimmed(snapshot, savedKey);
         }
 
-        AppendSavedAccessKey(snapshot, _persistedValidAccessKey);
+        AddDistinctTrimmed(snapshot, _persistedValidAccessKey);
 
         _savedAccessKeys.Clear();
         _savedAccessKeys.AddRange(snapshot);
@@ -479,7 +479,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
 
     private async void Connect_Click(object sender, RoutedEventArgs e)
     {
-        await TryConnectCurrentAccessKeyAsync(manualAttempt: true);
+        await TryConnectCurrentAccessKeyAsync(userInitiated: true);
     }
 
     private void BrowseUpdateCustomDirectory_Click(object sender, RoutedEventArgs e)
@@ -617,7 +617,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                     return;
                 }
 
-                if (await TryConnectCurrentAccessKeyAsync(manualAttempt: false))
+                if (await TryConnectCurrentAccessKeyAsync(userInitiated: false))
                 {
                     return;
                 }

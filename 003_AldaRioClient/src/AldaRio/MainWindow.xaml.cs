@@ -31,7 +31,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             UseDefaultProxyCredentials,
             string.IsNullOrWhiteSpace(ProxyUsername) ? null : ProxyUsername.Trim(),
             string.IsNullOrWhiteSpace(ProxyPassword) ? null : ProxyPassword,
-            Enum.TryParse<ProxySystemSource>(SystemProxySource, true, out var parsedSystemSource) ? parsedSystemSource : ProxySystemSource.Automatic);
+            Enum.TryParse<ProxySystemSource>(SystemProxySource, true, out var parsedSystemSource) ? parsedSystemSource : ProxySystemSource.Auto);
     }
 
     private string BuildProxyPreview()
@@ -270,7 +270,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             .ToList();
 
         var effectiveRemoteKeySuggestions = Routes
-            .Where(route => route.Kind == RouteKind.Subscribe && !string.IsNullOrWhiteSpace(route.RemoteRouteKey))
+            .Where(route => route.Kind == RouteKind.Listen && !string.IsNullOrWhiteSpace(route.RemoteRouteKey))
             .Select(route => route.RemoteRouteKey.Trim())
             .Concat(NetworkRoutes
                 .Where(route => string.Equals(route.Kind, "Listen", StringComparison.OrdinalIgnoreCase) && !string.IsNullOrWhiteSpace(route.RemoteRouteKey))

@@ -133,7 +133,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         }
 
         _routeKeyFilterText = NewRouteEffectiveKey ?? string.Empty;
-        UpdateFilteredRouteKeySuggestions(openPopupIfAvailable: true);
+        UpdateFilteredRouteKeySuggestions(forceOpen: true);
         PreviewSelectedRouteKeySuggestion();
     }
 
@@ -145,7 +145,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         }
 
         _routeKeyFilterText = RouteKeyTextBox?.Text ?? NewRouteEffectiveKey ?? string.Empty;
-        UpdateFilteredRouteKeySuggestions(openPopupIfAvailable: _isRouteKeyEditorFocused);
+        UpdateFilteredRouteKeySuggestions(forceOpen: _isRouteKeyEditorFocused);
         PreviewSelectedRouteKeySuggestion();
     }
 
@@ -160,7 +160,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                 return;
             }
 
-            CloseRouteKeySuggestions(commitSelection: !_isCommittingRouteKeySuggestion);
+            CloseRouteKeySuggestions(restoreFilterText: !_isCommittingRouteKeySuggestion);
         }), DispatcherPriority.Background);
     }
 
@@ -182,7 +182,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         {
             if (e.Key == Key.Down)
             {
-                UpdateFilteredRouteKeySuggestions(openPopupIfAvailable: true);
+                UpdateFilteredRouteKeySuggestions(forceOpen: true);
                 e.Handled = true;
             }
 
@@ -241,7 +241,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         if (e.Key == Key.Escape &&
             IsRouteKeySuggestionsPopupOpen)
         {
-            CloseRouteKeySuggestions(commitSelection: true);
+            CloseRouteKeySuggestions(restoreFilterText: true);
             e.Handled = true;
         }
     }
@@ -255,7 +255,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         }
 
         _isRouteKeyEditorFocused = true;
-        UpdateFilteredRouteKeySuggestions(openPopupIfAvailable: true);
+        UpdateFilteredRouteKeySuggestions(forceOpen: true);
         PreviewSelectedRouteKeySuggestion();
         RouteKeyTextBox?.Focus();
     }
@@ -286,7 +286,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     {
         if (e.VerticalChange != 0 || e.HorizontalChange != 0)
         {
-            CloseRouteKeySuggestions(commitSelection: true);
+            CloseRouteKeySuggestions(restoreFilterText: true);
         }
     }
 

@@ -73,7 +73,7 @@ public sealed partial class ProxyClientAgent : IAsyncDisposable
     {
         client.NoDelay = true;
         var tunnelId = Guid.NewGuid();
-        var binding = new TunnelBinding(tunnelId, client, route.DisplayName, ownsLocalSocketLifetime: true);
+        var binding = new TunnelBinding(tunnelId, client, route.DisplayName, initiatedLocally: true);
         if (!_tunnels.TryAdd(tunnelId, binding))
         {
             client.Dispose();
@@ -393,7 +393,8 @@ public sealed partial class ProxyClientAgent : IAsyncDisposable
             _reconnectCts?.Cancel();
             _reconnectCts?.Dispose();
             _reconnectCts = new CancellationTokenSource();
-            _reconnectLoopTask = Task.Run(() => ReconnectLoopAsync(reason, _reconnectCts.Token));
+            var reconnectToken = _reconnectCts.Token;
+            _reconnectLoopTask = Task.Run(() => ReconnectLoopAsync(reason, reconnectToken));
         }
     }
 
@@ -567,6 +568,11 @@ public sealed partial class ProxyClientAgent : IAsyncDisposable
             if (_relayConnections.TryRemove(tunnelId, out var relayConnection))
             {
                 relayConnection.DetachTunnel(tunnelId);
+            }
+
+            if (_inboundTunnelQueues.TryRemove(tunnelId, out var inboundQueue))
+            {
+                inboundQueue.Writer.TryComplete();
             }
 
             binding.Activated.TrySetCanceled();

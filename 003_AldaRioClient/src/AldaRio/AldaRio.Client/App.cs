@@ -72,7 +72,7 @@ public partial class App : Application
 
         if (activationRequest is not null)
         {
-            window.HandleActivationRequestAsync(activationRequest, fromForwardedInstance: false);
+            _ = window.HandleActivationRequestAsync(activationRequest, allowOnlyWhenDisconnected: false);
         }
 
         if (TryResolveResumeState(e.Args, out var resumeStatePath))

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.IO;
 using System.Net.Http;
+using System.Net.Http.Json;
 using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Text;
@@ -19,13 +20,14 @@ public sealed partial class ProxyClientAgent : IAsyncDisposable
     private readonly ConcurrentDictionary<Guid, RelayCoreDataConnection> _relayConnections = new();
     private readonly ConcurrentDictionary<Guid, PublicHttpClientExchange> _publicHttpRequests = new();
     private readonly ConcurrentDictionary<Guid, PublicTcpClientConnection> _publicTcpConnections = new();
+    private readonly Dictionary<string, RelayCoreDataConnection> _relayConnectionsByDataUrl = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, ListenerRegistration> _listeners = new(StringComparer.OrdinalIgnoreCase);
     private readonly object _routesLock = new();
     private readonly object _reconnectSync = new();
     private string _nodeId = string.Empty;
     private string _appId = string.Empty;
     private string _nodeName = string.Empty;
-    private ProxyConnectionSettings _resolvedServerProxySettings = new(ProxyConnectionMode.Direct, SystemProxySource: ProxySystemSource.Auto);
+    private ProxyConnectionSettings _resolvedServerProxySettings = new(ProxyConnectionMode.Direct, null, false, null, null, ProxySystemSource.Auto);
     private List<LocalRouteEntry> _routes = [];
     private DateTimeOffset _lastSnapshotLogUtc = DateTimeOffset.MinValue;
 
@@ -125,6 +127,349 @@ public sealed partial class ProxyClientAgent : IAsyncDisposable
         catch (Exception ex)
         {
             Log("Client version report failed: " + ex.Message);
+        }
+    }
+
+    private async Task HandlePublicHttpRequestStartAsync(PublicHttpRequestStartMessage message, CancellationToken cancellationToken)
+    {
+        var exchange = _publicHttpRequests.GetOrAdd(message.RequestId, requestId => new PublicHttpClientExchange(requestId));
+        try
+        {
+            using var linked = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, exchange.CancellationToken);
+            var targetUri = BuildPublicHttpTargetUri(message);
+            using var handler = new HttpClientHandler
+            {
+                AllowAutoRedirect = false,
+                UseCookies = false
+            };
+            handler.Proxy = ClientProxyUtility.CreateProxy(targetUri, ResolvePublicTargetProxySettings(message.TargetProxyMode));
+            handler.UseProxy = handler.Proxy is not null;
+            using var client = new HttpClient(handler) { Timeout = Timeout.InfiniteTimeSpan };
+            using var request = new HttpRequestMessage(new HttpMethod(message.Method), targetUri);
+            if (message.HasBody)
+            {
+                request.Content = new StreamContent(new PublicHttpRequestBodyStream(exchange.BodyReader, exchange.CancellationToken));
+            }
+
+            foreach (var header in message.Headers)
+            {
+                if (IsPublicHopByHopHeader(header.Key))
+                {
+                    continue;
+                }
+
+                if (!request.Headers.TryAddWithoutValidation(header.Key, header.Value))
+                {
+                    request.Content?.Headers.TryAddWithoutValidation(header.Key, header.Value);
+                }
+            }
+
+            using var response = await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, linked.Token);
+            var responseHeaders = new Dictionary<string, string[]>(StringComparer.OrdinalIgnoreCase);
+            foreach (var header in response.Headers.Concat(response.Content.Headers))
+            {
+                if (!IsPublicHopByHopHeader(header.Key))
+                {
+                    responseHeaders[header.Key] = header.Value.ToArray();
+                }
+            }
+
+            await SendAsync(
+                ProxyMessageKind.PublicHttpResponseStart,
+                new PublicHttpResponseStartMessage(message.RequestId, (int)response.StatusCode, response.ReasonPhrase, responseHeaders),
+                linked.Token);
+
+            await using var responseStream = await response.Content.ReadAsStreamAsync(linked.Token);
+            var buffer = new byte[TcpTunnelChunkSize];
+            int read;
+            while ((read = await responseStream.ReadAsync(buffer, linked.Token)) > 0)
+            {
+                await SendAsync(
+                    ProxyMessageKind.PublicHttpResponseBody,
+                    new PublicHttpResponseBodyMessage(message.RequestId, Convert.ToBase64String(buffer, 0, read)),
+                    linked.Token);
+            }
+
+            await SendAsync(
+                ProxyMessageKind.PublicHttpResponseBody,
+                new PublicHttpResponseBodyMessage(message.RequestId, string.Empty, Completed: true),
+                linked.Token);
+        }
+        catch (Exception ex)
+        {
+            Log($"Public HTTP request {message.Method} {message.PathAndQuery} to {message.TargetHost}:{message.TargetPort} failed: {ex.Message}");
+            try
+            {
+                await SendAsync(
+                    ProxyMessageKind.PublicHttpResponseBody,
+                    new PublicHttpResponseBodyMessage(message.RequestId, string.Empty, Completed: true, Error: ex.Message),
+                    CancellationToken.None);
+            }
+            catch
+            {
+            }
+        }
+        finally
+        {
+            _publicHttpRequests.TryRemove(new KeyValuePair<Guid, PublicHttpClientExchange>(message.RequestId, exchange));
+            exchange.Dispose();
+        }
+    }
+
+    private async Task HandlePublicHttpRequestBodyAsync(PublicHttpRequestBodyMessage message, CancellationToken cancellationToken)
+    {
+        var exchange = _publicHttpRequests.GetOrAdd(message.RequestId, requestId => new PublicHttpClientExchange(requestId));
+        if (!string.IsNullOrEmpty(message.Data))
+        {
+            await exchange.WriteBodyAsync(Convert.FromBase64String(message.Data), cancellationToken);
+        }
+
+        if (message.Completed)
+        {
+            exchange.CompleteBody();
+        }
+    }
+
+    private void HandlePublicHttpAbort(PublicHttpAbortMessage message)
+    {
+        if (_publicHttpRequests.TryRemove(message.RequestId, out var exchange))
+        {
+            exchange.Cancel(message.Reason);
+            Log($"Public HTTP request {message.RequestId} aborted: {message.Reason}");
+        }
+    }
+
+    private static Uri BuildPublicHttpTargetUri(PublicHttpRequestStartMessage message)
+    {
+        var pathAndQuery = string.IsNullOrWhiteSpace(message.PathAndQuery) ? "/" : message.PathAndQuery;
+        var queryIndex = pathAndQuery.IndexOf('?');
+        var path = queryIndex >= 0 ? pathAndQuery[..queryIndex] : pathAndQuery;
+        var prefix = (message.TargetPathPrefix ?? string.Empty).Trim().TrimEnd('/');
+        if (prefix.Length > 0 && !prefix.StartsWith('/'))
+        {
+            prefix = "/" + prefix;
+        }
+
+        return new UriBuilder(
+            string.IsNullOrWhiteSpace(message.TargetScheme) ? Uri.UriSchemeHttp : message.TargetScheme.Trim(),
+            message.TargetHost,
+            message.TargetPort)
+        {
+            Path = prefix + (path.StartsWith('/') ? path : "/" + path),
+            Query = queryIndex >= 0 ? pathAndQuery[(queryIndex + 1)..] : string.Empty
+        }.Uri;
+    }
+
+    private ProxyConnectionSettings ResolvePublicTargetProxySettings(string? targetProxyMode)
+    {
+        if (Enum.TryParse<RouteTargetProxyMode>(targetProxyMode, true, out var mode))
+        {
+            switch (mode)
+            {
+                case RouteTargetProxyMode.Direct:
+                    return new ProxyConnectionSettings(ProxyConnectionMode.Direct, null, false, null, null);
+                case RouteTargetProxyMode.System:
+                    return new ProxyConnectionSettings(ProxyConnectionMode.System, null, true, null, null);
+            }
+        }
+
+        return _lastConnectionProfile?.ProxySettings ?? new ProxyConnectionSettings(ProxyConnectionMode.Direct, null, false, null, null);
+    }
+
+    private static bool IsPublicHopByHopHeader(string name) =>
+        name.Equals("Host", StringComparison.OrdinalIgnoreCase)
+        || name.Equals("Connection", StringComparison.OrdinalIgnoreCase)
+        || name.Equals("Keep-Alive", StringComparison.OrdinalIgnoreCase)
+        || name.Equals("Proxy-Connection", StringComparison.OrdinalIgnoreCase)
+        || name.Equals("Transfer-Encoding", StringComparison.OrdinalIgnoreCase)
+        || name.Equals("TE", StringComparison.OrdinalIgnoreCase)
+        || name.Equals("Trailer", StringComparison.OrdinalIgnoreCase)
+        || name.Equals("Upgrade", StringComparison.OrdinalIgnoreCase);
+
+    private async Task HandlePublicTcpOpenAsync(PublicTcpOpenMessage message, CancellationToken cancellationToken)
+    {
+        PublicTcpClientConnection? connection = null;
+        var client = new TcpClient { NoDelay = true };
+        try
+        {
+            await client.ConnectAsync(message.TargetHost, message.TargetPort, cancellationToken);
+            connection = new PublicTcpClientConnection(message.ConnectionId, client);
+            _publicTcpConnections[message.ConnectionId] = connection;
+            if (!string.IsNullOrEmpty(message.InitialData))
+            {
+                await connection.WriteAsync(Convert.FromBase64String(message.InitialData), cancellationToken);
+            }
+
+            await SendAsync(ProxyMessageKind.PublicTcpOpened, new PublicTcpOpenedMessage(message.ConnectionId, true), cancellationToken);
+            Log($"Public TCP connection {message.ConnectionId} opened to {message.TargetHost}:{message.TargetPort}.");
+        }
+        catch (Exception ex)
+        {
+            _publicTcpConnections.TryRemove(message.ConnectionId, out _);
+            connection?.Dispose();
+            client.Dispose();
+            Log($"Public TCP connection {message.ConnectionId} to {message.TargetHost}:{message.TargetPort} failed: {ex.Message}");
+            try
+            {
+                await SendAsync(ProxyMessageKind.PublicTcpOpened, new PublicTcpOpenedMessage(message.ConnectionId, false, ex.Message), CancellationToken.None);
+            }
+            catch
+            {
+            }
+
+            return;
+        }
+
+        var reason = "Target closed the connection.";
+        var buffer = new byte[TcpTunnelChunkSize];
+        try
+        {
+            int read;
+            while ((read = await connection.Stream.ReadAsync(buffer, cancellationToken)) > 0)
+            {
+                await SendAsync(
+                    ProxyMessageKind.PublicTcpData,
+                    new PublicTcpDataMessage(message.ConnectionId, Convert.ToBase64String(buffer, 0, read)),
+                    cancellationToken);
+            }
+        }
+        catch (Exception ex)
+        {
+            reason = ex.Message;
+        }
+
+        await ClosePublicTcpConnectionAsync(message.ConnectionId, reason);
+    }
+
+    private async Task HandlePublicTcpDataAsync(PublicTcpDataMessage message, CancellationToken cancellationToken)
+    {
+        if (!_publicTcpConnections.TryGetValue(message.ConnectionId, out var connection))
+        {
+            return;
+        }
+
+        try
+        {
+            await connection.WriteAsync(Convert.FromBase64String(message.Data), cancellationToken);
+        }
+        catch (Exception ex)
+        {
+            await ClosePublicTcpConnectionAsync(message.ConnectionId, ex.Message);
+        }
+    }
+
+    private void HandlePublicTcpClose(PublicTcpCloseMessage message)
+    {
+        if (_publicTcpConnections.TryRemove(message.ConnectionId, out var connection))
+        {
+            connection.Dispose();
+            Log($"Public TCP connection {message.ConnectionId} closed by the server: {message.Reason}");
+        }
+    }
+
+    private async Task ClosePublicTcpConnectionAsync(Guid connectionId, string reason)
+    {
+        if (!_publicTcpConnections.TryRemove(connectionId, out var connection))
+        {
+            return;
+        }
+
+        connection.Dispose();
+        try
+        {
+            await SendAsync(ProxyMessageKind.PublicTcpClose, new PublicTcpCloseMessage(connectionId, reason), CancellationToken.None);
+        }
+        catch
+        {
+        }
+    }
+
+    private async Task HandleRelayDataPlaneOfferAsync(RelayDataPlaneOfferMessage offer)
+    {
+        if (!_tunnels.TryGetValue(offer.TunnelId, out var binding))
+        {
+            Log($"RelayCore offer for unknown tunnel {offer.TunnelId} was ignored.");
+            return;
+        }
+
+        binding.RelayCoreId = offer.CoreId;
+        binding.RelayDataUrl = offer.DataUrl;
+        binding.RelayParticipantToken = offer.ParticipantToken;
+        try
+        {
+            RelayCoreDataConnection connection;
+            lock (_relayConnectionsByDataUrl)
+            {
+                if (!_relayConnectionsByDataUrl.TryGetValue(offer.DataUrl, out connection!) || connection.IsDisposed)
+                {
+                    connection = new RelayCoreDataConnection(
+                        offer.DataUrl,
+                        _nodeId,
+                        _appId,
+                        _resolvedServerProxySettings,
+                        EnqueueInboundTunnelDataAsync,
+                        HandleRelayCoreDisconnectedAsync,
+                        Log);
+                    _relayConnectionsByDataUrl[offer.DataUrl] = connection;
+                }
+            }
+
+            await connection.AttachTunnelAsync(offer.TunnelId, offer.ParticipantToken, CancellationToken.None);
+            _relayConnections[offer.TunnelId] = connection;
+            TraceTunnel(offer.TunnelId, "info", "relaycore-attached", $"Attached to RelayCore {offer.CoreId} at {offer.DataUrl}.");
+            await SendAsync(ProxyMessageKind.RelayDataPlaneStatus, new RelayDataPlaneStatusMessage(offer.TunnelId, true), CancellationToken.None);
+        }
+        catch (Exception ex)
+        {
+            var detail = BuildRelayDataPlaneErrorDetail("attach", ex);
+            TraceTunnel(offer.TunnelId, "error", "relaycore-attach-failed", detail);
+            Log($"RelayCore attach for tunnel {offer.TunnelId} failed: {ex.Message}");
+            try
+            {
+                await SendAsync(ProxyMessageKind.RelayDataPlaneStatus, new RelayDataPlaneStatusMessage(offer.TunnelId, false, detail), CancellationToken.None);
+            }
+            catch
+            {
+            }
+        }
+    }
+
+    private void HandleSwitchTunnelDataPlane(SwitchTunnelDataPlaneMessage message)
+    {
+        if (!_tunnels.TryGetValue(message.TunnelId, out var binding))
+        {
+            return;
+        }
+
+        binding.DataPlaneMode = message.Mode;
+        binding.RelayCoreId = message.CoreId ?? binding.RelayCoreId;
+        binding.RelayDataUrl = message.DataUrl ?? binding.RelayDataUrl;
+        TraceTunnel(message.TunnelId, "info", "dataplane-switch", $"Data plane switched to {message.Mode}.");
+        Log($"Tunnel {message.TunnelId} data plane switched to {message.Mode}{(string.IsNullOrWhiteSpace(message.Reason) ? "." : ": " + message.Reason)}");
+    }
+
+    private async Task HandleRelayCoreDisconnectedAsync(string dataUrl, IReadOnlyCollection<Guid> tunnelIds)
+    {
+        foreach (var tunnelId in tunnelIds)
+        {
+            _relayConnections.TryRemove(tunnelId, out _);
+            if (!_tunnels.TryGetValue(tunnelId, out var binding) || binding.DataPlaneMode != TunnelDataPlaneMode.RelayCore)
+            {
+                continue;
+            }
+
+            binding.DataPlaneMode = TunnelDataPlaneMode.ControlPlane;
+            Log($"RelayCore {dataUrl} dropped; tunnel {tunnelId} falls back to the control plane.");
+            try
+            {
+                await SendAsync(
+                    ProxyMessageKind.RelayDataPlaneStatus,
+                    new RelayDataPlaneStatusMessage(tunnelId, false, $"RelayCore connection {dataUrl} was closed."),
+                    CancellationToken.None);
+            }
+            catch
+            {
+            }
         }
     }
 
@@ -489,6 +834,215 @@ public sealed partial class ProxyClientAgent : IAsyncDisposable
             _socket?.Dispose();
         }
     }
+    public async Task<ClientLatestReleaseInfo> GetLatestClientReleaseInfoAsync(
+        string serverUrl,
+        ProxyConnectionSettings proxySettings,
+        CancellationToken cancellationToken = default)
+    {
+        var profile = new ConnectionProfile(serverUrl.Trim(), string.Empty, string.Empty, string.Empty, string.Empty, proxySettings);
+        var uri = BuildApiUri(profile, "/api/client/latest");
+        using var handler = new HttpClientHandler();
+        handler.Proxy = ClientProxyUtility.CreateProxy(uri, proxySettings, Log);
+        handler.UseProxy = handler.Proxy is not null;
+        using var client = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(15) };
+        using var response = await client.GetAsync(uri, cancellationToken);
+        response.EnsureSuccessStatusCode();
+        return await response.Content.ReadFromJsonAsync<ClientLatestReleaseInfo>(ProxyJsonContext.Options, cancellationToken)
+               ?? throw new InvalidOperationException("The server returned an empty client release description.");
+    }
+
+    public async Task<(string ClientVersionId, string ClientVersion)> TryGetClientBootstrapAsync(string serverUrl, string? accessKey)
+    {
+        var profile = new ConnectionProfile(
+            serverUrl.Trim(),
+            accessKey?.Trim() ?? string.Empty,
+            string.Empty,
+            string.Empty,
+            string.Empty,
+            _lastConnectionProfile?.ProxySettings ?? _resolvedServerProxySettings);
+        var uri = BuildApiUri(profile, "/api/client/bootstrap");
+        using var handler = new HttpClientHandler();
+        handler.Proxy = ClientProxyUtility.CreateProxy(uri, profile.ProxySettings, Log);
+        handler.UseProxy = handler.Proxy is not null;
+        using var client = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(15) };
+        using var request = new HttpRequestMessage(HttpMethod.Get, uri);
+        if (!string.IsNullOrWhiteSpace(accessKey))
+        {
+            request.Headers.Add("X-AldaRio-AccessKey", accessKey.Trim());
+        }
+
+        using var response = await client.SendAsync(request);
+        response.EnsureSuccessStatusCode();
+        var bootstrap = await response.Content.ReadFromJsonAsync<ClientBootstrapResponse>(ProxyJsonContext.Options);
+        return (bootstrap?.ClientVersionId ?? string.Empty, bootstrap?.ClientVersion ?? string.Empty);
+    }
+
+    public async Task UpdateToLatestAsync(
+        string serverUrl,
+        string? accessKey,
+        string nodeId,
+        string appId,
+        string? nodeName,
+        IReadOnlyCollection<LocalRouteEntry> routes,
+        ProxyConnectionSettings proxySettings,
+        CancellationToken cancellationToken,
+        string trigger = "manual")
+    {
+        var profile = new ConnectionProfile(
+            serverUrl.Trim(),
+            accessKey?.Trim() ?? string.Empty,
+            NormalizeNodeId(nodeId),
+            NormalizeAppId(appId),
+            NormalizeNodeName(nodeName),
+            proxySettings);
+        var latest = await GetLatestClientReleaseInfoAsync(profile.ServerUrl, proxySettings, cancellationToken);
+        var downloadPath = string.IsNullOrWhiteSpace(latest.DownloadUrl) ? latest.DownloadPath : latest.DownloadUrl;
+        if (string.IsNullOrWhiteSpace(latest.ServedVersionId) || string.IsNullOrWhiteSpace(downloadPath))
+        {
+            throw new InvalidOperationException("No client package is currently selected on the server.");
+        }
+
+        if (Interlocked.Exchange(ref _restartRequested, 1) == 1)
+        {
+            Log("Update ignored: reconnect/update is already in progress.");
+            return;
+        }
+
+        try
+        {
+            await DownloadClientPackageAsync(
+                latest.ServedVersionId,
+                string.IsNullOrWhiteSpace(latest.ServedVersion) ? null : latest.ServedVersion,
+                profile,
+                downloadPath,
+                true,
+                routes,
+                trigger,
+                1,
+                cancellationToken);
+        }
+        finally
+        {
+            Interlocked.Exchange(ref _restartRequested, 0);
+        }
+    }
+
+    internal ClientUpdateRollbackCandidate? GetRollbackCandidate() =>
+        _updateSafetyStore.TryGetRollbackCandidate(Environment.ProcessPath ?? string.Empty, CurrentClientVersion);
+
+    internal IReadOnlyList<ClientUpdateHistoryEntry> GetUpdateHistoryEntries() => _updateSafetyStore.LoadHistoryEntries();
+
+    private async Task HandleNodeControlCommandAsync(NodeControlCommandMessage command)
+    {
+        Log($"Node control command received: {command.Action} ({command.Reason}).");
+        var profile = _lastConnectionProfile;
+        try
+        {
+            switch (command.Action)
+            {
+                case NodeControlAction.Disconnect:
+                    await SendNodeControlAckAsync(command.Action, true, "disconnecting", command.Reason);
+                    await DisconnectAsync();
+                    return;
+                case NodeControlAction.Restart when profile is not null:
+                {
+                    if (Interlocked.Exchange(ref _restartRequested, 1) == 1)
+                    {
+                        await SendNodeControlAckAsync(command.Action, false, "busy", "A restart or update is already in progress.");
+                        return;
+                    }
+
+                    List<LocalRouteEntry> routes;
+                    lock (_routesLock)
+                    {
+                        routes = _routes.ToList();
+                    }
+
+                    var resumeFile = SaveResumeState(ResolveClientSharedRoot(AppContext.BaseDirectory), profile, routes);
+                    var launch = ResolveCurrentClientLaunch();
+                    await SendNodeControlAckAsync(command.Action, true, "restarting", command.Reason);
+                    ScheduleClientRestart(launch, launch.ExecutablePath, launch.WorkingDirectory, launch.Arguments, resumeFile, Math.Max(1, command.DelaySeconds), string.Empty);
+                    Log("Restarting node on server request.");
+                    await DisconnectInternalAsync();
+                    await Task.Delay(TimeSpan.FromSeconds(1.2));
+                    Environment.Exit(0);
+                    return;
+                }
+                case NodeControlAction.Update when profile is not null:
+                {
+                    var downloadPath = string.IsNullOrWhiteSpace(command.DownloadUrl) ? command.DownloadPath : command.DownloadUrl;
+                    if (string.IsNullOrWhiteSpace(command.TargetVersionId) || string.IsNullOrWhiteSpace(downloadPath))
+                    {
+                        await SendNodeControlAckAsync(command.Action, false, "rejected", "The update command names no client package.");
+                        return;
+                    }
+
+                    if (Interlocked.Exchange(ref _restartRequested, 1) == 1)
+                    {
+                        await SendNodeControlAckAsync(command.Action, false, "busy", "A restart or update is already in progress.");
+                        return;
+                    }
+
+                    List<LocalRouteEntry> routes;
+                    lock (_routesLock)
+                    {
+                        routes = _routes.ToList();
+                    }
+
+                    await SendNodeControlAckAsync(command.Action, true, "updating", $"Updating to {command.TargetVersion ?? command.TargetVersionId}.");
+                    try
+                    {
+                        await DownloadClientPackageAsync(
+                            command.TargetVersionId,
+                            command.TargetVersion,
+                            profile,
+                            downloadPath,
+                            true,
+                            routes,
+                            "nodeControl",
+                            command.DelaySeconds,
+                            CancellationToken.None);
+                    }
+                    finally
+                    {
+                        Interlocked.Exchange(ref _restartRequested, 0);
+                    }
+
+                    return;
+                }
+                default:
+                    await SendNodeControlAckAsync(command.Action, false, "rejected", "The node is not connected.");
+                    return;
+            }
+        }
+        catch (Exception ex)
+        {
+            Interlocked.Exchange(ref _restartRequested, 0);
+            Log($"Node control command {command.Action} failed: {ex.Message}");
+            await SendNodeControlAckAsync(command.Action, false, "failed", ex.Message);
+        }
+    }
+
+    private async Task SendNodeControlAckAsync(NodeControlAction action, bool accepted, string status, string? message)
+    {
+        try
+        {
+            await SendAsync(ProxyMessageKind.NodeControlAck, new NodeControlAckMessage(action, accepted, status, message), CancellationToken.None);
+        }
+        catch (Exception ex)
+        {
+            Log($"Node control ack for {action} failed: {ex.Message}");
+        }
+    }
+
+    private static bool ShouldResolveUpdateDirectoryAfterDownload(string targetVersionId, string? targetVersion) =>
+        string.IsNullOrWhiteSpace(targetVersion);
+
+    private static string ResolveFinalUpdateDirectory(string targetVersionId, string? version, ClientLocalSettings settings) =>
+        ClientLocalSettingsStore.ResolveVersionAppDirectory(targetVersionId, version, settings);
+
+    private sealed record ClientBootstrapResponse(string? ClientVersionId, string? ClientVersion);
+
     private Uri BuildApiUri(
         ConnectionProfile profile,
         string relativePath)
@@ -678,7 +1232,7 @@ public sealed partial class ProxyClientAgent : IAsyncDisposable
 
     private static Uri BuildPackageUri(string serverUrl, string downloadPath)
     {
-        if (Uri.TryCreate(downloadPath, UriKind.Absolute, out var absolute))
+        if (Uri.TryCreate(downloadPath, UriKind.Absolute, out var absolute) && !absolute.IsFile)
         {
             return absolute;
         }

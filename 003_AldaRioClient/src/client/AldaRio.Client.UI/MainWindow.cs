@@ -372,7 +372,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                 RouteKeySuggestionSelectedIndex = -1;
             }
 
-            OnPropertyChanged(nameof(RouteKeySuggestionsVisibility));
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(RouteKeySuggestionsVisibility)));
         }
     }
 
@@ -396,9 +396,9 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             if (SetField(ref _autoUpdateClientEnabled, value))
             {
                 SaveLocalSettings();
-                EvaluateAutoClientUpdate(interactive: true);
-                OnPropertyChanged(nameof(AutoUpdateClientHint));
-                OnPropertyChanged(nameof(AutoUpdateClientStatus));
+                EvaluateAutoClientUpdate(forceStatusRefresh: true);
+                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(AutoUpdateClientHint)));
+                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(AutoUpdateClientStatus)));
             }
         }
     }
@@ -414,8 +414,8 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             }
 
             SaveLocalSettings();
-            ApplyWindowsStartupSetting(persist: true);
-            OnPropertyChanged(nameof(StartWithWindowsMinimizedHint));
+            ApplyWindowsStartupSetting(showLog: true);
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(StartWithWindowsMinimizedHint)));
         }
     }
 
@@ -524,7 +524,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             }
 
             SaveLocalSettings();
-            ApplyWindowsStartupSetting(persist: true);
+            ApplyWindowsStartupSetting(showLog: true);
             NotifyUpdatePolicyUi();
         }
     }

@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using System.IO;
+using System.Net.Http;
 using System.Text;
 using System.Text.Json;
 using AldaRio.Shared;
@@ -170,9 +172,9 @@ internal static class RestartHelper
                 attemptContext.TargetVersion,
                 attemptContext.TargetExecutablePath,
                 "The updated client stayed alive through the startup validation window.",
-                CrashReportDelivered: false));
+                CrashReportSent: false));
 
-            updateSafetyStore.DeleteAttemptArtifacts(attemptContext.AttemptId, deleteInstallation: false);
+            updateSafetyStore.DeleteAttemptArtifacts(attemptContext.AttemptId, keepStartupLog: false);
             TryDelete(planPath, plan.LogPath);
             return 0;
         }
@@ -233,7 +235,7 @@ internal static class RestartHelper
             plan.TargetWorkingDirectory,
             plan.TargetExecutablePath,
             ClientUpdateSafetyStore.CaptureMachineInfo(),
-            new ClientExceptionInfo(exception.GetType().FullName ?? exception.GetType().Name, exception.Message, exception.ToString(), exception.Source),
+            new ClientExceptionInfo(exception.GetType().FullName ?? exception.GetType().Name, exception.Message, exception.ToString(), exception.Source, IsTerminating: false),
             updateSafetyStore.ReadStartupLogTail(attemptContext.AttemptId));
 
         updateSafetyStore.WriteCrashDetails(attemptContext.AttemptId, startupCrashDetails);

@@ -20,10 +20,21 @@ internal sealed record ClientUpdateHistoryEntry(
     string? TargetVersion,
     string? TargetExecutablePath,
     string? Summary,
-    bool CrashReportSent);
+    bool CrashReportSent = false);
 
 internal sealed record ClientAutoUpdateSuppression(string VersionId, string Version, DateTimeOffset SuppressedAtUtc, string Reason);
 
 internal sealed record ClientInstalledVersionInfo(string VersionId, string Version, string ExecutablePath);
 
 internal sealed record ClientPreferredLaunchTarget(string VersionId, string Version, string ExecutablePath);
+
+internal sealed record ClientStartupCrashDetails(
+    DateTimeOffset CapturedAtUtc,
+    string FailureStage,
+    string Summary,
+    int? ExitCode,
+    string WorkingDirectory,
+    string ExecutablePath,
+    ClientMachineInfo Machine,
+    ClientExceptionInfo? Exception,
+    IReadOnlyList<string> LogTail);

@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using AldaRio.Shared;
 
 namespace AldaRio.Client;
 

@@ -1,5 +1,6 @@
 using System.Buffers;
 using System.Collections.Concurrent;
+using System.IO;
 using System.Net.Http;
 using System.Net.WebSockets;
 using System.Text.Json;
@@ -193,12 +194,12 @@ public sealed partial class ProxyClientAgent : IAsyncDisposable
                 "manualRollback",
                 "manual-rollback",
                 $"Operator requested a manual rollback from {currentVersion} to {rollbackCandidate.Version}.",
-                signalReset: false,
-                crashReason: null,
-                crashDetails: null,
+                autoRolledBack: false,
+                exception: null,
+                logTail: Array.Empty<string>(),
                 cancellationToken: CancellationToken.None);
 
-            ScheduleClientRestart(launch, rollbackCandidate.ExecutablePath, rollbackCandidate.WorkingDirectory, Array.Empty<string>(), resumeFile, 1);
+            ScheduleClientRestart(launch, rollbackCandidate.ExecutablePath, rollbackCandidate.WorkingDirectory, Array.Empty<string>(), resumeFile, 1, string.Empty);
             Log($"Rolling client back to {rollbackCandidate.Version}.");
             await DisconnectInternalAsync();
             await Task.Delay(TimeSpan.FromSeconds(1.2), cancellationToken);

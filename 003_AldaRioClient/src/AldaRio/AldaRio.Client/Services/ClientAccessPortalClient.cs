@@ -49,7 +49,7 @@ internal sealed class ClientAccessPortalClient
 
     public string BuildSubscriptionUrl(string serverUrl, string email)
     {
-        return BuildAbsoluteUri(serverUrl, $"/subscription?email={Uri.EscapeDataString(email)}").ToString();
+        return new UriBuilder(BuildAbsoluteUri(serverUrl, "/subscription")) { Query = $"email={Uri.EscapeDataString(email)}" }.Uri.ToString();
     }
 
     private async Task<T> PostJsonAsync<T>(string serverUrl, string path, object payload, ProxyConnectionSettings proxySettings, CancellationToken cancellationToken)
@@ -89,6 +89,7 @@ internal sealed class ClientAccessPortalClient
         var builder = new UriBuilder(source)
         {
             Scheme = string.Equals(source.Scheme, "wss", StringComparison.OrdinalIgnoreCase)
+                     || string.Equals(source.Scheme, Uri.UriSchemeHttps, StringComparison.OrdinalIgnoreCase)
                 ? Uri.UriSchemeHttps
                 : Uri.UriSchemeHttp,
             Port = source.IsDefaultPort ? -1 : source.Port,

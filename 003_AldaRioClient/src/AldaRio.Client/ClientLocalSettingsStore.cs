@@ -1,20 +1,23 @@
+using System.IO;
 using System.Text;
 using AldaRio.Shared;
 
-namespace AldaRio.Client.CS;
+namespace AldaRio.Client;
 
 internal sealed class ClientLocalSettingsStore
 {
     private static readonly string MachineNodeId = Environment.MachineName.ToLowerInvariant();
     private static readonly string SharedRootPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "AldaRio", "ClientServer");
     private readonly string _legacySettingsPath;
-    private readonly string _settingsPath;
+    private string _settingsPath;
     private readonly string _volatileSettingsPath;
     private readonly string _instanceKey;
     private readonly string _defaultNodeId;
     private readonly string _defaultAppId;
-    private readonly string _instanceRoot;
-    private readonly string _stateRoot;
+    private string _instanceRoot;
+    private string _stateRoot;
+    private readonly string _appDataInstanceRoot;
+    private readonly string _storageLocationPointerPath;
 
     public ClientLocalSettingsStore()
     {
@@ -24,7 +27,10 @@ internal sealed class ClientLocalSettingsStore
         _instanceKey = BuildInstanceKey(stableBaseDirectory);
         _defaultNodeId = MachineNodeId;
         _defaultAppId = "app-" + _instanceKey;
-        _instanceRoot = Path.Combine(SharedRootPath, "instances", _instanceKey);
+        _appDataInstanceRoot = Path.Combine(SharedRootPath, "instances", _instanceKey);
+        Directory.CreateDirectory(_appDataInstanceRoot);
+        _storageLocationPointerPath = Path.Combine(_appDataInstanceRoot, "storage-location.json");
+        _instanceRoot = ResolveDataRoot(LoadStorageLocationPointer());
         Directory.CreateDirectory(_instanceRoot);
         _stateRoot = Path.Combine(_instanceRoot, "state");
         Directory.CreateDirectory(_stateRoot);
@@ -46,6 +52,27 @@ internal sealed class ClientLocalSettingsStore
     public string InstanceRoot => _instanceRoot;
 
     public string StateRoot => _stateRoot;
+
+    public string LogsRoot => Path.Combine(_instanceRoot, "logs");
+
+    public static string AppsRoot => Path.Combine(SharedRootPath, "apps");
+
+    public static string DownloadsRoot => Path.Combine(SharedRootPath, "downloads");
+
+    public static string ResolveUpdateInstallRoot(ClientLocalSettings settings) =>
+        ResolveModeRoot(settings.UpdateInstallMode, settings.UpdateCustomDirectory, settings, "apps", AppsRoot);
+
+    public static string ResolveUpdateDownloadRoot(ClientLocalSettings settings) =>
+        ResolveModeRoot(settings.UpdateDownloadMode, settings.UpdateDownloadCustomDirectory, settings, "downloads", DownloadsRoot);
+
+    public static string ResolveUpdateStagingDirectory(string versionId, ClientLocalSettings settings) =>
+        Path.Combine(ResolveUpdateInstallRoot(settings), ".staging", SanitizeDirectorySegment(versionId));
+
+    public static string ResolveVersionAppDirectory(string versionId, string? version, ClientLocalSettings settings) =>
+        Path.Combine(
+            ResolveUpdateInstallRoot(settings),
+            BuildInstanceKey(AppContext.BaseDirectory),
+            SanitizeDirectorySegment(string.IsNullOrWhiteSpace(version) ? versionId : version));
 
     public ClientLocalSettings Load()
     {
@@ -69,6 +96,11 @@ internal sealed class ClientLocalSettingsStore
     public void Save(ClientLocalSettings settings)
     {
         var normalized = NormalizeLoadedSettings(settings, fromLegacySettings: false);
+        ApplyStorageLocation(new ClientStorageLocationPointer(
+            ClientUpdateInstallMode.Normalize(normalized.DataStorageMode),
+            normalized.DataStorageCustomDirectory,
+            normalized.InitialExecutablePath,
+            normalized.InitialWorkingDirectory));
         if (File.Exists(_settingsPath))
         {
             try
@@ -89,6 +121,83 @@ internal sealed class ClientLocalSettingsStore
 
         var json = System.Text.Json.JsonSerializer.Serialize(normalized, ProxyJsonContext.Options);
         File.WriteAllText(_settingsPath, json, Encoding.UTF8);
+    }
+
+    private void ApplyStorageLocation(ClientStorageLocationPointer pointer)
+    {
+        File.WriteAllText(_storageLocationPointerPath, System.Text.Json.JsonSerializer.Serialize(pointer, ProxyJsonContext.Options), Encoding.UTF8);
+        _instanceRoot = ResolveDataRoot(pointer);
+        _stateRoot = Path.Combine(_instanceRoot, "state");
+        Directory.CreateDirectory(_stateRoot);
+        _settingsPath = Path.Combine(_instanceRoot, "client-settings.json");
+    }
+
+    private ClientStorageLocationPointer? LoadStorageLocationPointer()
+    {
+        try
+        {
+            return File.Exists(_storageLocationPointerPath)
+                ? System.Text.Json.JsonSerializer.Deserialize<ClientStorageLocationPointer>(File.ReadAllText(_storageLocationPointerPath, Encoding.UTF8), ProxyJsonContext.Options)
+                : null;
+        }
+        catch
+        {
+            return null;
+        }
+    }
+
+    private string ResolveDataRoot(ClientStorageLocationPointer? pointer)
+    {
+        if (pointer is null)
+        {
+            return _appDataInstanceRoot;
+        }
+
+        return ResolveModeRoot(
+            pointer.DataStorageMode,
+            pointer.DataStorageCustomDirectory,
+            pointer.InitialExecutablePath,
+            pointer.InitialWorkingDirectory,
+            "data",
+            _appDataInstanceRoot);
+    }
+
+    private static string ResolveModeRoot(string? mode, string? customDirectory, ClientLocalSettings settings, string nearInitialFolder, string appDataRoot) =>
+        ResolveModeRoot(mode, customDirectory, settings.InitialExecutablePath, settings.InitialWorkingDirectory, nearInitialFolder, appDataRoot);
+
+    private static string ResolveModeRoot(
+        string? mode,
+        string? customDirectory,
+        string? initialExecutablePath,
+        string? initialWorkingDirectory,
+        string nearInitialFolder,
+        string appDataRoot)
+    {
+        switch (ClientUpdateInstallMode.Normalize(mode))
+        {
+            case ClientUpdateInstallMode.NearInitial:
+                var initialDirectory = !string.IsNullOrWhiteSpace(initialExecutablePath)
+                    ? Path.GetDirectoryName(initialExecutablePath)
+                    : initialWorkingDirectory;
+                return Path.Combine(
+                    string.IsNullOrWhiteSpace(initialDirectory) ? AppContext.BaseDirectory : initialDirectory,
+                    nearInitialFolder);
+            case ClientUpdateInstallMode.Custom when !string.IsNullOrWhiteSpace(customDirectory):
+                return customDirectory.Trim();
+            default:
+                return appDataRoot;
+        }
+    }
+
+    private static string SanitizeDirectorySegment(string value)
+    {
+        var builder = new StringBuilder(value.Length);
+        foreach (var ch in value.Trim())
+        {
+            builder.Append(char.IsLetterOrDigit(ch) || ch is '.' or '-' or '_' ? ch : '-');
+        }
+
+        return builder.Length == 0 ? "unknown" : builder.ToString();
     }
 
     private ClientLocalSettings LoadSeedSettings()
@@ -249,7 +358,7 @@ internal sealed class ClientLocalSettingsStore
             return [];
         }
         return routes
-            .Select(route => route.Kind == RouteKind.Http
+            .Select(route => route.Kind == RouteKind.Publish
                 ? route
                 : route with { TargetProxyMode = null, TargetProxyProfileName = null })
             .ToList();
@@ -359,7 +468,16 @@ internal sealed class ClientLocalSettingsStore
     }
 
     private static string BuildInstanceKey(string baseDirectory)
-        => BuildHashedInstanceKey(ResolveStableBaseDirectory(baseDirectory));
+    {
+        // An updated version is installed in <install root>/<instance key>/<version> and keeps the instance that installed it.
+        var ownerKey = Path.GetFileName(Path.GetDirectoryName(Path.GetFullPath(baseDirectory).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)));
+        return !string.IsNullOrEmpty(ownerKey)
+               && ownerKey.Length == 8
+               && ownerKey.All(Uri.IsHexDigit)
+               && Directory.Exists(Path.Combine(SharedRootPath, "instances", ownerKey))
+            ? ownerKey
+            : BuildHashedInstanceKey(ResolveStableBaseDirectory(baseDirectory));
+    }
 
     private static string BuildHashedInstanceKey(string baseDirectory)
     {

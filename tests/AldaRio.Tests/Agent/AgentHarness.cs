@@ -1,0 +1,84 @@
+using System.Net;
+using System.Net.Sockets;
+using AldaRio.Client;
+using AldaRio.Shared;
+using AldaRio.StubServer;
+using Stub = AldaRio.StubServer.StubServer;
+
+namespace AldaRio.Tests.Agent;
+
+// Agents connected to the in-process stand-in server on 127.0.0.1; everything is disposed with the harness.
+internal sealed class AgentHarness : IAsyncDisposable
+{
+    public static readonly TimeSpan WaitTime = TimeSpan.FromSeconds(10);
+    private readonly List<ProxyClientAgent> _agents = [];
+
+    private AgentHarness(Stub server)
+    {
+        Server = server;
+        AccessKey = server.IssueAccessKey($"agent-{Guid.NewGuid():N}@tests.local");
+    }
+
+    public Stub Server { get; }
+
+    public string AccessKey { get; }
+
+    public static ProxyConnectionSettings Direct => new(ProxyConnectionMode.Direct, null, false, null, null);
+
+    public static async Task<AgentHarness> StartAsync(StubServerOptions? options = null)
+        => new(await Stub.StartAsync(options));
+
+    public async Task<ProxyClientAgent> ConnectAsync(string nodeId, IReadOnlyCollection<LocalRouteEntry>? routes = null, string? accessKey = null, Action<ProxyClientAgent>? configure = null)
+    {
+        var agent = new ProxyClientAgent();
+        _agents.Add(agent);
+        configure?.Invoke(agent);
+        await agent.ConnectAsync(Server.WebSocketUrl, accessKey ?? AccessKey, nodeId, "tests", nodeId, routes ?? [], Direct, CancellationToken.None).WaitAsync(WaitTime);
+        return agent;
+    }
+
+    public static LocalRouteEntry Publish(string key, int port, TransportKind transport = TransportKind.Tcp)
+        => new() { Kind = RouteKind.Publish, Transport = transport, DisplayName = key, RouteKey = key, LocalHost = "127.0.0.1", LocalPort = port };
+
+    public static LocalRouteEntry Listen(string key, int port, TransportKind transport = TransportKind.Tcp)
+        => new() { Kind = RouteKind.Listen, Transport = transport, DisplayName = key, RemoteRouteKey = key, LocalHost = "127.0.0.1", LocalPort = port };
+
+    public static int FreeTcpPort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
+    public static int FreeUdpPort()
+    {
+        using var socket = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        return ((IPEndPoint)socket.Client.LocalEndPoint!).Port;
+    }
+
+    // The first value an event hands over that matches (subscribe with `h => agent.Event += h`).
+    public static Task<T> NextAsync<T>(Action<Action<T>> subscribe, Func<T, bool>? match = null, TimeSpan? timeout = null)
+    {
+        var next = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
+        subscribe(value =>
+        {
+            if (match?.Invoke(value) ?? true)
+            {
+                next.TrySetResult(value);
+            }
+        });
+        return next.Task.WaitAsync(timeout ?? WaitTime);
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        foreach (var agent in _agents)
+        {
+            await agent.DisposeAsync();
+        }
+
+        await Server.DisposeAsync();
+    }
+}

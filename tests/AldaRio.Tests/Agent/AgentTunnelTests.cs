@@ -1,0 +1,139 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using AldaRio.Shared;
+using Xunit;
+using static AldaRio.Tests.Agent.AgentHarness;
+
+namespace AldaRio.Tests.Agent;
+
+// Node B publishes a local service, node A listens for its key; traffic goes A -> stand-in server -> B.
+public sealed class AgentTunnelTests
+{
+    // Echoes each connection until the client finishes sending, then closes it; `finished` completes at that EOF.
+    private static TcpListener StartTcpEcho(TaskCompletionSource finished)
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                var client = await listener.AcceptTcpClientAsync();
+                _ = Task.Run(async () =>
+                {
+                    using (client)
+                    {
+                        var stream = client.GetStream();
+                        var buffer = new byte[4096];
+                        int read;
+                        while ((read = await stream.ReadAsync(buffer)) > 0)
+                        {
+                            await stream.WriteAsync(buffer.AsMemory(0, read));
+                        }
+
+                        finished.TrySetResult();
+                    }
+                });
+            }
+        });
+        return listener;
+    }
+
+    private static async Task<string> ReadTextAsync(NetworkStream stream, int length)
+    {
+        var buffer = new byte[length];
+        await stream.ReadExactlyAsync(buffer).AsTask().WaitAsync(WaitTime);
+        return Encoding.UTF8.GetString(buffer);
+    }
+
+    private static int Port(TcpListener listener) => ((IPEndPoint)listener.LocalEndpoint).Port;
+
+    [Fact]
+    public async Task Tcp_route_echoes_and_carries_half_close_and_close_both_ways()
+    {
+        await using var harness = await StartAsync();
+        var serviceSawEof = new TaskCompletionSource();
+        var echo = StartTcpEcho(serviceSawEof);
+        var listenPort = FreeTcpPort();
+        await harness.ConnectAsync("tcp-b", [Publish("tcp-echo", Port(echo))]);
+        await harness.ConnectAsync("tcp-a", [Listen("tcp-echo", listenPort)]);
+
+        using var client = new TcpClient();
+        await client.ConnectAsync(IPAddress.Loopback, listenPort);
+        var stream = client.GetStream();
+        await stream.WriteAsync("hello through the relay"u8.ToArray());
+        Assert.Equal("hello through the relay", await ReadTextAsync(stream, 23));
+
+        client.Client.Shutdown(SocketShutdown.Send);
+        await serviceSawEof.Task.WaitAsync(WaitTime);
+        Assert.Equal(0, await stream.ReadAsync(new byte[1]).AsTask().WaitAsync(WaitTime));
+        echo.Stop();
+    }
+
+    [Fact]
+    public async Task Session_shows_in_the_snapshot_until_closed_and_an_unpublished_key_closes_the_local_connection()
+    {
+        await using var harness = await StartAsync();
+        var serviceSawEof = new TaskCompletionSource();
+        var echo = StartTcpEcho(serviceSawEof);
+        var (listenPort, orphanPort) = (FreeTcpPort(), FreeTcpPort());
+        await harness.ConnectAsync("session-b", [Publish("session-echo", Port(echo))]);
+        var nodeA = await harness.ConnectAsync("session-a", [Listen("session-echo", listenPort), Listen("nobody-publishes", orphanPort)]);
+
+        using var client = new TcpClient();
+        await client.ConnectAsync(IPAddress.Loopback, listenPort);
+        var stream = client.GetStream();
+        await stream.WriteAsync("ping"u8.ToArray());
+        Assert.Equal("ping", await ReadTextAsync(stream, 4));
+        var snapshot = NextAsync<SnapshotResponseMessage>(h => nodeA.SnapshotUpdated += h, s => s.Sessions.Count > 0);
+        await nodeA.RequestSnapshotAsync(CancellationToken.None);
+        var session = Assert.Single((await snapshot).Sessions);
+        Assert.Equal(("session-echo", "session-a", "session-b"), (session.RouteKey, session.ConsumerNodeId, session.ProviderNodeId));
+
+        await nodeA.CloseSessionAsync(session.TunnelId, CancellationToken.None);
+        await serviceSawEof.Task.WaitAsync(WaitTime);
+        Assert.Equal(0, await stream.ReadAsync(new byte[1]).AsTask().WaitAsync(WaitTime));
+        Assert.Empty(harness.Server.GetSnapshot().Sessions);
+
+        using var orphan = new TcpClient();
+        await orphan.ConnectAsync(IPAddress.Loopback, orphanPort);
+        Assert.Equal(0, await orphan.GetStream().ReadAsync(new byte[1]).AsTask().WaitAsync(WaitTime));
+        echo.Stop();
+    }
+
+    [Fact]
+    public async Task Udp_route_carries_datagrams_both_ways()
+    {
+        await using var harness = await StartAsync();
+        using var echo = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                var datagram = await echo.ReceiveAsync();
+                await echo.SendAsync(datagram.Buffer, datagram.RemoteEndPoint);
+            }
+        });
+        var listenPort = FreeUdpPort();
+        await harness.ConnectAsync("udp-b", [Publish("udp-echo", ((IPEndPoint)echo.Client.LocalEndPoint!).Port, TransportKind.Udp)]);
+        await harness.ConnectAsync("udp-a", [Listen("udp-echo", listenPort, TransportKind.Udp)]);
+
+        using var client = new UdpClient();
+        client.Connect(IPAddress.Loopback, listenPort);
+        // The first datagram opens the tunnel; the stand-in relays it before B has accepted, so only later ones are sure to arrive.
+        await client.SendAsync("open"u8.ToArray());
+        await harness.Server.WaitForSessionAsync("udp-echo", WaitTime);
+        foreach (var text in new[] { "first datagram", "second datagram" })
+        {
+            await client.SendAsync(Encoding.UTF8.GetBytes(text));
+            string reply;
+            do
+            {
+                reply = Encoding.UTF8.GetString((await client.ReceiveAsync().WaitAsync(WaitTime)).Buffer);
+            }
+            while (reply == "open");
+            Assert.Equal(text, reply);
+        }
+    }
+}

@@ -1,0 +1,117 @@
+using System.Net;
+using System.Net.Sockets;
+using AldaRio.Client;
+using AldaRio.Shared;
+using AldaRio.StubServer;
+using Xunit;
+using Stub = AldaRio.StubServer.StubServer;
+
+namespace AldaRio.Tests.Traffic;
+
+// Starts the stand-in server and connects agents to it the way the window does (public ConnectAsync).
+internal static class TrafficHarness
+{
+    public const string AccessKey = "traffic-access-key";
+    public static readonly TimeSpan Wait = TimeSpan.FromSeconds(15);
+
+    public static Task<Stub> StartStubAsync(Action<StubServerOptions>? configure = null)
+    {
+        var options = new StubServerOptions();
+        options.AccessKeys.Add(AccessKey);
+        configure?.Invoke(options);
+        return Stub.StartAsync(options).WaitAsync(Wait);
+    }
+
+    public static async Task<ProxyClientAgent> ConnectAsync(Stub stub, string nodeId, params LocalRouteEntry[] routes)
+    {
+        var agent = new ProxyClientAgent();
+        await agent.ConnectAsync(stub.WebSocketUrl, AccessKey, nodeId, "traffic", nodeId, routes, Direct, CancellationToken.None).WaitAsync(Wait);
+        await stub.WaitForNodeAsync(nodeId, Wait, routes.Length);
+        return agent;
+    }
+
+    public static ProxyConnectionSettings Direct => new(ProxyConnectionMode.Direct, null, false, null, null);
+
+    public static async Task<ClientPublicEndpointAckMessage> SavePublicEndpointAsync(
+        ProxyClientAgent agent, string mode, string? publicHost, string targetHost, int targetPort, string? pathPrefix = null)
+    {
+        var requestId = Guid.NewGuid();
+        var ack = new TaskCompletionSource<ClientPublicEndpointAckMessage>(TaskCreationOptions.RunContinuationsAsynchronously);
+        agent.PublicEndpointAckReceived += message =>
+        {
+            if (message.RequestId == requestId)
+            {
+                ack.TrySetResult(message);
+            }
+        };
+        await agent.SavePublicEndpointAsync(new ClientPublicEndpointSaveMessage(
+            requestId, string.Empty, true, mode, publicHost, null, null, null, null, null, null,
+            "http", targetHost, targetPort, pathPrefix, "Direct", "public", null, null, []), CancellationToken.None);
+        var result = await ack.Task.WaitAsync(Wait);
+        Assert.True(result.Success, result.Message);
+        return result;
+    }
+
+    public static TcpListener StartEchoServer()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                TcpClient client;
+                try
+                {
+                    client = await listener.AcceptTcpClientAsync();
+                }
+                catch
+                {
+                    return;
+                }
+
+                _ = Task.Run(async () =>
+                {
+                    using (client)
+                    {
+                        try
+                        {
+                            await client.GetStream().CopyToAsync(client.GetStream());
+                        }
+                        catch
+                        {
+                        }
+                    }
+                });
+            }
+        });
+        return listener;
+    }
+
+    public static int PortOf(TcpListener listener) => ((IPEndPoint)listener.LocalEndpoint).Port;
+
+    public static int FreePort()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = PortOf(probe);
+        probe.Stop();
+        return port;
+    }
+
+    public static async Task<string> RoundTripAsync(NetworkStream stream, string text)
+    {
+        var bytes = System.Text.Encoding.UTF8.GetBytes(text);
+        await stream.WriteAsync(bytes).AsTask().WaitAsync(Wait);
+        var buffer = new byte[bytes.Length];
+        var read = 0;
+        while (read < buffer.Length)
+        {
+            var count = await stream.ReadAsync(buffer.AsMemory(read)).AsTask().WaitAsync(Wait);
+            Assert.True(count > 0, "The connection closed before the echo came back.");
+            read += count;
+        }
+
+        return System.Text.Encoding.UTF8.GetString(buffer);
+    }
+}
