@@ -364,6 +364,15 @@ public sealed partial class StubServer : IAsyncDisposable
             listener.Dispose();
         }
 
+        List<StubNodeConnection> connections;
+        lock (_gate)
+        {
+            connections = _connections.ToList();
+        }
+
+        connections.ForEach(connection => connection.Abort());
+        DropRelaySockets();
+
         if (_app is not null)
         {
             try

@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using AldaRio.Client;
 using AldaRio.Shared;
 using Xunit;
 using static AldaRio.Tests.Agent.AgentHarness;
@@ -68,6 +69,45 @@ public sealed class AgentTunnelTests
         client.Client.Shutdown(SocketShutdown.Send);
         await serviceSawEof.Task.WaitAsync(WaitTime);
         Assert.Equal(0, await stream.ReadAsync(new byte[1]).AsTask().WaitAsync(WaitTime));
+        echo.Stop();
+    }
+
+    [Fact]
+    public async Task Published_route_reaches_its_target_through_the_route_proxy()
+    {
+        await using var harness = await StartAsync();
+        var echo = StartTcpEcho(new TaskCompletionSource());
+        var proxy = new TcpListener(IPAddress.Loopback, 0);
+        proxy.Start();
+        var connectLine = new TaskCompletionSource<string?>();
+        _ = Task.Run(async () =>
+        {
+            using var inbound = await proxy.AcceptTcpClientAsync();
+            var stream = inbound.GetStream();
+            var reader = new StreamReader(stream, Encoding.ASCII);
+            connectLine.TrySetResult(await reader.ReadLineAsync());
+            while (!string.IsNullOrEmpty(await reader.ReadLineAsync()))
+            {
+            }
+
+            using var outbound = new TcpClient();
+            await outbound.ConnectAsync(IPAddress.Loopback, Port(echo));
+            await stream.WriteAsync("HTTP/1.1 200 Connection established\r\n\r\n"u8.ToArray());
+            await Task.WhenAny(stream.CopyToAsync(outbound.GetStream()), outbound.GetStream().CopyToAsync(stream));
+        });
+        var route = Publish("proxied-echo", Port(echo));
+        route.TargetProxyMode = RouteTargetProxyMode.Manual;
+        route.ResolvedTargetProxySettings = new ProxyConnectionSettings(ProxyConnectionMode.Manual, $"127.0.0.1:{Port(proxy)}", false, null, null);
+        var listenPort = FreeTcpPort();
+        await harness.ConnectAsync("proxied-b", [route]);
+        await harness.ConnectAsync("proxied-a", [Listen("proxied-echo", listenPort)]);
+
+        using var client = new TcpClient();
+        await client.ConnectAsync(IPAddress.Loopback, listenPort);
+        await client.GetStream().WriteAsync("via proxy"u8.ToArray());
+        Assert.Equal("via proxy", await ReadTextAsync(client.GetStream(), 9));
+        Assert.Equal($"CONNECT 127.0.0.1:{Port(echo)} HTTP/1.1", await connectLine.Task.WaitAsync(WaitTime));
+        proxy.Stop();
         echo.Stop();
     }
 

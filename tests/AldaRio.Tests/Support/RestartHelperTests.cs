@@ -37,7 +37,7 @@ public class RestartHelperTests
     [Fact]
     public async Task TargetThatKeepsRunningThroughTheWindowIsMarkedSucceeded()
     {
-        var (exitCode, _, entry) = await RunAsync(["-c", "sleep 10"], ["-c", "exit 0"], "http://127.0.0.1:9/unused");
+        var (exitCode, _, entry) = await RunAsync(["-c", "sleep 10"], ["-c", "exit 0"], "http://127.0.0.1:0/unused");
 
         Assert.Equal(0, exitCode);
         Assert.Equal("succeeded", entry.Outcome);
@@ -51,7 +51,7 @@ public class RestartHelperTests
     {
         var store = new ClientUpdateSafetyStore();
         var context = new ClientUpdateAttemptContext(
-            "support-" + Guid.NewGuid().ToString("N"), DateTimeOffset.UtcNow, "manual", 1, "ws://127.0.0.1:9/ws", crashReportUrl,
+            "support-" + Guid.NewGuid().ToString("N"), DateTimeOffset.UtcNow, "manual", 1, "ws://127.0.0.1:0/ws", crashReportUrl,
             "support-restart-key", "support-node", "app-support", "Support", new ProxyConnectionSettings(ProxyConnectionMode.Direct, null, false, null, null),
             "1.0.0", "/bin/sh", TestProfile.Root, sourceArguments, "sv-1",
             "2.0.0", "/bin/sh", TestProfile.Root, [], "tv-2", null);
