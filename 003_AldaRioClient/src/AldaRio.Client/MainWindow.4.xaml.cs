@@ -430,7 +430,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             if (!silent)
             {
                 NotifyClientUpdateUi();
-                MessageBox.Show(this, _clientUpdateStatus, T("Client Update"), MessageBoxButton.OK, MessageBoxImage.Warning);
+                MessageBox.Show(this, _clientUpdateStatus, T("Client update"), MessageBoxButton.OK, MessageBoxImage.Warning);
             }
             else
             {
