@@ -161,19 +161,11 @@ public sealed class AgentTunnelTests
 
         using var client = new UdpClient();
         client.Connect(IPAddress.Loopback, listenPort);
-        // The first datagram opens the tunnel; the stand-in relays it before B has accepted, so only later ones are sure to arrive.
-        await client.SendAsync("open"u8.ToArray());
-        await harness.Server.WaitForSessionAsync("udp-echo", WaitTime);
         foreach (var text in new[] { "first datagram", "second datagram" })
         {
             await client.SendAsync(Encoding.UTF8.GetBytes(text));
-            string reply;
-            do
-            {
-                reply = Encoding.UTF8.GetString((await client.ReceiveAsync().WaitAsync(WaitTime)).Buffer);
-            }
-            while (reply == "open");
-            Assert.Equal(text, reply);
+            var reply = await client.ReceiveAsync().WaitAsync(WaitTime);
+            Assert.Equal(text, Encoding.UTF8.GetString(reply.Buffer));
         }
     }
 }
