@@ -4,7 +4,7 @@ namespace AldaRio.StubServer;
 internal static class Program
 {
     // dotnet run --project stubs/AldaRio.StubServer -- --urls http://127.0.0.1:5080
-    //   [--access-key K]... [--agreement-revision R] [--packages DIR] [--served-version V] [--served-version-id ID] [--relay-on-open]
+    //   [--access-key K]... [--agreement-revision R] [--packages DIR] [--served-version V] [--served-version-id ID]
     private static async Task<int> Main(string[] args)
     {
         var options = new StubServerOptions { Urls = "http://127.0.0.1:5080", ConsoleMode = true };
@@ -19,7 +19,6 @@ internal static class Program
                 case "--packages": options.PackagesDirectory = Next(); break;
                 case "--served-version": options.ServedVersion = Next(); break;
                 case "--served-version-id": options.ServedVersionId = Next(); break;
-                case "--relay-on-open": options.OfferRelayCoreOnTunnelOpen = true; break;
                 default:
                     Console.Error.WriteLine($"Unknown argument '{args[i]}'.");
                     return 2;
@@ -28,11 +27,6 @@ internal static class Program
 
         await using var server = await StubServer.StartAsync(options);
         Console.WriteLine($"AldaRio stand-in server listening on {server.BaseUrl} (control WebSocket {server.WebSocketUrl}).");
-        foreach (var key in server.AccessKeys)
-        {
-            Console.WriteLine($"Access key: {key}");
-        }
-
         await server.WaitForShutdownAsync();
         return 0;
     }

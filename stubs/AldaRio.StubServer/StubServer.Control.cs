@@ -1,12 +1,11 @@
 // Stand-in for the AldaRio relay server (not the real one): the /ws control channel (handshake, agreement, nodes, routes, snapshot, tunnels).
 //
-// Handshake (../shared/PLAN.md "Protocol choices"): ClientHello (plain) -> the key is found by AccessKeyId (or by the proof), the proof
+// Handshake (../shared/PLAN.md "Protocol choices"): ClientHello (plain) -> the key is found by AccessKeyId, the proof
 // CreateProof(key, clientNonce, clientPublicKey) is checked; a refusal is a plain Error. ServerHello (plain) carries the server's P-256 key,
 // nonce and proof CreateProof(key, serverNonce, serverPublicKey, extra: clientNonce); both sides then encrypt with
 // DeriveKey(ECDiffieHellman.DeriveKeyMaterial(peer), key, clientNonce, serverNonce).
-// Agreement: when the client says SupportsAgreementPrompt, the first encrypted message is AgreementStatus. If RequiresPrompt, the server waits
-// for AgreementDecision and answers AgreementDecisionAck (codes agreement_accepted / agreement_deferred / agreement_declined; declined closes).
-// A client without SupportsAgreementPrompt gets Error agreement_required when a revision is pending for its key.
+// Agreement: the first encrypted message is AgreementStatus. If RequiresPrompt, the server waits for AgreementDecision and answers
+// AgreementDecisionAck (codes agreement_accepted / agreement_deferred / agreement_declined; declined closes).
 using System.Net.WebSockets;
 using System.Security.Cryptography;
 using System.Text;
@@ -18,12 +17,7 @@ namespace AldaRio.StubServer;
 public sealed partial class StubServer
 {
     private readonly List<StubNodeConnection> _connections = [];
-
-    /// <summary>The last unexpected error that closed a control connection (a message the stand-in could not handle).</summary>
-    public Exception? LastConnectionError { get; private set; }
-
     private readonly Dictionary<Guid, StubTunnel> _tunnels = [];
-    private readonly List<(string NodeId, string? AppId, TaskCompletionSource<NodeControlAckMessage> Source)> _pendingNodeControl = [];
 
     private async Task HandleControlSocketAsync(HttpContext context)
     {
@@ -49,13 +43,12 @@ public sealed partial class StubServer
         catch (Exception ex) when (ex is WebSocketException or OperationCanceledException or TimeoutException || connection is null || !connection.IsOpen)
         {
         }
-        catch (Exception ex)
+        catch (Exception ex) when (_options.ConsoleMode)
         {
-            LastConnectionError = ex;
-            if (_options.ConsoleMode)
-            {
-                Console.Error.WriteLine($"Control connection of {connection?.NodeId} failed: {ex}");
-            }
+            Console.Error.WriteLine($"Control connection of {connection?.NodeId} failed: {ex}");
+        }
+        catch (Exception)
+        {
         }
         finally
         {
@@ -71,31 +64,15 @@ public sealed partial class StubServer
     private async Task<StubNodeConnection?> HandshakeAsync(WebSocket socket, SecureWebSocketChannel channel, string baseUrl, CancellationToken cancellationToken)
     {
         var first = await channel.ReceiveAsync(cancellationToken).WaitAsync(TimeSpan.FromSeconds(30), cancellationToken);
-        if (first is null)
+        if (first?.Kind != ProxyMessageKind.ClientHello)
         {
             return null;
         }
 
-        if (first.Kind != ProxyMessageKind.ClientHello)
-        {
-            await RefuseAsync(channel, "handshake_required", "The first message must be ClientHello.");
-            return null;
-        }
-
+        // A malformed hello throws here, which just closes the socket.
         var hello = first.Deserialize<ClientHelloMessage>();
-        byte[] clientNonce;
-        byte[] clientPublicKey;
-        try
-        {
-            clientNonce = Convert.FromBase64String(hello.Nonce);
-            clientPublicKey = Convert.FromBase64String(hello.PublicKey);
-        }
-        catch (FormatException)
-        {
-            await RefuseAsync(channel, "handshake_invalid", "ClientHello carries an invalid key or nonce.");
-            return null;
-        }
-
+        var clientNonce = Convert.FromBase64String(hello.Nonce);
+        var clientPublicKey = Convert.FromBase64String(hello.PublicKey);
         var accessKey = FindAccessKeyForHello(hello, clientNonce, clientPublicKey);
         if (accessKey is null)
         {
@@ -103,28 +80,10 @@ public sealed partial class StubServer
             return null;
         }
 
-        var agreementPending = _options.AgreementRevision is not null && !IsAgreementAccepted(accessKey);
-        if (agreementPending && !hello.SupportsAgreementPrompt)
-        {
-            await RefuseAsync(channel, "agreement_required", $"Agreement revision {_options.AgreementRevision} must be accepted before connecting.");
-            return null;
-        }
-
         var keyBytes = Encoding.UTF8.GetBytes(accessKey);
         using var ecdh = ECDiffieHellman.Create(ECCurve.NamedCurves.nistP256);
-        byte[] sharedSecret;
-        try
-        {
-            using var peer = ECDiffieHellman.Create();
-            peer.ImportSubjectPublicKeyInfo(clientPublicKey, out _);
-            sharedSecret = ecdh.DeriveKeyMaterial(peer.PublicKey);
-        }
-        catch (CryptographicException)
-        {
-            await RefuseAsync(channel, "handshake_invalid", "ClientHello carries an invalid public key.");
-            return null;
-        }
-
+        using var peer = ECDiffieHellman.Create();
+        peer.ImportSubjectPublicKeyInfo(clientPublicKey, out _);
         var serverNonce = RandomNumberGenerator.GetBytes(32);
         var serverPublicKey = ecdh.ExportSubjectPublicKeyInfo();
         await channel.SendPlainAsync(ProxyMessageKind.ServerHello, new ServerHelloMessage(
@@ -132,16 +91,15 @@ public sealed partial class StubServer
             Convert.ToBase64String(serverPublicKey),
             Convert.ToBase64String(serverNonce),
             SessionCrypto.CreateProof(keyBytes, serverNonce, serverPublicKey, clientNonce)), cancellationToken);
-        channel.EnableEncryption(new SessionCrypto(SessionCrypto.DeriveKey(sharedSecret, keyBytes, clientNonce, serverNonce)));
+        channel.EnableEncryption(new SessionCrypto(SessionCrypto.DeriveKey(ecdh.DeriveKeyMaterial(peer.PublicKey), keyBytes, clientNonce, serverNonce)));
 
+        // The client always takes the agreement prompt (SupportsAgreementPrompt): AgreementStatus comes first.
         var connection = new StubNodeConnection(socket, channel, accessKey, hello, baseUrl);
-        if (hello.SupportsAgreementPrompt)
+        var agreementPending = _options.AgreementRevision is not null && !IsAgreementAccepted(accessKey);
+        await connection.SendAsync(ProxyMessageKind.AgreementStatus, BuildAgreementStatus(agreementPending), cancellationToken);
+        if (agreementPending && !await RunAgreementPromptAsync(connection, cancellationToken))
         {
-            await connection.SendAsync(ProxyMessageKind.AgreementStatus, BuildAgreementStatus(accessKey, agreementPending), cancellationToken);
-            if (agreementPending && !await RunAgreementPromptAsync(connection, cancellationToken))
-            {
-                return null;
-            }
+            return null;
         }
 
         List<StubNodeConnection> replaced;
@@ -162,20 +120,13 @@ public sealed partial class StubServer
 
     private string? FindAccessKeyForHello(ClientHelloMessage hello, byte[] clientNonce, byte[] clientPublicKey)
     {
-        List<string> candidates;
         lock (_gate)
         {
-            candidates = _emailsByKey.Keys.ToList();
+            return _emailsByKey.Keys.FirstOrDefault(key => string.Equals(ComputeAccessKeyId(key), hello.AccessKeyId?.Trim(), StringComparison.OrdinalIgnoreCase)
+                && CryptographicOperations.FixedTimeEquals(
+                    Encoding.ASCII.GetBytes(SessionCrypto.CreateProof(Encoding.UTF8.GetBytes(key), clientNonce, clientPublicKey)),
+                    Encoding.ASCII.GetBytes(hello.Proof ?? string.Empty)));
         }
-
-        if (!string.IsNullOrWhiteSpace(hello.AccessKeyId))
-        {
-            candidates = candidates.Where(key => string.Equals(ComputeAccessKeyId(key), hello.AccessKeyId.Trim(), StringComparison.OrdinalIgnoreCase)).ToList();
-        }
-
-        return candidates.FirstOrDefault(key => CryptographicOperations.FixedTimeEquals(
-            Encoding.ASCII.GetBytes(SessionCrypto.CreateProof(Encoding.UTF8.GetBytes(key), clientNonce, clientPublicKey)),
-            Encoding.ASCII.GetBytes(hello.Proof ?? string.Empty)));
     }
 
     private static async Task RefuseAsync(SecureWebSocketChannel channel, string code, string description)
@@ -192,7 +143,7 @@ public sealed partial class StubServer
         }
     }
 
-    private AgreementStatusMessage BuildAgreementStatus(string accessKey, bool requiresPrompt)
+    private AgreementStatusMessage BuildAgreementStatus(bool requiresPrompt)
     {
         var revision = _options.AgreementRevision;
         var accepted = revision is not null && !requiresPrompt;
@@ -205,7 +156,7 @@ public sealed partial class StubServer
             accepted,
             accepted,
             requiresPrompt,
-            _options.AgreementCanDefer,
+            true,
             0,
             revision is null ? null : $"# AldaRio terms {revision}\n\nStand-in terms text.",
             revision is null ? null : $"<h1>AldaRio terms {revision}</h1><p>Stand-in terms text.</p>",
@@ -215,42 +166,25 @@ public sealed partial class StubServer
     private async Task<bool> RunAgreementPromptAsync(StubNodeConnection connection, CancellationToken cancellationToken)
     {
         var reply = await connection.Channel.ReceiveAsync(cancellationToken).WaitAsync(TimeSpan.FromMinutes(10), cancellationToken);
-        if (reply is null)
+        if (reply?.Kind != ProxyMessageKind.AgreementDecision)
         {
-            return false;
-        }
-
-        if (reply.Kind != ProxyMessageKind.AgreementDecision)
-        {
-            await connection.SendAsync(ProxyMessageKind.Error, new ErrorMessage("agreement_required", "An AgreementDecision was expected."), CancellationToken.None);
-            await connection.Channel.CloseAsync(WebSocketCloseStatus.PolicyViolation, "agreement_required", CancellationToken.None);
             return false;
         }
 
         var decision = reply.Deserialize<AgreementDecisionMessage>();
-        AgreementDecisionAckMessage ack;
-        if (!string.Equals(decision.RevisionId, _options.AgreementRevision, StringComparison.Ordinal))
-        {
-            ack = new AgreementDecisionAckMessage(false, "agreement_revision_mismatch", $"Revision {decision.RevisionId} is not the current revision.", false);
-        }
-        else if (decision.Accepted)
+        if (decision.Accepted)
         {
             lock (_gate)
             {
                 _agreementAcceptedKeys.Add(connection.AccessKey);
             }
-
-            ack = new AgreementDecisionAckMessage(true, "agreement_accepted", "The terms were accepted.", true);
-        }
-        else if (decision.Deferred && _options.AgreementCanDefer)
-        {
-            ack = new AgreementDecisionAckMessage(true, "agreement_deferred", "The decision was deferred; you will be asked again on the next connection.", true);
-        }
-        else
-        {
-            ack = new AgreementDecisionAckMessage(false, "agreement_declined", "The terms were declined; the connection is not allowed.", false);
         }
 
+        var ack = decision.Accepted
+            ? new AgreementDecisionAckMessage(true, "agreement_accepted", "The terms were accepted.", true)
+            : decision.Deferred
+                ? new AgreementDecisionAckMessage(true, "agreement_deferred", "The decision was deferred; you will be asked again on the next connection.", true)
+                : new AgreementDecisionAckMessage(false, "agreement_declined", "The terms were declined; the connection is not allowed.", false);
         await connection.SendAsync(ProxyMessageKind.AgreementDecisionAck, ack, cancellationToken);
         if (!ack.ConnectionAllowed)
         {
@@ -319,13 +253,10 @@ public sealed partial class StubServer
                     break;
                 case ProxyMessageKind.CloseTunnel:
                     var close = envelope.Deserialize<CloseTunnelMessage>();
-                    await CloseTunnelAsync(close.TunnelId, close.Reason ?? $"Closed by {connection.NodeId}.", except: connection, requireParticipant: null);
+                    await CloseTunnelAsync(close.TunnelId, close.Reason ?? $"Closed by {connection.NodeId}.", except: connection);
                     break;
                 case ProxyMessageKind.NodeControlAck:
-                    HandleNodeControlAck(connection, envelope.Deserialize<NodeControlAckMessage>());
-                    break;
-                case ProxyMessageKind.TunnelDiagnostic:
-                    _diagnostics.Enqueue(envelope.Deserialize<TunnelDiagnosticMessage>());
+                    connection.PendingControlAck?.TrySetResult(envelope.Deserialize<NodeControlAckMessage>());
                     break;
                 case ProxyMessageKind.RelayDataPlaneStatus:
                     await HandleRelayDataPlaneStatusAsync(envelope.Deserialize<RelayDataPlaneStatusMessage>());
@@ -359,7 +290,7 @@ public sealed partial class StubServer
 
     private async Task ForwardToNodeAsync<T>(StubNodeConnection sender, string nodeId, ProxyMessageKind kind, T payload)
     {
-        var targets = FindConnections(nodeId, null);
+        var targets = FindConnections(nodeId);
         if (targets.Count == 0)
         {
             await sender.TrySendAsync(ProxyMessageKind.Error, new ErrorMessage("node_offline", $"Node '{nodeId}' is not connected."));
@@ -372,13 +303,11 @@ public sealed partial class StubServer
         }
     }
 
-    private List<StubNodeConnection> FindConnections(string nodeId, string? appId)
+    private List<StubNodeConnection> FindConnections(string nodeId)
     {
         lock (_gate)
         {
-            return _connections.Where(c => string.Equals(c.NodeId, nodeId?.Trim(), StringComparison.OrdinalIgnoreCase)
-                    && (string.IsNullOrWhiteSpace(appId) || string.Equals(c.AppId, appId.Trim(), StringComparison.OrdinalIgnoreCase)))
-                .ToList();
+            return _connections.Where(c => c.Matches(nodeId?.Trim() ?? string.Empty, null)).ToList();
         }
     }
 
@@ -392,7 +321,7 @@ public sealed partial class StubServer
                 && route.Enabled
                 && route.Transport == request.Transport
                 && string.Equals(route.RouteKey?.Trim(), request.RouteKey?.Trim(), StringComparison.OrdinalIgnoreCase)));
-            if (provider is not null && !_tunnels.ContainsKey(request.TunnelId))
+            if (provider is not null)
             {
                 tunnel = new StubTunnel(request.TunnelId, request.RouteKey!.Trim(), request.Transport, consumer, provider);
                 _tunnels[tunnel.Id] = tunnel;
@@ -401,10 +330,8 @@ public sealed partial class StubServer
 
         if (tunnel is null)
         {
-            var error = provider is null
-                ? $"Route '{request.RouteKey}' ({request.Transport}) is not published by any connected node."
-                : $"Tunnel {request.TunnelId} already exists.";
-            await consumer.TrySendAsync(ProxyMessageKind.TunnelOpened, new TunnelOpenedMessage(request.TunnelId, false, Error: error));
+            await consumer.TrySendAsync(ProxyMessageKind.TunnelOpened, new TunnelOpenedMessage(
+                request.TunnelId, false, Error: $"Route '{request.RouteKey}' ({request.Transport}) is not published by any connected node."));
             return;
         }
 
@@ -425,10 +352,6 @@ public sealed partial class StubServer
             if (opened.Accepted)
             {
                 tunnel.State = "flushing";
-            }
-            else if (opened.IsQueued)
-            {
-                tunnel.State = "queued";
             }
             else
             {
@@ -454,15 +377,11 @@ public sealed partial class StubServer
 
             foreach (var frame in pending)
             {
-                await provider.TrySendTunnelDataAsync(frame, _options.SupportsBinaryTunnelData);
+                await provider.TrySendTunnelDataAsync(frame);
             }
         }
 
         await BroadcastSnapshotsAsync();
-        if (opened.Accepted && _options.OfferRelayCoreOnTunnelOpen)
-        {
-            _ = Task.Run(() => OfferRelayCoreAsync(tunnel.Id));
-        }
     }
 
     private StubNodeConnection? FindPeer(StubNodeConnection sender, Guid tunnelId)
@@ -479,18 +398,15 @@ public sealed partial class StubServer
     }
 
     /// <summary>Closes a tunnel (a session): both participants but <paramref name="except"/> get CloseTunnel.</summary>
-    public async Task<bool> CloseTunnelAsync(Guid tunnelId, string reason, StubNodeConnection? except = null, StubNodeConnection? requireParticipant = null)
+    private async Task CloseTunnelAsync(Guid tunnelId, string reason, StubNodeConnection except)
     {
         StubTunnel? tunnel;
         lock (_gate)
         {
-            if (!_tunnels.TryGetValue(tunnelId, out tunnel)
-                || (requireParticipant is not null && tunnel.Consumer != requireParticipant && tunnel.Provider != requireParticipant))
+            if (!_tunnels.Remove(tunnelId, out tunnel))
             {
-                return false;
+                return;
             }
-
-            _tunnels.Remove(tunnelId);
         }
 
         var message = new CloseTunnelMessage(tunnelId, reason);
@@ -501,7 +417,6 @@ public sealed partial class StubServer
 
         DetachRelay(tunnel);
         await BroadcastSnapshotsAsync();
-        return true;
     }
 
     private async Task RemoveConnectionAsync(StubNodeConnection connection)
@@ -513,12 +428,9 @@ public sealed partial class StubServer
         {
             removed = _connections.Remove(connection);
             tunnelIds = _tunnels.Values.Where(t => t.Consumer == connection || t.Provider == connection).Select(t => t.Id).ToList();
-            foreach (var pending in _pendingNodeControl.Where(p => connection.Matches(p.NodeId, p.AppId)).ToList())
-            {
-                pending.Source.TrySetException(new InvalidOperationException($"Node '{connection.NodeId}' disconnected before acknowledging."));
-                _pendingNodeControl.Remove(pending);
-            }
         }
+
+        connection.PendingControlAck?.TrySetException(new InvalidOperationException($"Node '{connection.NodeId}' disconnected before acknowledging."));
 
         foreach (var tunnelId in tunnelIds)
         {
@@ -532,91 +444,41 @@ public sealed partial class StubServer
         }
     }
 
-    /// <summary>Drops the control sockets of a node (the client sees an unexpected close).</summary>
-    public int DisconnectNode(string nodeId)
+    /// <summary>Sends a NodeControlCommand to the node (its first connection) and waits for its NodeControlAck.</summary>
+    private async Task<NodeControlAckMessage> SendNodeControlAsync(string nodeId, NodeControlCommandMessage command)
     {
-        var targets = FindConnections(nodeId, null);
-        foreach (var target in targets)
-        {
-            target.Abort();
-        }
-
-        return targets.Count;
-    }
-
-    /// <summary>Sends a NodeControlCommand to the node (first connection of it, or of the app) and waits for its NodeControlAck.</summary>
-    public async Task<NodeControlAckMessage> SendNodeControlAsync(string nodeId, NodeControlCommandMessage command, TimeSpan? timeout = null, string? appId = null)
-    {
-        var target = FindConnections(nodeId, appId).FirstOrDefault()
+        var target = FindConnections(nodeId).FirstOrDefault()
             ?? throw new InvalidOperationException($"Node '{nodeId}' is not connected.");
         var source = new TaskCompletionSource<NodeControlAckMessage>(TaskCreationOptions.RunContinuationsAsynchronously);
-        var pending = (target.NodeId, (string?)target.AppId, source);
-        lock (_gate)
-        {
-            _pendingNodeControl.Add(pending);
-        }
-
-        try
-        {
-            await target.SendAsync(ProxyMessageKind.NodeControlCommand, command, CancellationToken.None);
-            return await source.Task.WaitAsync(timeout ?? TimeSpan.FromSeconds(10));
-        }
-        finally
-        {
-            lock (_gate)
-            {
-                _pendingNodeControl.Remove(pending);
-            }
-        }
+        target.PendingControlAck = source;
+        await target.SendAsync(ProxyMessageKind.NodeControlCommand, command, CancellationToken.None);
+        return await source.Task.WaitAsync(TimeSpan.FromSeconds(10));
     }
 
-    private void HandleNodeControlAck(StubNodeConnection connection, NodeControlAckMessage ack)
-    {
-        _nodeControlAcks.Enqueue(new StubNodeControlAck(connection.NodeId, connection.AppId, ack, DateTimeOffset.UtcNow));
-        lock (_gate)
-        {
-            var pending = _pendingNodeControl.FirstOrDefault(p => connection.Matches(p.NodeId, p.AppId));
-            if (pending.Source is not null)
-            {
-                _pendingNodeControl.Remove(pending);
-                pending.Source.TrySetResult(ack);
-            }
-        }
-    }
-
-    /// <summary>The snapshot as the given connection would see it (null: no viewer, agreement not personalised).</summary>
+    /// <summary>The snapshot without a viewer (agreement not personalised).</summary>
     public SnapshotResponseMessage GetSnapshot() => BuildSnapshot(null, BaseUrl);
 
     /// <summary>Waits until a session (tunnel) of the route key is open and returns it.</summary>
     public async Task<SessionDescriptor> WaitForSessionAsync(string routeKey, TimeSpan timeout)
     {
-        var deadline = DateTimeOffset.UtcNow + timeout;
-        while (true)
-        {
-            var session = GetSnapshot().Sessions.FirstOrDefault(s => string.Equals(s.RouteKey, routeKey, StringComparison.OrdinalIgnoreCase) && s.State == "active");
-            if (session is not null)
-            {
-                return session;
-            }
-
-            if (DateTimeOffset.UtcNow > deadline)
-            {
-                throw new TimeoutException($"No open session for route '{routeKey}'.");
-            }
-
-            await Task.Delay(25);
-        }
+        SessionDescriptor? session = null;
+        await WaitUntilAsync(() => (session = GetSnapshot().Sessions.FirstOrDefault(s => string.Equals(s.RouteKey, routeKey, StringComparison.OrdinalIgnoreCase) && s.State == "active")) is not null,
+            timeout, $"No open session for route '{routeKey}'.");
+        return session!;
     }
 
     /// <summary>Waits until a node (optionally with the given number of routes registered) is connected.</summary>
-    public async Task WaitForNodeAsync(string nodeId, TimeSpan timeout, int minRoutes = 0)
+    public Task WaitForNodeAsync(string nodeId, TimeSpan timeout, int minRoutes = 0)
+        => WaitUntilAsync(() => FindConnections(nodeId).Any(c => c.Routes.Count >= minRoutes), timeout, $"Node '{nodeId}' did not connect.");
+
+    private static async Task WaitUntilAsync(Func<bool> condition, TimeSpan timeout, string timeoutMessage)
     {
         var deadline = DateTimeOffset.UtcNow + timeout;
-        while (!FindConnections(nodeId, null).Any(c => c.Routes.Count >= minRoutes))
+        while (!condition())
         {
             if (DateTimeOffset.UtcNow > deadline)
             {
-                throw new TimeoutException($"Node '{nodeId}' did not connect.");
+                throw new TimeoutException(timeoutMessage);
             }
 
             await Task.Delay(25);
@@ -661,9 +523,9 @@ public sealed partial class StubServer
             ServedVersionId,
             ServedVersion,
             ClientDownloadPath,
-            _options.ServerVersion,
-            _options.SupportsBinaryTunnelData,
-            _options.SupportsTunnelDiagnostics,
+            ServerVersion,
+            true,
+            false,
             agreement,
             BuildPublicEndpointViews(baseUrl),
             new ClientPublicEndpointPolicy(["*.app.localhost", "*.share.localhost"], ["127.0.0.1"], [new ClientPublicEndpointPortRange(1024, 65535)], 0),
@@ -671,7 +533,7 @@ public sealed partial class StubServer
     }
 
     private static ClientServiceEndpoints BuildServiceEndpoints(string baseUrl)
-        => new(baseUrl, baseUrl, baseUrl, baseUrl, "ws" + baseUrl[4..] + "/ws");
+        => new(baseUrl, baseUrl, baseUrl, baseUrl, WebSocketUrlOf(baseUrl, "/ws"));
 
     private async Task BroadcastSnapshotsAsync()
     {
@@ -689,23 +551,17 @@ public sealed partial class StubServer
 }
 
 /// <summary>One control WebSocket of a node/app.</summary>
-public sealed class StubNodeConnection
+internal sealed class StubNodeConnection : StubSocket
 {
-    private readonly SemaphoreSlim _sendLock = new(1, 1);
-    private readonly WebSocket _socket;
-
     internal StubNodeConnection(WebSocket socket, SecureWebSocketChannel channel, string accessKey, ClientHelloMessage hello, string baseUrl)
+        : base(socket, channel)
     {
-        _socket = socket;
-        Channel = channel;
         AccessKey = accessKey;
         NodeId = hello.NodeId.Trim().ToLowerInvariant();
         AppId = (hello.AppId ?? string.Empty).Trim().ToLowerInvariant();
         NodeName = hello.NodeName;
         BaseUrl = baseUrl;
     }
-
-    internal SecureWebSocketChannel Channel { get; }
 
     public string AccessKey { get; }
 
@@ -725,16 +581,43 @@ public sealed class StubNodeConnection
 
     public bool IsOpen { get; internal set; } = true;
 
+    internal TaskCompletionSource<NodeControlAckMessage>? PendingControlAck { get; set; }
+
     internal bool Matches(string nodeId, string? appId)
         => string.Equals(NodeId, nodeId, StringComparison.OrdinalIgnoreCase)
            && (string.IsNullOrWhiteSpace(appId) || string.Equals(AppId, appId, StringComparison.OrdinalIgnoreCase));
 
-    internal async Task SendAsync<T>(ProxyMessageKind kind, T payload, CancellationToken cancellationToken)
+    internal override void Abort()
+    {
+        IsOpen = false;
+        base.Abort();
+    }
+}
+
+/// <summary>A WebSocket of the stand-in (control or relay-core) with one sender at a time.</summary>
+internal class StubSocket(WebSocket socket, SecureWebSocketChannel channel)
+{
+    private readonly SemaphoreSlim _sendLock = new(1, 1);
+
+    internal SecureWebSocketChannel Channel { get; } = channel;
+
+    internal Task SendAsync<T>(ProxyMessageKind kind, T payload, CancellationToken cancellationToken)
+        => SendLockedAsync(() => Channel.SendAsync(kind, payload, cancellationToken), cancellationToken);
+
+    internal Task<bool> TrySendAsync<T>(ProxyMessageKind kind, T payload)
+        => TrySendLockedAsync(() => Channel.SendAsync(kind, payload, CancellationToken.None));
+
+    internal Task<bool> TrySendTunnelDataAsync(TunnelBinaryFrame frame)
+        => TrySendLockedAsync(() => Channel.SendTunnelDataAsync(frame.TunnelId, frame.Payload, CancellationToken.None));
+
+    internal virtual void Abort() => socket.Abort();
+
+    private async Task SendLockedAsync(Func<Task> send, CancellationToken cancellationToken)
     {
         await _sendLock.WaitAsync(cancellationToken);
         try
         {
-            await Channel.SendAsync(kind, payload, cancellationToken);
+            await send();
         }
         finally
         {
@@ -742,52 +625,17 @@ public sealed class StubNodeConnection
         }
     }
 
-    internal async Task<bool> TrySendAsync<T>(ProxyMessageKind kind, T payload)
+    private async Task<bool> TrySendLockedAsync(Func<Task> send)
     {
         try
         {
-            await SendAsync(kind, payload, CancellationToken.None);
+            await SendLockedAsync(send, CancellationToken.None);
             return true;
         }
         catch
         {
             return false;
         }
-    }
-
-    internal async Task<bool> TrySendTunnelDataAsync(TunnelBinaryFrame frame, bool binary)
-    {
-        try
-        {
-            await _sendLock.WaitAsync();
-            try
-            {
-                if (binary)
-                {
-                    await Channel.SendTunnelDataAsync(frame.TunnelId, frame.Payload, CancellationToken.None);
-                }
-                else
-                {
-                    await Channel.SendAsync(ProxyMessageKind.TunnelData, new TunnelDataMessage(frame.TunnelId, Convert.ToBase64String(frame.Payload)), CancellationToken.None);
-                }
-            }
-            finally
-            {
-                _sendLock.Release();
-            }
-
-            return true;
-        }
-        catch
-        {
-            return false;
-        }
-    }
-
-    internal void Abort()
-    {
-        IsOpen = false;
-        _socket.Abort();
     }
 }
 

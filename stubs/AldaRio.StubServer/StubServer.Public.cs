@@ -67,7 +67,7 @@ public sealed partial class StubServer
                     }
                     else
                     {
-                        endpoint = new StubPublicEndpoint(id, save, mode, publicHost, nodeId, FindEmailForKeyUnlocked(sender.AccessKey), existing?.CreatedAtUtc ?? DateTimeOffset.UtcNow);
+                        endpoint = new StubPublicEndpoint(id, save, mode, publicHost, nodeId, _emailsByKey.GetValueOrDefault(sender.AccessKey), existing?.CreatedAtUtc ?? DateTimeOffset.UtcNow);
                         _publicEndpoints[id] = endpoint;
                         _publicTcpListeners.TryRemove(id, out oldListener);
                     }
@@ -129,8 +129,6 @@ public sealed partial class StubServer
         }
     }
 
-    private string? FindEmailForKeyUnlocked(string accessKey) => _emailsByKey.TryGetValue(accessKey, out var email) ? email : null;
-
     private static string Slug(string value)
     {
         var slug = new string(value.Trim().ToLowerInvariant().Select(ch => char.IsAsciiLetterOrDigit(ch) ? ch : '-').ToArray()).Trim('-');
@@ -190,16 +188,17 @@ public sealed partial class StubServer
         }
     }
 
-    private async Task<bool> TryServePublicHttpByHostAsync(HttpContext context)
+    private StubPublicEndpoint? FindHttpEndpoint(string host)
     {
-        var host = context.Request.Host.Host;
-        StubPublicEndpoint? endpoint;
         lock (_gate)
         {
-            endpoint = _publicEndpoints.Values.FirstOrDefault(e => !e.IsTcp && string.Equals(e.PublicHost, host, StringComparison.OrdinalIgnoreCase));
+            return _publicEndpoints.Values.FirstOrDefault(e => !e.IsTcp && string.Equals(e.PublicHost, host, StringComparison.OrdinalIgnoreCase));
         }
+    }
 
-        if (endpoint is null)
+    private async Task<bool> TryServePublicHttpByHostAsync(HttpContext context)
+    {
+        if (FindHttpEndpoint(context.Request.Host.Host) is not { } endpoint)
         {
             return false;
         }
@@ -211,13 +210,7 @@ public sealed partial class StubServer
     private async Task ServePublicHttpByPathAsync(HttpContext context)
     {
         var host = context.Request.RouteValues["publicHost"]?.ToString() ?? string.Empty;
-        StubPublicEndpoint? endpoint;
-        lock (_gate)
-        {
-            endpoint = _publicEndpoints.Values.FirstOrDefault(e => !e.IsTcp && string.Equals(e.PublicHost, host, StringComparison.OrdinalIgnoreCase));
-        }
-
-        if (endpoint is null)
+        if (FindHttpEndpoint(host) is not { } endpoint)
         {
             context.Response.StatusCode = StatusCodes.Status404NotFound;
             await context.Response.WriteAsync($"No public endpoint for {host}.");
@@ -479,17 +472,14 @@ public sealed partial class StubServer
 
     private void AbortPublicTrafficOf(StubNodeConnection connection)
     {
-        foreach (var exchange in _httpExchanges.Values.Where(e => e.Node == connection))
+        foreach (var (requestId, _) in _httpExchanges.Where(e => e.Value.Node == connection))
         {
-            exchange.AbortReason = "The node serving this address disconnected.";
-            exchange.Parts.Writer.TryComplete();
+            HandlePublicHttpAbortFromNode(new PublicHttpAbortMessage(requestId, "The node serving this address disconnected."));
         }
 
-        foreach (var tcp in _tcpConnections.Values.Where(t => t.Node == connection))
+        foreach (var (connectionId, _) in _tcpConnections.Where(t => t.Value.Node == connection))
         {
-            tcp.ClosedByNode = true;
-            tcp.Opened.TrySetResult(false);
-            tcp.Client.Dispose();
+            HandlePublicTcpCloseFromNode(new PublicTcpCloseMessage(connectionId, "The node disconnected."));
         }
     }
 }

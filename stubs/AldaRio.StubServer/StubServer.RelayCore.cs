@@ -1,10 +1,9 @@
 // Stand-in for the AldaRio relay server (not the real one): tunnel data forwarding and the relay-core data plane.
 //
-// OfferRelayCoreAsync(tunnelId) (or POST /api/admin/relay-offer/{tunnelId}, or the OfferRelayCoreOnTunnelOpen option) sends each participant
-// a RelayDataPlaneOffer(tunnelId, "stub-core", ws://host/relay-core, its own token). Each participant opens the /relay-core WebSocket (no
+// OfferRelayCoreAsync(tunnelId) sends each participant a RelayDataPlaneOffer(tunnelId, "stub-core", ws://host/relay-core, its own token). Each participant opens the /relay-core WebSocket (no
 // encryption), sends RelayDataPlaneHello(tunnelId, token, nodeId, appId) and gets RelayDataPlaneHelloAck. When both are attached the server
 // sends SwitchTunnelDataPlane(RelayCore) to both; binary tunnel frames on the relay socket then go to the peer's relay socket.
-// When a relay socket drops (DropRelaySockets / POST /api/admin/relay-drop) or a participant reports RelayDataPlaneStatus(Ready=false), both
+// When a relay socket drops (DropRelaySockets) or a participant reports RelayDataPlaneStatus(Ready=false), both
 // participants get SwitchTunnelDataPlane(ControlPlane) and the data goes on over /ws. Data is always delivered on the receiver's current path.
 using System.Net.WebSockets;
 using System.Security.Cryptography;
@@ -15,7 +14,7 @@ namespace AldaRio.StubServer;
 
 public sealed partial class StubServer
 {
-    public const string RelayCoreId = "stub-core";
+    private const string RelayCoreId = "stub-core";
 
     private readonly List<StubRelaySocket> _relaySockets = [];
 
@@ -54,7 +53,7 @@ public sealed partial class StubServer
 
         if (target is not null)
         {
-            await target.TrySendTunnelDataAsync(frame, _options.SupportsBinaryTunnelData);
+            await target.TrySendTunnelDataAsync(frame);
         }
     }
 
@@ -78,8 +77,8 @@ public sealed partial class StubServer
         }
 
         var expires = DateTimeOffset.UtcNow.AddMinutes(5);
-        await tunnel.Consumer.TrySendAsync(ProxyMessageKind.RelayDataPlaneOffer, new RelayDataPlaneOfferMessage(tunnelId, RelayCoreId, RelayUrlOf(tunnel.Consumer), tunnel.ConsumerToken, expires));
-        await tunnel.Provider.TrySendAsync(ProxyMessageKind.RelayDataPlaneOffer, new RelayDataPlaneOfferMessage(tunnelId, RelayCoreId, RelayUrlOf(tunnel.Provider), tunnel.ProviderToken, expires));
+        await SendToBothAsync(tunnel, ProxyMessageKind.RelayDataPlaneOffer, (participant, isConsumer) => new RelayDataPlaneOfferMessage(
+            tunnelId, RelayCoreId, RelayUrlOf(participant), isConsumer ? tunnel.ConsumerToken : tunnel.ProviderToken, expires));
         try
         {
             return await switched.Task.WaitAsync(timeout ?? TimeSpan.FromSeconds(10));
@@ -90,7 +89,13 @@ public sealed partial class StubServer
         }
     }
 
-    private static string RelayUrlOf(StubNodeConnection connection) => "ws" + connection.BaseUrl[4..] + "/relay-core";
+    private static string RelayUrlOf(StubNodeConnection connection) => WebSocketUrlOf(connection.BaseUrl, "/relay-core");
+
+    private static async Task SendToBothAsync<T>(StubTunnel tunnel, ProxyMessageKind kind, Func<StubNodeConnection, bool, T> build)
+    {
+        await tunnel.Consumer.TrySendAsync(kind, build(tunnel.Consumer, true));
+        await tunnel.Provider.TrySendAsync(kind, build(tunnel.Provider, false));
+    }
 
     /// <summary>Aborts the relay-core sockets (all, or those carrying the tunnel); returns how many were dropped.</summary>
     public int DropRelaySockets(Guid? tunnelId = null)
@@ -199,10 +204,9 @@ public sealed partial class StubServer
         await relay.TrySendAsync(ProxyMessageKind.RelayDataPlaneHelloAck, new RelayDataPlaneHelloAckMessage(hello.TunnelId, error is null, error));
         if (bothAttached)
         {
-            var url = RelayUrlOf(tunnel!.Consumer);
-            await tunnel.Consumer.TrySendAsync(ProxyMessageKind.SwitchTunnelDataPlane, new SwitchTunnelDataPlaneMessage(tunnel.Id, TunnelDataPlaneMode.RelayCore, RelayCoreId, url, "Relay core is ready."));
-            await tunnel.Provider.TrySendAsync(ProxyMessageKind.SwitchTunnelDataPlane, new SwitchTunnelDataPlaneMessage(tunnel.Id, TunnelDataPlaneMode.RelayCore, RelayCoreId, RelayUrlOf(tunnel.Provider), "Relay core is ready."));
-            tunnel.RelaySwitched?.TrySetResult(true);
+            await SendToBothAsync(tunnel!, ProxyMessageKind.SwitchTunnelDataPlane, (participant, _) => new SwitchTunnelDataPlaneMessage(
+                tunnel!.Id, TunnelDataPlaneMode.RelayCore, RelayCoreId, RelayUrlOf(participant), "Relay core is ready."));
+            tunnel!.RelaySwitched?.TrySetResult(true);
         }
     }
 
@@ -223,97 +227,29 @@ public sealed partial class StubServer
 
     private async Task FallBackToControlPlaneAsync(StubTunnel tunnel, string reason)
     {
-        lock (_gate)
+        if (DetachRelay(tunnel))
         {
-            if (tunnel.RelaySwitched is null)
-            {
-                return;
-            }
-
-            tunnel.RelaySwitched.TrySetResult(false);
-            tunnel.RelaySwitched = null;
-            tunnel.ConsumerRelay = null;
-            tunnel.ProviderRelay = null;
+            await SendToBothAsync(tunnel, ProxyMessageKind.SwitchTunnelDataPlane, (_, _) => new SwitchTunnelDataPlaneMessage(tunnel.Id, TunnelDataPlaneMode.ControlPlane, Reason: reason));
         }
-
-        var message = new SwitchTunnelDataPlaneMessage(tunnel.Id, TunnelDataPlaneMode.ControlPlane, Reason: reason);
-        await tunnel.Consumer.TrySendAsync(ProxyMessageKind.SwitchTunnelDataPlane, message);
-        await tunnel.Provider.TrySendAsync(ProxyMessageKind.SwitchTunnelDataPlane, message);
     }
 
-    private void DetachRelay(StubTunnel tunnel)
+    /// <summary>Ends the tunnel's relay-core use; true when it had an offer or a switch to end.</summary>
+    private bool DetachRelay(StubTunnel tunnel)
     {
         lock (_gate)
         {
-            tunnel.RelaySwitched?.TrySetResult(false);
+            var offered = tunnel.RelaySwitched?.TrySetResult(false) is not null;
             tunnel.RelaySwitched = null;
             tunnel.ConsumerRelay?.Tunnels.Remove(tunnel.Id);
             tunnel.ProviderRelay?.Tunnels.Remove(tunnel.Id);
-            tunnel.ConsumerRelay = null;
-            tunnel.ProviderRelay = null;
+            tunnel.ConsumerRelay = tunnel.ProviderRelay = null;
+            return offered;
         }
     }
 }
 
 /// <summary>One /relay-core data WebSocket (plain frames, no session encryption).</summary>
-public sealed class StubRelaySocket
+internal sealed class StubRelaySocket(WebSocket socket, SecureWebSocketChannel channel) : StubSocket(socket, channel)
 {
-    private readonly SemaphoreSlim _sendLock = new(1, 1);
-    private readonly WebSocket _socket;
-
-    internal StubRelaySocket(WebSocket socket, SecureWebSocketChannel channel)
-    {
-        _socket = socket;
-        Channel = channel;
-    }
-
-    internal SecureWebSocketChannel Channel { get; }
-
     internal HashSet<Guid> Tunnels { get; } = [];
-
-    internal async Task<bool> TrySendAsync<T>(ProxyMessageKind kind, T payload)
-    {
-        try
-        {
-            await _sendLock.WaitAsync();
-            try
-            {
-                await Channel.SendAsync(kind, payload, CancellationToken.None);
-            }
-            finally
-            {
-                _sendLock.Release();
-            }
-
-            return true;
-        }
-        catch
-        {
-            return false;
-        }
-    }
-
-    internal async Task<bool> TrySendTunnelDataAsync(TunnelBinaryFrame frame)
-    {
-        try
-        {
-            await _sendLock.WaitAsync();
-            try
-            {
-                await Channel.SendTunnelDataAsync(frame.TunnelId, frame.Payload, CancellationToken.None);
-            }
-            finally
-            {
-                _sendLock.Release();
-            }
-
-            return true;
-        }
-        catch
-        {
-            return false;
-        }
-    }
-
-    internal void Abort() => _socket.Abort();
 }

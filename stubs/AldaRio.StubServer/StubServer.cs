@@ -4,16 +4,15 @@
 //   POST /api/access/register {email}       -> ClientRegistrationResponse; the key comes back in ActionUrl as aldario://access-key?accessKey=...
 //   POST /api/access/resend {email}         -> the same for an e-mail already registered
 //   GET  /api/access/current-key            (header X-AldaRio-AccessKey) -> {success, message, email, accessKey}
-//   POST /api/client-crash-report           -> ClientStartupCrashReportResponse (kept in CrashReports)
+//   POST /api/client-crash-report           -> ClientStartupCrashReportResponse (the report is read and acknowledged)
 //   GET  /api/client/latest                 -> ClientLatestReleaseInfo {servedVersionId, servedVersion, downloadPath, serverVersion, downloadUrl, serviceEndpoints}
-//   GET  /api/client/bootstrap              (header X-AldaRio-AccessKey) -> {success, message, clientVersionId, clientVersion, downloadPath, downloadUrl, serverVersion}
+//   GET  /api/client/bootstrap              (header X-AldaRio-AccessKey) -> {success, message, clientVersionId, clientVersion}
 //   GET  /api/client/package/{versionId}    (header X-AldaRio-AccessKey) -> zip from the packages folder
 //   WS   /ws                                control channel (StubServer.Control.cs)
 //   WS   /relay-core                        relay-core data channel (StubServer.RelayCore.cs)
 //   any  /public/{publicHost}/{**path}      public HTTP endpoint by path; a request whose Host header is a saved public host works too (StubServer.Public.cs)
-// Admin (tests): POST /api/admin/node-control {nodeId, action, appId?, reason?, delaySeconds?, targetVersionId?, targetVersion?, downloadPath?, downloadUrl?, timeoutSeconds?}
-//   -> the NodeControlAck; POST /api/admin/relay-offer/{tunnelId} -> {switched}; POST /api/admin/relay-drop[/{tunnelId}] -> {dropped};
-//   POST /api/admin/disconnect/{nodeId}; GET /api/admin/snapshot. Public TCP endpoints listen on 127.0.0.1 at their public port.
+// Admin: POST /api/admin/node-control {nodeId, action, reason?} -> the node's NodeControlAck (an update targets the served version).
+// Public TCP endpoints listen on 127.0.0.1 at their public port.
 using System.Collections.Concurrent;
 using System.IO.Compression;
 using System.Security.Cryptography;
@@ -33,15 +32,13 @@ public sealed partial class StubServer : IAsyncDisposable
 {
     public const string AccessKeyHeader = "X-AldaRio-AccessKey";
     public const string PresetEmail = "preset@stub.local";
+    private const string ServerVersion = "stub-1.0.0";
 
     private readonly StubServerOptions _options;
     private readonly object _gate = new();
     private readonly Dictionary<string, string> _keysByEmail = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, string> _emailsByKey = new(StringComparer.Ordinal);
     private readonly HashSet<string> _agreementAcceptedKeys = new(StringComparer.Ordinal);
-    private readonly ConcurrentQueue<ClientStartupCrashReportRequest> _crashReports = new();
-    private readonly ConcurrentQueue<StubNodeControlAck> _nodeControlAcks = new();
-    private readonly ConcurrentQueue<TunnelDiagnosticMessage> _diagnostics = new();
     private readonly ConcurrentQueue<RelayDataPlaneStatusMessage> _relayStatuses = new();
     private readonly DateTimeOffset _agreementPublishedAtUtc = DateTimeOffset.UtcNow.AddDays(-1);
     private WebApplication? _app;
@@ -60,21 +57,11 @@ public sealed partial class StubServer : IAsyncDisposable
 
     public string BaseUrl { get; private set; } = string.Empty;
 
-    public string WebSocketUrl => "ws" + BaseUrl[4..] + "/ws";
+    public string WebSocketUrl => WebSocketUrlOf(BaseUrl, "/ws");
 
-    public string RelayCoreUrl => "ws" + BaseUrl[4..] + "/relay-core";
+    private string? ServedVersionId { get; }
 
-    public string? ServedVersionId { get; private set; }
-
-    public string? ServedVersion { get; private set; }
-
-    public IReadOnlyCollection<string> AccessKeys { get { lock (_gate) return _emailsByKey.Keys.ToList(); } }
-
-    public IReadOnlyList<ClientStartupCrashReportRequest> CrashReports => _crashReports.ToList();
-
-    public IReadOnlyList<StubNodeControlAck> NodeControlAcks => _nodeControlAcks.ToList();
-
-    public IReadOnlyList<TunnelDiagnosticMessage> Diagnostics => _diagnostics.ToList();
+    private string? ServedVersion { get; }
 
     public IReadOnlyList<RelayDataPlaneStatusMessage> RelayStatuses => _relayStatuses.ToList();
 
@@ -120,10 +107,6 @@ public sealed partial class StubServer : IAsyncDisposable
         app.MapGet("/api/client/bootstrap", (Delegate)HandleBootstrap);
         app.MapGet("/api/client/package/{versionId}", (Delegate)HandlePackageDownload);
         app.MapPost("/api/admin/node-control", (Delegate)HandleAdminNodeControlAsync);
-        app.MapPost("/api/admin/relay-offer/{tunnelId:guid}", async (Guid tunnelId) => Json(new { switched = await OfferRelayCoreAsync(tunnelId) }));
-        app.MapPost("/api/admin/relay-drop/{tunnelId:guid?}", (Guid? tunnelId) => Json(new { dropped = DropRelaySockets(tunnelId) }));
-        app.MapPost("/api/admin/disconnect/{nodeId}", (string nodeId) => Json(new { disconnected = DisconnectNode(nodeId) }));
-        app.MapGet("/api/admin/snapshot", (HttpContext context) => Json(BuildSnapshot(null, BaseUrlOf(context))));
 
         await app.StartAsync(cancellationToken);
         _app = app;
@@ -151,12 +134,6 @@ public sealed partial class StubServer : IAsyncDisposable
         }
     }
 
-    public void SetServedVersion(string? versionId, string? version)
-    {
-        ServedVersionId = versionId ?? version;
-        ServedVersion = version ?? versionId;
-    }
-
     private string? FindEmailForKey(string? accessKey)
     {
         if (string.IsNullOrWhiteSpace(accessKey))
@@ -181,6 +158,8 @@ public sealed partial class StubServer : IAsyncDisposable
     private static IResult Json(object value, int statusCode = 200) => Results.Json(value, ProxyJsonContext.Options, statusCode: statusCode);
 
     private static string BaseUrlOf(HttpContext context) => $"{context.Request.Scheme}://{context.Request.Host}";
+
+    private static string WebSocketUrlOf(string baseUrl, string path) => "ws" + baseUrl[4..] + path;
 
     private async Task<IResult> HandleAccessEmailAsync(HttpContext context, bool resend)
     {
@@ -237,26 +216,18 @@ public sealed partial class StubServer : IAsyncDisposable
 
     private async Task<IResult> HandleCrashReportAsync(HttpContext context)
     {
-        ClientStartupCrashReportRequest? report;
+        ClientStartupCrashReportRequest? report = null;
         try
         {
             report = await JsonSerializer.DeserializeAsync<ClientStartupCrashReportRequest>(context.Request.Body, ProxyJsonContext.Options, context.RequestAborted);
         }
-        catch (JsonException ex)
+        catch (JsonException)
         {
-            return Json(new ClientStartupCrashReportResponse(false, false, "Invalid crash report: " + ex.Message), 400);
         }
 
-        if (report is null)
-        {
-            return Json(new ClientStartupCrashReportResponse(false, false, "Empty crash report."), 400);
-        }
-
-        _crashReports.Enqueue(report);
-        var quarantined = string.Equals(report.ReportKind, "startupCrash", StringComparison.OrdinalIgnoreCase);
-        return Json(new ClientStartupCrashReportResponse(true, quarantined, quarantined
-            ? $"Crash report received; version {report.Version} is quarantined."
-            : "Report received."));
+        return report is null
+            ? Json(new ClientStartupCrashReportResponse(false, false, "The crash report could not be read."), 400)
+            : Json(new ClientStartupCrashReportResponse(true, false, $"Report {report.ReportKind} for version {report.Version} received."));
     }
 
     private string? ClientDownloadPath => string.IsNullOrWhiteSpace(ServedVersionId) ? null : $"/api/client/package/{Uri.EscapeDataString(ServedVersionId)}";
@@ -268,7 +239,7 @@ public sealed partial class StubServer : IAsyncDisposable
             ServedVersionId ?? string.Empty,
             ServedVersion ?? string.Empty,
             path ?? string.Empty,
-            _options.ServerVersion,
+            ServerVersion,
             path is null ? null : baseUrl + path,
             BuildServiceEndpoints(baseUrl));
     }
@@ -277,18 +248,14 @@ public sealed partial class StubServer : IAsyncDisposable
     {
         if (FindEmailForKey(context.Request.Headers[AccessKeyHeader]) is null)
         {
-            return Json(new StubBootstrapResponse(false, "The access key is not recognized.", string.Empty, string.Empty, string.Empty, null, _options.ServerVersion), 401);
+            return Json(new StubBootstrapResponse(false, "The access key is not recognized.", string.Empty, string.Empty), 401);
         }
 
-        var path = ClientDownloadPath;
         return Json(new StubBootstrapResponse(
             true,
-            path is null ? "No client package is selected." : "Client package is selected.",
+            ServedVersionId is null ? "No client package is selected." : "Client package is selected.",
             ServedVersionId ?? string.Empty,
-            ServedVersion ?? string.Empty,
-            path ?? string.Empty,
-            path is null ? null : BaseUrlOf(context) + path,
-            _options.ServerVersion));
+            ServedVersion ?? string.Empty));
     }
 
     private IResult HandlePackageDownload(HttpContext context, string versionId)
@@ -324,28 +291,17 @@ public sealed partial class StubServer : IAsyncDisposable
 
     private async Task<IResult> HandleAdminNodeControlAsync(HttpContext context)
     {
-        var request = await JsonSerializer.DeserializeAsync<StubNodeControlRequest>(context.Request.Body, ProxyJsonContext.Options, context.RequestAborted);
-        if (request is null || string.IsNullOrWhiteSpace(request.NodeId))
-        {
-            return Json(new { error = "nodeId is required." }, 400);
-        }
-
+        var request = await JsonSerializer.DeserializeAsync<StubNodeControlRequest>(context.Request.Body, ProxyJsonContext.Options, context.RequestAborted)
+            ?? throw new BadHttpRequestException("A node-control request body is required.");
         try
         {
             var update = request.Action == NodeControlAction.Update;
-            var ack = await SendNodeControlAsync(
-                request.NodeId,
-                new NodeControlCommandMessage(
-                    request.Action,
-                    request.Reason ?? "Requested by the stand-in admin call.",
-                    request.DelaySeconds ?? 1,
-                    request.TargetVersionId ?? (update ? ServedVersionId : null),
-                    request.TargetVersion ?? (update ? ServedVersion : null),
-                    request.DownloadPath ?? (update ? ClientDownloadPath : null),
-                    request.DownloadUrl),
-                TimeSpan.FromSeconds(request.TimeoutSeconds ?? 10),
-                request.AppId);
-            return Json(ack);
+            return Json(await SendNodeControlAsync(request.NodeId, new NodeControlCommandMessage(
+                request.Action,
+                request.Reason ?? "Requested by the stand-in admin call.",
+                TargetVersionId: update ? ServedVersionId : null,
+                TargetVersion: update ? ServedVersion : null,
+                DownloadPath: update ? ClientDownloadPath : null)));
         }
         catch (InvalidOperationException ex)
         {
@@ -395,8 +351,6 @@ internal sealed class InProcessLifetime : IHostLifetime
     public Task StopAsync(CancellationToken cancellationToken) => Task.CompletedTask;
 }
 
-public sealed record StubNodeControlAck(string NodeId, string AppId, NodeControlAckMessage Ack, DateTimeOffset ReceivedAtUtc);
-
 public sealed record StubAccessEmailRequest(string? Email);
 
 public sealed record StubRegistrationResponse(bool Success, string Status, string Message, string? Email, string? ActionUrl, bool CanResend, DateTimeOffset? ExpiresAtUtc);
@@ -411,23 +365,6 @@ public sealed record StubLatestReleaseInfo(
     string? DownloadUrl = null,
     ClientServiceEndpoints? ServiceEndpoints = null);
 
-public sealed record StubBootstrapResponse(
-    bool Success,
-    string Message,
-    string ClientVersionId,
-    string ClientVersion,
-    string DownloadPath,
-    string? DownloadUrl,
-    string ServerVersion);
+public sealed record StubBootstrapResponse(bool Success, string Message, string ClientVersionId, string ClientVersion);
 
-public sealed record StubNodeControlRequest(
-    string NodeId,
-    NodeControlAction Action,
-    string? AppId = null,
-    string? Reason = null,
-    int? DelaySeconds = null,
-    string? TargetVersionId = null,
-    string? TargetVersion = null,
-    string? DownloadPath = null,
-    string? DownloadUrl = null,
-    int? TimeoutSeconds = null);
+public sealed record StubNodeControlRequest(string NodeId, NodeControlAction Action, string? Reason = null);

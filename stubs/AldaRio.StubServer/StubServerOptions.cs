@@ -12,23 +12,12 @@ public sealed class StubServerOptions
     /// <summary>Terms revision every access key must accept (prompted once per key); null = none.</summary>
     public string? AgreementRevision { get; set; }
 
-    public bool AgreementCanDefer { get; set; } = true;
-
     /// <summary>Folder with client packages: {versionId}.zip, or a folder {versionId}/ zipped on request.</summary>
     public string? PackagesDirectory { get; set; }
 
     public string? ServedVersionId { get; set; }
 
     public string? ServedVersion { get; set; }
-
-    public string ServerVersion { get; set; } = "stub-1.0.0";
-
-    public bool SupportsBinaryTunnelData { get; set; } = true;
-
-    public bool SupportsTunnelDiagnostics { get; set; }
-
-    /// <summary>Offer every accepted tunnel the relay-core data plane right away.</summary>
-    public bool OfferRelayCoreOnTunnelOpen { get; set; }
 
     /// <summary>Command-line mode: log to the console and stop on Ctrl+C / SIGTERM (in-process tests leave it off).</summary>
     public bool ConsoleMode { get; set; }

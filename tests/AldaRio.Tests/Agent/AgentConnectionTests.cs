@@ -1,4 +1,6 @@
 using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Sockets;
 using AldaRio.Client;
 using AldaRio.Shared;
 using AldaRio.StubServer;
@@ -11,19 +13,28 @@ namespace AldaRio.Tests.Agent;
 public sealed class AgentConnectionTests
 {
     [Fact]
-    public async Task Connect_with_an_issued_key_gets_a_snapshot_of_the_node_and_its_routes_then_disconnects()
+    public async Task Connect_snapshots_the_node_and_its_routes_and_disconnect_stops_the_listeners()
     {
         await using var harness = await StartAsync();
         var states = new ConcurrentQueue<string>();
+        var listenPort = FreeTcpPort();
         var agent = await harness.ConnectAsync("conn-node", [Publish("conn-web", 8080)], configure: a => a.ConnectionStateChanged += states.Enqueue);
-        var snapshot = NextAsync<SnapshotResponseMessage>(h => agent.SnapshotUpdated += h, s => s.Routes.Any(r => r.RouteKey == "conn-web"));
+        var snapshot = NextAsync<SnapshotResponseMessage>(h => agent.SnapshotUpdated += h, s => s.Routes.Any(r => r.RouteKey == "conn-web") && s.Routes.Any(r => r.RemoteRouteKey == "conn-remote"));
+        await agent.RegisterRoutesAsync([Publish("conn-web", 8080), Listen("conn-remote", listenPort)], CancellationToken.None);
         await agent.RequestSnapshotAsync(CancellationToken.None);
 
         Assert.Contains((await snapshot).Nodes, node => node.NodeId == "conn-node" && node.Version == agent.ClientVersion);
+        using (var accepted = new TcpClient())
+        {
+            await accepted.ConnectAsync(IPAddress.Loopback, listenPort);
+        }
+
         Assert.True(agent.IsConnected);
         await agent.DisconnectAsync();
         Assert.False(agent.IsConnected);
         Assert.Equal(["Connected", "Disconnected"], states);
+        using var refused = new TcpClient();
+        await Assert.ThrowsAnyAsync<SocketException>(() => refused.ConnectAsync(IPAddress.Loopback, listenPort));
     }
 
     [Fact]
@@ -60,8 +71,9 @@ public sealed class AgentConnectionTests
         Assert.Equal("terms-7", prompt?.RevisionId);
     }
 
+    // The public endpoint save and its ack are the first step of every Traffic/PublicTrafficTests run (TrafficHarness.SavePublicEndpointAsync).
     [Fact]
-    public async Task Route_saved_for_another_node_arrives_there_and_public_endpoint_save_is_acknowledged()
+    public async Task Route_saved_for_another_node_arrives_there()
     {
         await using var harness = await StartAsync();
         var nodeB = await harness.ConnectAsync("commands-b");
@@ -69,14 +81,17 @@ public sealed class AgentConnectionTests
         var routeSaved = NextAsync<SaveRouteMessage>(h => nodeB.RouteSaveRequested += h);
         await nodeA.SaveRouteAsync(new SaveRouteMessage("commands-b", Publish("commands-svc", 9000).ToRegistration("commands-b", "tests")), CancellationToken.None);
         Assert.Equal("commands-svc", (await routeSaved).Route.RouteKey);
+    }
 
-        var requestId = Guid.NewGuid();
-        var acked = NextAsync<ClientPublicEndpointAckMessage>(h => nodeA.PublicEndpointAckReceived += h);
-        await nodeA.SavePublicEndpointAsync(new ClientPublicEndpointSaveMessage(
-            requestId, string.Empty, true, "http", null, null, null, "commands", null, null, null, "http", "127.0.0.1", 9000, "/", null, null, null, null, []), CancellationToken.None);
-        var ack = await acked;
-        Assert.True(ack.Success, ack.Message);
-        Assert.Equal(requestId, ack.RequestId);
+    [Fact]
+    public async Task Node_name_update_while_connected_shows_in_the_server_snapshot()
+    {
+        await using var harness = await StartAsync();
+        var agent = await harness.ConnectAsync("rename-node");
+        var renamed = NextAsync<SnapshotResponseMessage>(h => agent.SnapshotUpdated += h, s => s.Nodes.Any(n => n.NodeId == "rename-node" && n.NodeName == "Renamed node"));
+        await agent.UpdateIdentityAsync("Renamed node", CancellationToken.None);
+        await renamed;
+        Assert.Equal("Renamed node", Assert.Single(harness.Server.GetSnapshot().Nodes, n => n.NodeId == "rename-node").NodeName);
     }
 
     [Fact]

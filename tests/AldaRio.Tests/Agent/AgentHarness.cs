@@ -43,6 +43,38 @@ internal sealed class AgentHarness : IAsyncDisposable
     public static LocalRouteEntry Listen(string key, int port, TransportKind transport = TransportKind.Tcp)
         => new() { Kind = RouteKind.Listen, Transport = transport, DisplayName = key, RemoteRouteKey = key, LocalHost = "127.0.0.1", LocalPort = port };
 
+    // A local TCP echo service: echoes each connection until the client finishes sending, then closes it; `finished` completes at that end.
+    public static TcpListener StartTcpEcho(TaskCompletionSource? finished = null)
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                var client = await listener.AcceptTcpClientAsync();
+                _ = Task.Run(async () =>
+                {
+                    using (client)
+                    {
+                        try
+                        {
+                            await client.GetStream().CopyToAsync(client.GetStream());
+                        }
+                        catch (IOException)
+                        {
+                        }
+
+                        finished?.TrySetResult();
+                    }
+                });
+            }
+        });
+        return listener;
+    }
+
+    public static int Port(TcpListener listener) => ((IPEndPoint)listener.LocalEndpoint).Port;
+
     public static int FreeTcpPort()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);

@@ -11,44 +11,12 @@ namespace AldaRio.Tests.Agent;
 // Node B publishes a local service, node A listens for its key; traffic goes A -> stand-in server -> B.
 public sealed class AgentTunnelTests
 {
-    // Echoes each connection until the client finishes sending, then closes it; `finished` completes at that EOF.
-    private static TcpListener StartTcpEcho(TaskCompletionSource finished)
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        _ = Task.Run(async () =>
-        {
-            while (true)
-            {
-                var client = await listener.AcceptTcpClientAsync();
-                _ = Task.Run(async () =>
-                {
-                    using (client)
-                    {
-                        var stream = client.GetStream();
-                        var buffer = new byte[4096];
-                        int read;
-                        while ((read = await stream.ReadAsync(buffer)) > 0)
-                        {
-                            await stream.WriteAsync(buffer.AsMemory(0, read));
-                        }
-
-                        finished.TrySetResult();
-                    }
-                });
-            }
-        });
-        return listener;
-    }
-
     private static async Task<string> ReadTextAsync(NetworkStream stream, int length)
     {
         var buffer = new byte[length];
         await stream.ReadExactlyAsync(buffer).AsTask().WaitAsync(WaitTime);
         return Encoding.UTF8.GetString(buffer);
     }
-
-    private static int Port(TcpListener listener) => ((IPEndPoint)listener.LocalEndpoint).Port;
 
     [Fact]
     public async Task Tcp_route_echoes_and_carries_half_close_and_close_both_ways()
@@ -76,7 +44,7 @@ public sealed class AgentTunnelTests
     public async Task Published_route_reaches_its_target_through_the_route_proxy()
     {
         await using var harness = await StartAsync();
-        var echo = StartTcpEcho(new TaskCompletionSource());
+        var echo = StartTcpEcho();
         var proxy = new TcpListener(IPAddress.Loopback, 0);
         proxy.Start();
         var connectLine = new TaskCompletionSource<string?>();

@@ -7,6 +7,7 @@ using AldaRio.Client;
 using AldaRio.Shared;
 using AldaRio.Tests.Support;
 using Xunit;
+using static AldaRio.Tests.Agent.AgentHarness;
 using static AldaRio.Tests.Traffic.TrafficHarness;
 
 namespace AldaRio.Tests.Traffic;
@@ -56,6 +57,14 @@ public class ClientUpdateAgentTests
     {
         await using var stub = await StartStubAsync();
         await using var agent = await ConnectAsync(stub, "traffic-control-node");
+        var disconnected = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        agent.ConnectionStateChanged += state =>
+        {
+            if (state == "Disconnected")
+            {
+                disconnected.TrySetResult();
+            }
+        };
 
         using var http = new HttpClient { Timeout = Wait };
         using var response = await http.PostAsJsonAsync(
@@ -66,12 +75,7 @@ public class ClientUpdateAgentTests
 
         Assert.True(response.IsSuccessStatusCode);
         Assert.Equal((NodeControlAction.Disconnect, true), (ack!.Action, ack.Accepted));
-        var deadline = DateTime.UtcNow + Wait;
-        while (agent.IsConnected && DateTime.UtcNow < deadline)
-        {
-            await Task.Delay(25);
-        }
-
+        await disconnected.Task.WaitAsync(Wait);
         Assert.False(agent.IsConnected);
     }
 

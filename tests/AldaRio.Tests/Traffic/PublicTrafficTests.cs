@@ -6,6 +6,7 @@ using AldaRio.Tests.Support;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Xunit;
+using static AldaRio.Tests.Agent.AgentHarness;
 using static AldaRio.Tests.Traffic.TrafficHarness;
 
 namespace AldaRio.Tests.Traffic;
@@ -42,7 +43,7 @@ public class PublicTrafficTests
     {
         await using var stub = await StartStubAsync();
         await using var agent = await ConnectAsync(stub, "traffic-refused-node");
-        await SavePublicEndpointAsync(agent, "http", "refused.app.localhost", "127.0.0.1", FreePort());
+        await SavePublicEndpointAsync(agent, "http", "refused.app.localhost", "127.0.0.1", FreeTcpPort());
 
         using var http = new HttpClient { Timeout = Wait };
         using var response = await http.GetAsync(stub.BaseUrl + "/public/refused.app.localhost/");
@@ -54,12 +55,12 @@ public class PublicTrafficTests
     [Fact]
     public async Task TcpEndpointEchoesBytesThroughTheNode()
     {
-        var echo = StartEchoServer();
+        var echo = StartTcpEcho();
         try
         {
             await using var stub = await StartStubAsync();
             await using var agent = await ConnectAsync(stub, "traffic-tcp-node");
-            var ack = await SavePublicEndpointAsync(agent, "tcp", null, "127.0.0.1", PortOf(echo));
+            var ack = await SavePublicEndpointAsync(agent, "tcp", null, "127.0.0.1", Port(echo));
 
             using var client = new TcpClient();
             await client.ConnectAsync("127.0.0.1", ack.Endpoint!.PublicPort!.Value).WaitAsync(Wait);
@@ -76,22 +77,14 @@ public class PublicTrafficTests
     [Fact]
     public async Task RelayCoreTunnelCarriesBytesAndFallsBackWhenRelayDrops()
     {
-        var echo = StartEchoServer();
+        var echo = StartTcpEcho();
         try
         {
             await using var stub = await StartStubAsync();
             var routeKey = "traffic-relay-" + Guid.NewGuid().ToString("N")[..8];
-            var listenPort = FreePort();
-            await using var provider = await ConnectAsync(stub, "traffic-relay-provider", new LocalRouteEntry
-            {
-                Kind = RouteKind.Publish, Transport = TransportKind.Tcp, DisplayName = "echo", RouteKey = routeKey,
-                LocalHost = "127.0.0.1", LocalPort = PortOf(echo)
-            });
-            await using var consumer = await ConnectAsync(stub, "traffic-relay-consumer", new LocalRouteEntry
-            {
-                Kind = RouteKind.Listen, Transport = TransportKind.Tcp, DisplayName = "echo-in", RouteKey = routeKey,
-                RemoteRouteKey = routeKey, LocalHost = "127.0.0.1", LocalPort = listenPort
-            });
+            var listenPort = FreeTcpPort();
+            await using var provider = await ConnectAsync(stub, "traffic-relay-provider", Publish(routeKey, Port(echo)));
+            await using var consumer = await ConnectAsync(stub, "traffic-relay-consumer", Listen(routeKey, listenPort));
 
             using var client = new TcpClient();
             await client.ConnectAsync("127.0.0.1", listenPort).WaitAsync(Wait);

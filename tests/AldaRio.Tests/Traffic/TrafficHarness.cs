@@ -1,9 +1,9 @@
-using System.Net;
 using System.Net.Sockets;
 using AldaRio.Client;
 using AldaRio.Shared;
 using AldaRio.StubServer;
 using Xunit;
+using static AldaRio.Tests.Agent.AgentHarness;
 using Stub = AldaRio.StubServer.StubServer;
 
 namespace AldaRio.Tests.Traffic;
@@ -30,8 +30,6 @@ internal static class TrafficHarness
         return agent;
     }
 
-    public static ProxyConnectionSettings Direct => new(ProxyConnectionMode.Direct, null, false, null, null);
-
     public static async Task<ClientPublicEndpointAckMessage> SavePublicEndpointAsync(
         ProxyClientAgent agent, string mode, string? publicHost, string targetHost, int targetPort, string? pathPrefix = null)
     {
@@ -50,53 +48,6 @@ internal static class TrafficHarness
         var result = await ack.Task.WaitAsync(Wait);
         Assert.True(result.Success, result.Message);
         return result;
-    }
-
-    public static TcpListener StartEchoServer()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        _ = Task.Run(async () =>
-        {
-            while (true)
-            {
-                TcpClient client;
-                try
-                {
-                    client = await listener.AcceptTcpClientAsync();
-                }
-                catch
-                {
-                    return;
-                }
-
-                _ = Task.Run(async () =>
-                {
-                    using (client)
-                    {
-                        try
-                        {
-                            await client.GetStream().CopyToAsync(client.GetStream());
-                        }
-                        catch
-                        {
-                        }
-                    }
-                });
-            }
-        });
-        return listener;
-    }
-
-    public static int PortOf(TcpListener listener) => ((IPEndPoint)listener.LocalEndpoint).Port;
-
-    public static int FreePort()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = PortOf(probe);
-        probe.Stop();
-        return port;
     }
 
     public static async Task<string> RoundTripAsync(NetworkStream stream, string text)

@@ -591,6 +591,18 @@ public sealed partial class ProxyClientAgent : IAsyncDisposable
         }
 
         _publicHttpRequests.Clear();
+        List<RelayCoreDataConnection> relayConnections;
+        lock (_relayConnectionsByDataUrl)
+        {
+            relayConnections = _relayConnectionsByDataUrl.Values.ToList();
+            _relayConnectionsByDataUrl.Clear();
+        }
+
+        foreach (var relayConnection in relayConnections)
+        {
+            await relayConnection.DisposeAsync();
+        }
+
         if (channel is not null)
         {
             await channel.DisposeAsync();
