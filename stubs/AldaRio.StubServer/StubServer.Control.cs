@@ -250,6 +250,15 @@ public sealed partial class StubServer
                         await halfClosePeer.TrySendAsync(ProxyMessageKind.HalfCloseTunnel, halfClose);
                     }
 
+                    lock (_gate)
+                    {
+                        // Both directions finished: the nodes clean up by themselves, the session is over.
+                        if (_tunnels.TryGetValue(halfClose.TunnelId, out var finished) && ++finished.HalfClosedSides == 2)
+                        {
+                            _tunnels.Remove(halfClose.TunnelId);
+                        }
+                    }
+
                     break;
                 case ProxyMessageKind.CloseTunnel:
                     var close = envelope.Deserialize<CloseTunnelMessage>();
@@ -654,4 +663,5 @@ internal sealed class StubTunnel(Guid id, string routeKey, TransportKind transpo
     public StubRelaySocket? ProviderRelay { get; set; }
     public TaskCompletionSource<bool>? RelaySwitched { get; set; }
     public List<TunnelBinaryFrame> PendingToProvider { get; } = [];
+    public int HalfClosedSides { get; set; }
 }

@@ -80,14 +80,14 @@ public sealed class AgentTunnelTests
     }
 
     [Fact]
-    public async Task Session_shows_in_the_snapshot_until_closed_and_an_unpublished_key_closes_the_local_connection()
+    public async Task Session_shows_in_the_snapshot_until_closed_and_an_unpublished_or_unreachable_route_closes_the_local_connection()
     {
         await using var harness = await StartAsync();
         var serviceSawEof = new TaskCompletionSource();
         var echo = StartTcpEcho(serviceSawEof);
-        var (listenPort, orphanPort) = (FreeTcpPort(), FreeTcpPort());
-        await harness.ConnectAsync("session-b", [Publish("session-echo", Port(echo))]);
-        var nodeA = await harness.ConnectAsync("session-a", [Listen("session-echo", listenPort), Listen("nobody-publishes", orphanPort)]);
+        var (listenPort, orphanPort, deadPort) = (FreeTcpPort(), FreeTcpPort(), FreeTcpPort());
+        await harness.ConnectAsync("session-b", [Publish("session-echo", Port(echo)), Publish("session-dead", FreeTcpPort())]);
+        var nodeA = await harness.ConnectAsync("session-a", [Listen("session-echo", listenPort), Listen("nobody-publishes", orphanPort), Listen("session-dead", deadPort)]);
 
         using var client = new TcpClient();
         await client.ConnectAsync(IPAddress.Loopback, listenPort);
@@ -104,9 +104,12 @@ public sealed class AgentTunnelTests
         Assert.Equal(0, await stream.ReadAsync(new byte[1]).AsTask().WaitAsync(WaitTime));
         Assert.Empty(harness.Server.GetSnapshot().Sessions);
 
-        using var orphan = new TcpClient();
-        await orphan.ConnectAsync(IPAddress.Loopback, orphanPort);
-        Assert.Equal(0, await orphan.GetStream().ReadAsync(new byte[1]).AsTask().WaitAsync(WaitTime));
+        foreach (var port in new[] { orphanPort, deadPort })
+        {
+            using var refused = new TcpClient();
+            await refused.ConnectAsync(IPAddress.Loopback, port);
+            Assert.Equal(0, await refused.GetStream().ReadAsync(new byte[1]).AsTask().WaitAsync(WaitTime));
+        }
         echo.Stop();
     }
 

@@ -1,7 +1,8 @@
 using System.Net;
 using AldaRio.Client;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Http;
+using AldaRio.Shared;
+using AldaRio.StubServer;
+using Stub = AldaRio.StubServer.StubServer;
 using Xunit;
 
 namespace AldaRio.Tests.Support;
@@ -68,30 +69,21 @@ public class SupportServicesTests
     }
 
     [Fact]
-    public async Task PortalRegistersAndReadsTheCurrentKey()
+    public async Task PortalRegistersAKeyTheServerThenAccepts()
     {
-        var registered = new List<string>();
-        await using var server = await LocalHttp.StartAsync(app =>
-        {
-            app.MapPost("/api/access/register", (AccessEmailRequest request) =>
-            {
-                lock (registered) registered.Add(request.Email);
-                return Results.Json(new ClientRegistrationResponse(true, "sent", "Check your mail.", request.Email, "aldario://access-key?accessKey=k1", true, null));
-            });
-            app.MapGet("/api/access/current-key", (HttpRequest request) => request.Headers["X-AldaRio-AccessKey"] == "k1"
-                ? Results.Json(new CurrentAccessKeyResponse(true, "ok", "a@b.test", "k1"))
-                : Results.Json(new CurrentAccessKeyResponse(false, "Access key is not valid.", "", ""), statusCode: 401));
-        });
+        await using var server = await Stub.StartAsync(new StubServerOptions());
         var portal = new ClientAccessPortalClient();
-        var serverUrl = server.BaseUrl.Replace("http://", "ws://") + "/ws";
         var timeout = TimeSpan.FromSeconds(10);
 
-        var registration = await portal.RegisterAsync(serverUrl, "a@b.test", Direct, CancellationToken.None).WaitAsync(timeout);
-        Assert.Equal(("sent", "aldario://access-key?accessKey=k1"), (registration.Status, registration.ActionUrl));
-        Assert.Equal(["a@b.test"], registered);
-        Assert.Equal("a@b.test", (await portal.GetCurrentAccessKeyAsync(serverUrl, "k1", Direct, CancellationToken.None).WaitAsync(timeout)).Email);
-        var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => portal.GetCurrentAccessKeyAsync(serverUrl, "k2", Direct, CancellationToken.None).WaitAsync(timeout));
-        Assert.Equal("Access key is not valid.", refused.Message);
+        var registration = await portal.RegisterAsync(server.WebSocketUrl, "portal@b.test", Direct, CancellationToken.None).WaitAsync(timeout);
+        Assert.True(AccessKeyDeepLink.TryParse(registration.ActionUrl, out var link));
+        Assert.Equal("portal@b.test", (await portal.GetCurrentAccessKeyAsync(server.WebSocketUrl, link!.AccessKey, Direct, CancellationToken.None).WaitAsync(timeout)).Email);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => portal.GetCurrentAccessKeyAsync(server.WebSocketUrl, "not-issued", Direct, CancellationToken.None).WaitAsync(timeout));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => portal.RegisterAsync(server.WebSocketUrl, "portal@b.test", Direct, CancellationToken.None).WaitAsync(timeout));
+
+        await using var agent = new ProxyClientAgent();
+        await agent.ConnectAsync(server.WebSocketUrl, link.AccessKey, "portal-node", "tests", "Portal node", [], Direct, CancellationToken.None).WaitAsync(timeout);
+        Assert.True(agent.IsConnected);
 
         Assert.Equal("https://relay.example.test/subscription?email=a%2Bb%40c.test", portal.BuildSubscriptionUrl("https://relay.example.test/ws", "a+b@c.test"));
         Assert.Equal("https://relay.example.test:8443/subscription?email=x", portal.BuildSubscriptionUrl("wss://relay.example.test:8443/ws?x=1", "x"));

@@ -57,14 +57,7 @@ public class ClientUpdateAgentTests
     {
         await using var stub = await StartStubAsync();
         await using var agent = await ConnectAsync(stub, "traffic-control-node");
-        var disconnected = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-        agent.ConnectionStateChanged += state =>
-        {
-            if (state == "Disconnected")
-            {
-                disconnected.TrySetResult();
-            }
-        };
+        var disconnected = NextAsync<string>(h => agent.ConnectionStateChanged += h, state => state == "Disconnected");
 
         using var http = new HttpClient { Timeout = Wait };
         using var response = await http.PostAsJsonAsync(
@@ -75,7 +68,7 @@ public class ClientUpdateAgentTests
 
         Assert.True(response.IsSuccessStatusCode);
         Assert.Equal((NodeControlAction.Disconnect, true), (ack!.Action, ack.Accepted));
-        await disconnected.Task.WaitAsync(Wait);
+        await disconnected;
         Assert.False(agent.IsConnected);
     }
 

@@ -250,7 +250,8 @@ namespace AldaRio.Shared
             var tag = output.AsSpan(12, 16);
             var cipher = output.AsSpan(28);
             WriteNonce(Interlocked.Increment(ref _sendCounter), nonce);
-            _aes.Encrypt(nonce, plain, cipher, tag);
+            lock (_aes)
+                _aes.Encrypt(nonce, plain, cipher, tag);
             return output;
         }
 
@@ -259,7 +260,8 @@ namespace AldaRio.Shared
             if (frame.Length < 28)
                 throw new InvalidOperationException("Encrypted frame is too short.");
             var plain = new byte[frame.Length - 28];
-            _aes.Decrypt(frame[..12], frame[28..], frame[12..28], plain);
+            lock (_aes)
+                _aes.Decrypt(frame[..12], frame[28..], frame[12..28], plain);
             Interlocked.Increment(ref _receiveCounter);
             return plain;
         }
