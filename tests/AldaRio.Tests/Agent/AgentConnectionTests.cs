@@ -73,7 +73,7 @@ public sealed class AgentConnectionTests
 
     // The public endpoint save and its ack are the first step of every Traffic/PublicTrafficTests run (TrafficHarness.SavePublicEndpointAsync).
     [Fact]
-    public async Task Route_saved_for_another_node_arrives_there()
+    public async Task Route_saved_and_deleted_for_another_node_arrives_there()
     {
         await using var harness = await StartAsync();
         var nodeB = await harness.ConnectAsync("commands-b");
@@ -81,6 +81,9 @@ public sealed class AgentConnectionTests
         var routeSaved = NextAsync<SaveRouteMessage>(h => nodeB.RouteSaveRequested += h);
         await nodeA.SaveRouteAsync(new SaveRouteMessage("commands-b", Publish("commands-svc", 9000).ToRegistration("commands-b", "tests")), CancellationToken.None);
         Assert.Equal("commands-svc", (await routeSaved).Route.RouteKey);
+        var routeDeleted = NextAsync<DeleteRouteMessage>(h => nodeB.RouteDeleteRequested += h);
+        await nodeA.DeleteRouteAsync(new DeleteRouteMessage("commands-b", "commands-svc", RouteKind.Publish), CancellationToken.None);
+        Assert.Equal("commands-svc", (await routeDeleted).RouteKey);
     }
 
     [Fact]
