@@ -888,13 +888,7 @@ public sealed partial class ProxyClientAgent : IAsyncDisposable
         CancellationToken cancellationToken,
         string trigger = "manual")
     {
-        var profile = new ConnectionProfile(
-            serverUrl.Trim(),
-            accessKey?.Trim() ?? string.Empty,
-            NormalizeNodeId(nodeId),
-            NormalizeAppId(appId),
-            NormalizeNodeName(nodeName),
-            proxySettings);
+        var profile = BuildConnectionProfile(serverUrl, accessKey, nodeId, appId, nodeName, proxySettings);
         var latest = await GetLatestClientReleaseInfoAsync(profile.ServerUrl, proxySettings, cancellationToken);
         var downloadPath = string.IsNullOrWhiteSpace(latest.DownloadUrl) ? latest.DownloadPath : latest.DownloadUrl;
         if (string.IsNullOrWhiteSpace(latest.ServedVersionId) || string.IsNullOrWhiteSpace(downloadPath))
@@ -946,16 +940,9 @@ public sealed partial class ProxyClientAgent : IAsyncDisposable
                     return;
                 case NodeControlAction.Restart when profile is not null:
                 {
-                    if (Interlocked.Exchange(ref _restartRequested, 1) == 1)
+                    if (await TryClaimRestartAsync(command.Action) is not { } routes)
                     {
-                        await SendNodeControlAckAsync(command.Action, false, "busy", "A restart or update is already in progress.");
                         return;
-                    }
-
-                    List<LocalRouteEntry> routes;
-                    lock (_routesLock)
-                    {
-                        routes = _routes.ToList();
                     }
 
                     var resumeFile = SaveResumeState(ResolveClientSharedRoot(AppContext.BaseDirectory), profile, routes);
@@ -977,16 +964,9 @@ public sealed partial class ProxyClientAgent : IAsyncDisposable
                         return;
                     }
 
-                    if (Interlocked.Exchange(ref _restartRequested, 1) == 1)
+                    if (await TryClaimRestartAsync(command.Action) is not { } routes)
                     {
-                        await SendNodeControlAckAsync(command.Action, false, "busy", "A restart or update is already in progress.");
                         return;
-                    }
-
-                    List<LocalRouteEntry> routes;
-                    lock (_routesLock)
-                    {
-                        routes = _routes.ToList();
                     }
 
                     await SendNodeControlAckAsync(command.Action, true, "updating", $"Updating to {command.TargetVersion ?? command.TargetVersionId}.");
@@ -1020,6 +1000,21 @@ public sealed partial class ProxyClientAgent : IAsyncDisposable
             Interlocked.Exchange(ref _restartRequested, 0);
             Log($"Node control command {command.Action} failed: {ex.Message}");
             await SendNodeControlAckAsync(command.Action, false, "failed", ex.Message);
+        }
+    }
+
+    // Claims the single restart/update slot and returns the routes to carry over; a busy node answers the command itself.
+    private async Task<List<LocalRouteEntry>?> TryClaimRestartAsync(NodeControlAction action)
+    {
+        if (Interlocked.Exchange(ref _restartRequested, 1) == 1)
+        {
+            await SendNodeControlAckAsync(action, false, "busy", "A restart or update is already in progress.");
+            return null;
+        }
+
+        lock (_routesLock)
+        {
+            return _routes.ToList();
         }
     }
 

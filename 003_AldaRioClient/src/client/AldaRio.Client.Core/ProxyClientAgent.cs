@@ -164,6 +164,9 @@ public sealed partial class ProxyClientAgent : IAsyncDisposable
 
     private sealed record ConnectionProfile(string ServerUrl, string AccessKey, string NodeId, string AppId, string NodeName, ProxyConnectionSettings ProxySettings);
 
+    private static ConnectionProfile BuildConnectionProfile(string serverUrl, string? accessKey, string nodeId, string appId, string? nodeName, ProxyConnectionSettings proxySettings)
+        => new(serverUrl.Trim(), accessKey?.Trim() ?? string.Empty, NormalizeNodeId(nodeId), NormalizeAppId(appId), NormalizeNodeName(nodeName ?? string.Empty), proxySettings);
+
     private sealed record ClientLaunchPlan(string ExecutablePath, string WorkingDirectory, IReadOnlyList<string> Arguments);
 
     private sealed class TunnelBinding : IDisposable
@@ -354,13 +357,7 @@ public sealed partial class ProxyClientAgent : IAsyncDisposable
     {
         _maintainConnection = false;
         await CancelReconnectLoopAsync();
-        var profile = new ConnectionProfile(
-            serverUrl.Trim(),
-            accessKey?.Trim() ?? string.Empty,
-            NormalizeNodeId(nodeId),
-            NormalizeAppId(appId),
-            NormalizeNodeName(nodeName ?? string.Empty),
-            proxySettings);
+        var profile = BuildConnectionProfile(serverUrl, accessKey, nodeId, appId, nodeName, proxySettings);
         _lastConnectionProfile = profile;
         await ConnectCoreAsync(profile, routes, cancellationToken);
         _maintainConnection = true;
