@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using AldaRio.Client;
 using AldaRio.Shared;
 using AldaRio.StubServer;
@@ -28,12 +29,12 @@ internal sealed class AgentHarness : IAsyncDisposable
     public static async Task<AgentHarness> StartAsync(StubServerOptions? options = null)
         => new(await Stub.StartAsync(options));
 
-    public async Task<ProxyClientAgent> ConnectAsync(string nodeId, IReadOnlyCollection<LocalRouteEntry>? routes = null, string? accessKey = null, Action<ProxyClientAgent>? configure = null)
+    public async Task<ProxyClientAgent> ConnectAsync(string nodeId, IReadOnlyCollection<LocalRouteEntry>? routes = null, string? accessKey = null, Action<ProxyClientAgent>? configure = null, ProxyConnectionSettings? proxySettings = null)
     {
         var agent = new ProxyClientAgent();
         _agents.Add(agent);
         configure?.Invoke(agent);
-        await agent.ConnectAsync(Server.WebSocketUrl, accessKey ?? AccessKey, nodeId, "tests", nodeId, routes ?? [], Direct, CancellationToken.None).WaitAsync(WaitTime);
+        await agent.ConnectAsync(Server.WebSocketUrl, accessKey ?? AccessKey, nodeId, "tests", nodeId, routes ?? [], proxySettings ?? Direct, CancellationToken.None).WaitAsync(WaitTime);
         return agent;
     }
 
@@ -66,6 +67,44 @@ internal sealed class AgentHarness : IAsyncDisposable
                         }
 
                         finished?.TrySetResult();
+                    }
+                });
+            }
+        });
+        return listener;
+    }
+
+    // An HTTP CONNECT proxy on 127.0.0.1: hands each request line to `requestLine`, then tunnels a CONNECT to the host:port it names.
+    public static TcpListener StartConnectProxy(Action<string?> requestLine)
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                var inbound = await listener.AcceptTcpClientAsync();
+                _ = Task.Run(async () =>
+                {
+                    using (inbound)
+                    {
+                        var stream = inbound.GetStream();
+                        var reader = new StreamReader(stream, Encoding.ASCII);
+                        var line = await reader.ReadLineAsync();
+                        requestLine(line);
+                        while (!string.IsNullOrEmpty(await reader.ReadLineAsync()))
+                        {
+                        }
+
+                        if (line?.Split(' ') is not ["CONNECT", var target, _])
+                        {
+                            return;
+                        }
+
+                        using var outbound = new TcpClient();
+                        await outbound.ConnectAsync(target[..target.LastIndexOf(':')], int.Parse(target[(target.LastIndexOf(':') + 1)..]));
+                        await stream.WriteAsync("HTTP/1.1 200 Connection established\r\n\r\n"u8.ToArray());
+                        await Task.WhenAny(stream.CopyToAsync(outbound.GetStream()), outbound.GetStream().CopyToAsync(stream));
                     }
                 });
             }

@@ -45,24 +45,8 @@ public sealed class AgentTunnelTests
     {
         await using var harness = await StartAsync();
         var echo = StartTcpEcho();
-        var proxy = new TcpListener(IPAddress.Loopback, 0);
-        proxy.Start();
         var connectLine = new TaskCompletionSource<string?>();
-        _ = Task.Run(async () =>
-        {
-            using var inbound = await proxy.AcceptTcpClientAsync();
-            var stream = inbound.GetStream();
-            var reader = new StreamReader(stream, Encoding.ASCII);
-            connectLine.TrySetResult(await reader.ReadLineAsync());
-            while (!string.IsNullOrEmpty(await reader.ReadLineAsync()))
-            {
-            }
-
-            using var outbound = new TcpClient();
-            await outbound.ConnectAsync(IPAddress.Loopback, Port(echo));
-            await stream.WriteAsync("HTTP/1.1 200 Connection established\r\n\r\n"u8.ToArray());
-            await Task.WhenAny(stream.CopyToAsync(outbound.GetStream()), outbound.GetStream().CopyToAsync(stream));
-        });
+        var proxy = StartConnectProxy(line => connectLine.TrySetResult(line));
         var route = Publish("proxied-echo", Port(echo));
         route.TargetProxyMode = RouteTargetProxyMode.Manual;
         route.ResolvedTargetProxySettings = new ProxyConnectionSettings(ProxyConnectionMode.Manual, $"127.0.0.1:{Port(proxy)}", false, null, null);
@@ -75,6 +59,33 @@ public sealed class AgentTunnelTests
         await client.GetStream().WriteAsync("via proxy"u8.ToArray());
         Assert.Equal("via proxy", await ReadTextAsync(client.GetStream(), 9));
         Assert.Equal($"CONNECT 127.0.0.1:{Port(echo)} HTTP/1.1", await connectLine.Task.WaitAsync(WaitTime));
+        proxy.Stop();
+        echo.Stop();
+    }
+
+    [Fact]
+    public async Task Published_route_in_current_settings_mode_reaches_its_target_through_the_connection_proxy()
+    {
+        await using var harness = await StartAsync();
+        var echo = StartTcpEcho();
+        var targetConnect = new TaskCompletionSource();
+        var proxy = StartConnectProxy(line =>
+        {
+            if (line == $"CONNECT 127.0.0.1:{Port(echo)} HTTP/1.1")
+            {
+                targetConnect.TrySetResult();
+            }
+        });
+        var listenPort = FreeTcpPort();
+        var viaProxy = new ProxyConnectionSettings(ProxyConnectionMode.Manual, $"127.0.0.1:{Port(proxy)}", false, null, null);
+        await harness.ConnectAsync("current-b", [Publish("current-echo", Port(echo))], proxySettings: viaProxy);
+        await harness.ConnectAsync("current-a", [Listen("current-echo", listenPort)]);
+
+        using var client = new TcpClient();
+        await client.ConnectAsync(IPAddress.Loopback, listenPort);
+        await client.GetStream().WriteAsync("current"u8.ToArray());
+        Assert.Equal("current", await ReadTextAsync(client.GetStream(), 7));
+        await targetConnect.Task.WaitAsync(WaitTime);
         proxy.Stop();
         echo.Stop();
     }

@@ -289,10 +289,11 @@ public sealed partial class ProxyClientAgent : IAsyncDisposable
     private async Task HandlePublicTcpOpenAsync(PublicTcpOpenMessage message, CancellationToken cancellationToken)
     {
         PublicTcpClientConnection? connection = null;
-        var client = new TcpClient { NoDelay = true };
+        TcpClient? client = null;
         try
         {
-            await client.ConnectAsync(message.TargetHost, message.TargetPort, cancellationToken);
+            client = await ConnectTargetAsync(message.TargetHost, message.TargetPort, ResolvePublicTargetProxySettings(message.TargetProxyMode), cancellationToken);
+            client.NoDelay = true;
             connection = new PublicTcpClientConnection(message.ConnectionId, client);
             _publicTcpConnections[message.ConnectionId] = connection;
             if (!string.IsNullOrEmpty(message.InitialData))
@@ -307,7 +308,7 @@ public sealed partial class ProxyClientAgent : IAsyncDisposable
         {
             _publicTcpConnections.TryRemove(message.ConnectionId, out _);
             connection?.Dispose();
-            client.Dispose();
+            client?.Dispose();
             Log($"Public TCP connection {message.ConnectionId} to {message.TargetHost}:{message.TargetPort} failed: {ex.Message}");
             try
             {

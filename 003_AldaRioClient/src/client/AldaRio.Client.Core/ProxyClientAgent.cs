@@ -755,7 +755,13 @@ public sealed partial class ProxyClientAgent : IAsyncDisposable
                 TraceTunnel(command.TunnelId, "info", "provider-connect", $"Connecting route '{route.RouteKey}' to {route.LocalHost}:{route.LocalPort}.");
                 binding = route.Transport == TransportKind.Udp
                     ? new TunnelBinding(command.TunnelId, new UdpClient(route.LocalHost, route.LocalPort), route.DisplayName, initiatedLocally: false, ownsUdpSocket: true)
-                    : new TunnelBinding(command.TunnelId, await ConnectRouteTargetAsync(route, cancellationToken), route.DisplayName, initiatedLocally: false);
+                    : new TunnelBinding(command.TunnelId, await ConnectTargetAsync(
+                        route.LocalHost,
+                        route.LocalPort,
+                        route.TargetProxyMode == RouteTargetProxyMode.Manual
+                            ? route.ResolvedTargetProxySettings ?? new ProxyConnectionSettings(ProxyConnectionMode.Direct, null, false, null, null)
+                            : ResolvePublicTargetProxySettings(route.TargetProxyMode.ToString()),
+                        cancellationToken), route.DisplayName, initiatedLocally: false);
             }
             catch (Exception ex)
             {
@@ -790,15 +796,16 @@ public sealed partial class ProxyClientAgent : IAsyncDisposable
         }
     }
 
-    private static async Task<TcpClient> ConnectRouteTargetAsync(LocalRouteEntry route, CancellationToken cancellationToken)
+    // Connects to a route's or public endpoint's target, through an HTTP CONNECT proxy when its settings resolve to one for that target.
+    private static async Task<TcpClient> ConnectTargetAsync(string host, int port, ProxyConnectionSettings proxySettings, CancellationToken cancellationToken)
     {
         var client = new TcpClient();
         try
         {
-            if (route.ResolvedTargetProxySettings is not { Mode: ProxyConnectionMode.Manual } proxy
-                || string.IsNullOrWhiteSpace(proxy.ProxyAddress))
+            var proxy = ClientProxyUtility.ResolveEffectiveSettings(new UriBuilder(Uri.UriSchemeHttp, host, port).Uri, proxySettings);
+            if (proxy.Mode != ProxyConnectionMode.Manual || string.IsNullOrWhiteSpace(proxy.ProxyAddress))
             {
-                await client.ConnectAsync(route.LocalHost, route.LocalPort, cancellationToken);
+                await client.ConnectAsync(host, port, cancellationToken);
                 return client;
             }
 
@@ -806,7 +813,7 @@ public sealed partial class ProxyClientAgent : IAsyncDisposable
             var proxyUri = new Uri(proxyAddress.Contains("://", StringComparison.Ordinal) ? proxyAddress : "http://" + proxyAddress);
             await client.ConnectAsync(proxyUri.Host, proxyUri.Port, cancellationToken);
             var stream = client.GetStream();
-            var target = $"{route.LocalHost}:{route.LocalPort}";
+            var target = $"{host}:{port}";
             var request = new StringBuilder($"CONNECT {target} HTTP/1.1\r\nHost: {target}\r\n");
             if (!string.IsNullOrWhiteSpace(proxy.Username))
             {
