@@ -6,6 +6,7 @@
 // DeriveKey(ECDiffieHellman.DeriveKeyMaterial(peer), key, clientNonce, serverNonce).
 // Agreement: the first encrypted message is AgreementStatus. If RequiresPrompt, the server waits for AgreementDecision and answers
 // AgreementDecisionAck (codes agreement_accepted / agreement_deferred / agreement_declined; declined closes).
+// TunnelDiagnostic messages (the snapshot says they are supported) are written to the console in console mode, one line each.
 using System.Net.WebSockets;
 using System.Security.Cryptography;
 using System.Text;
@@ -288,6 +289,13 @@ public sealed partial class StubServer
                 case ProxyMessageKind.PublicTcpClose:
                     HandlePublicTcpCloseFromNode(envelope.Deserialize<PublicTcpCloseMessage>());
                     break;
+                case ProxyMessageKind.TunnelDiagnostic:
+                    if (_options.ConsoleMode && envelope.Deserialize<TunnelDiagnosticMessage>() is var diagnostic)
+                    {
+                        Console.WriteLine($"Tunnel {diagnostic.TunnelId} diagnostic from {connection.NodeId} [{diagnostic.Level}] {diagnostic.Stage}: {diagnostic.Message}");
+                    }
+
+                    break;
                 default:
                     await connection.TrySendAsync(ProxyMessageKind.Error, new ErrorMessage("unsupported_message", $"The stand-in server does not handle {envelope.Kind}."));
                     break;
@@ -534,7 +542,7 @@ public sealed partial class StubServer
             ClientDownloadPath,
             ServerVersion,
             true,
-            false,
+            true,
             agreement,
             BuildPublicEndpointViews(baseUrl),
             new ClientPublicEndpointPolicy(["*.app.localhost", "*.share.localhost"], ["127.0.0.1"], [new ClientPublicEndpointPortRange(1024, 65535)], 0),

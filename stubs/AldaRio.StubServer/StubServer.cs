@@ -12,6 +12,7 @@
 //   WS   /relay-core                        relay-core data channel (StubServer.RelayCore.cs)
 //   any  /public/{publicHost}/{**path}      public HTTP endpoint by path; a request whose Host header is a saved public host works too (StubServer.Public.cs)
 // Admin: POST /api/admin/node-control {nodeId, action, reason?} -> the node's NodeControlAck (an update targets the served version).
+// Admin: POST /api/admin/relay-core {tunnelId, action} -> action "offer": {switched} (both sides on relay-core), "drop": {dropped} (relay sockets aborted).
 // Public TCP endpoints listen on 127.0.0.1 at their public port.
 using System.Collections.Concurrent;
 using System.IO.Compression;
@@ -107,6 +108,7 @@ public sealed partial class StubServer : IAsyncDisposable
         app.MapGet("/api/client/bootstrap", (Delegate)HandleBootstrap);
         app.MapGet("/api/client/package/{versionId}", (Delegate)HandlePackageDownload);
         app.MapPost("/api/admin/node-control", (Delegate)HandleAdminNodeControlAsync);
+        app.MapPost("/api/admin/relay-core", (Delegate)HandleAdminRelayCoreAsync);
 
         await app.StartAsync(cancellationToken);
         _app = app;
@@ -313,6 +315,26 @@ public sealed partial class StubServer : IAsyncDisposable
         }
     }
 
+    private async Task<IResult> HandleAdminRelayCoreAsync(HttpContext context)
+    {
+        var request = await JsonSerializer.DeserializeAsync<StubRelayCoreRequest>(context.Request.Body, ProxyJsonContext.Options, context.RequestAborted)
+            ?? throw new BadHttpRequestException("A relay-core request body is required.");
+        lock (_gate)
+        {
+            if (!_tunnels.ContainsKey(request.TunnelId))
+            {
+                return Json(new { error = $"Tunnel {request.TunnelId} is not open on this server." }, 404);
+            }
+        }
+
+        return request.Action switch
+        {
+            "offer" => Json(new { switched = await OfferRelayCoreAsync(request.TunnelId) }),
+            "drop" => Json(new { dropped = DropRelaySockets(request.TunnelId) }),
+            _ => Json(new { error = $"Unknown action '{request.Action}' (offer or drop)." }, 400)
+        };
+    }
+
     public async ValueTask DisposeAsync()
     {
         foreach (var listener in _publicTcpListeners.Values)
@@ -368,3 +390,5 @@ public sealed record StubLatestReleaseInfo(
 public sealed record StubBootstrapResponse(bool Success, string Message, string ClientVersionId, string ClientVersion);
 
 public sealed record StubNodeControlRequest(string NodeId, NodeControlAction Action, string? Reason = null);
+
+public sealed record StubRelayCoreRequest(Guid TunnelId, string Action);
