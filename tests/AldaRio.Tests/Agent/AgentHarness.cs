@@ -45,7 +45,43 @@ internal sealed class AgentHarness : IAsyncDisposable
         => new() { Kind = RouteKind.Listen, Transport = transport, DisplayName = key, RemoteRouteKey = key, LocalHost = "127.0.0.1", LocalPort = port };
 
     // A local TCP echo service: echoes each connection until the client finishes sending, then closes it; `finished` completes at that end.
-    public static TcpListener StartTcpEcho(TaskCompletionSource? finished = null)
+    public static TcpListener StartTcpEcho(TaskCompletionSource? finished = null) => StartTcpServer(async client =>
+    {
+        try
+        {
+            await client.GetStream().CopyToAsync(client.GetStream());
+        }
+        catch (IOException)
+        {
+        }
+
+        finished?.TrySetResult();
+    });
+
+    // An HTTP CONNECT proxy on 127.0.0.1: hands each request line to `requestLine`, then tunnels a CONNECT to the host:port it names.
+    public static TcpListener StartConnectProxy(Action<string?> requestLine) => StartTcpServer(async inbound =>
+    {
+        var stream = inbound.GetStream();
+        var reader = new StreamReader(stream, Encoding.ASCII);
+        var line = await reader.ReadLineAsync();
+        requestLine(line);
+        while (!string.IsNullOrEmpty(await reader.ReadLineAsync()))
+        {
+        }
+
+        if (line?.Split(' ') is not ["CONNECT", var target, _])
+        {
+            return;
+        }
+
+        using var outbound = new TcpClient();
+        await outbound.ConnectAsync(target[..target.LastIndexOf(':')], int.Parse(target[(target.LastIndexOf(':') + 1)..]));
+        await stream.WriteAsync("HTTP/1.1 200 Connection established\r\n\r\n"u8.ToArray());
+        await Task.WhenAny(stream.CopyToAsync(outbound.GetStream()), outbound.GetStream().CopyToAsync(stream));
+    });
+
+    // Listens on 127.0.0.1 and serves each accepted connection on its own task, closing it when `serve` ends.
+    private static TcpListener StartTcpServer(Func<TcpClient, Task> serve)
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
@@ -58,53 +94,7 @@ internal sealed class AgentHarness : IAsyncDisposable
                 {
                     using (client)
                     {
-                        try
-                        {
-                            await client.GetStream().CopyToAsync(client.GetStream());
-                        }
-                        catch (IOException)
-                        {
-                        }
-
-                        finished?.TrySetResult();
-                    }
-                });
-            }
-        });
-        return listener;
-    }
-
-    // An HTTP CONNECT proxy on 127.0.0.1: hands each request line to `requestLine`, then tunnels a CONNECT to the host:port it names.
-    public static TcpListener StartConnectProxy(Action<string?> requestLine)
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        _ = Task.Run(async () =>
-        {
-            while (true)
-            {
-                var inbound = await listener.AcceptTcpClientAsync();
-                _ = Task.Run(async () =>
-                {
-                    using (inbound)
-                    {
-                        var stream = inbound.GetStream();
-                        var reader = new StreamReader(stream, Encoding.ASCII);
-                        var line = await reader.ReadLineAsync();
-                        requestLine(line);
-                        while (!string.IsNullOrEmpty(await reader.ReadLineAsync()))
-                        {
-                        }
-
-                        if (line?.Split(' ') is not ["CONNECT", var target, _])
-                        {
-                            return;
-                        }
-
-                        using var outbound = new TcpClient();
-                        await outbound.ConnectAsync(target[..target.LastIndexOf(':')], int.Parse(target[(target.LastIndexOf(':') + 1)..]));
-                        await stream.WriteAsync("HTTP/1.1 200 Connection established\r\n\r\n"u8.ToArray());
-                        await Task.WhenAny(stream.CopyToAsync(outbound.GetStream()), outbound.GetStream().CopyToAsync(stream));
+                        await serve(client);
                     }
                 });
             }
