@@ -1,12 +1,10 @@
 using System.IO;
-using Microsoft.Win32;
 
 namespace AldaRio.Client;
 
 internal static class ClientWindowsStartupService
 {
-    private const string RunKeyPath = @"Software\Microsoft\Windows\CurrentVersion\Run";
-    private const string RunValueName = "AldaRio Client";
+    private const string ShortcutFileName = "AldaRio Client.lnk";
 
     public static bool Apply(bool enabled, string? targetPath, out string? error)
     {
@@ -25,21 +23,25 @@ internal static class ClientWindowsStartupService
 
         try
         {
-            using var runKey = Registry.CurrentUser.CreateSubKey(RunKeyPath);
-            if (enabled)
+            var shortcutPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Startup), ShortcutFileName);
+            if (!enabled)
             {
-                runKey.SetValue(RunValueName, $"\"{Path.GetFullPath(targetPath!)}\" --minimized");
-            }
-            else
-            {
-                runKey.DeleteValue(RunValueName, throwOnMissingValue: false);
+                File.Delete(shortcutPath);
+                return true;
             }
 
+            var fullTargetPath = Path.GetFullPath(targetPath!);
+            dynamic shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell", throwOnError: true)!)!;
+            var shortcut = shell.CreateShortcut(shortcutPath);
+            shortcut.TargetPath = fullTargetPath;
+            shortcut.Arguments = "--minimized";
+            shortcut.WorkingDirectory = Path.GetDirectoryName(fullTargetPath);
+            shortcut.Save();
             return true;
         }
-        catch (Exception exception)
+        catch (Exception ex)
         {
-            error = exception.Message;
+            error = ex.Message;
             return false;
         }
     }
