@@ -37,7 +37,7 @@ internal static class ClientUriProtocolRegistrar
 
             return true;
         }
-        catch (Exception)
+        catch
         {
             return false;
         }
