@@ -11,9 +11,10 @@ internal static class TestProfile
     [ModuleInitializer]
     internal static void Initialize()
     {
-        Directory.CreateDirectory(Root);
+        var configHome = Directory.CreateDirectory(Path.Combine(Root, ".config")).FullName;
+        var dataHome = Directory.CreateDirectory(Path.Combine(Root, ".local", "share")).FullName;
         Environment.SetEnvironmentVariable("HOME", Root);
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, ".config"));
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, ".local", "share"));
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", configHome);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
     }
 }
