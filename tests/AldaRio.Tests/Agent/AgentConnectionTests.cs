@@ -47,28 +47,32 @@ public sealed class AgentConnectionTests
     }
 
     [Theory]
-    [InlineData(true)]
-    [InlineData(false)]
-    public async Task Agreement_revision_is_prompted_and_the_decision_decides_the_connection(bool accept)
+    [InlineData(true, false)]
+    [InlineData(false, true)]
+    [InlineData(false, false)]
+    public async Task Agreement_revision_is_prompted_and_the_decision_decides_the_connection(bool accept, bool defer)
     {
         await using var harness = await StartAsync(new StubServerOptions { AgreementRevision = "terms-7" });
-        ClientAgreementPromptContext? prompt = null;
-        var connect = harness.ConnectAsync($"agreement-{accept}", configure: agent => agent.AgreementPromptRequestedAsync = (context, _) =>
+        var prompts = new ConcurrentQueue<ClientAgreementPromptContext>();
+        Task<ProxyClientAgent> Connect(string nodeId) => harness.ConnectAsync(nodeId, configure: agent => agent.AgreementPromptRequestedAsync = (context, _) =>
         {
-            prompt = context;
-            return Task.FromResult(new ClientAgreementPromptDecision(accept, Deferred: false));
+            prompts.Enqueue(context);
+            return Task.FromResult(new ClientAgreementPromptDecision(accept, defer));
         });
 
-        if (accept)
+        if (accept || defer)
         {
-            Assert.True((await connect).IsConnected);
+            Assert.True((await Connect($"agreement-{accept}-{defer}")).IsConnected);
+            // A deferred decision is asked again on the next connection with the same key; an accepted one is not.
+            Assert.True((await Connect($"agreement-{accept}-{defer}-again")).IsConnected);
         }
         else
         {
-            Assert.Equal("agreement_declined", (await Assert.ThrowsAsync<AccessKeyValidationException>(() => connect)).Code);
+            Assert.Equal("agreement_declined", (await Assert.ThrowsAsync<AccessKeyValidationException>(() => Connect("agreement-declined"))).Code);
         }
 
-        Assert.Equal("terms-7", prompt?.RevisionId);
+        Assert.Equal(defer ? 2 : 1, prompts.Count);
+        Assert.All(prompts, prompt => Assert.Equal("terms-7", prompt.RevisionId));
     }
 
     // The public endpoint save and its ack are the first step of every Traffic/PublicTrafficTests run (TrafficHarness.SavePublicEndpointAsync).

@@ -26,7 +26,7 @@ public class PublicTrafficTests
         await using var stub = await StartStubAsync();
         await using var agent = await ConnectAsync(stub, "traffic-http-node");
         var port = new Uri(target.BaseUrl).Port;
-        await SavePublicEndpointAsync(agent, "http", "post.app.localhost", "127.0.0.1", port, "/base");
+        var saved = await SavePublicEndpointAsync(agent, "http", "post.app.localhost", "127.0.0.1", port, "/base");
 
         using var http = new HttpClient { Timeout = Wait };
         using var response = await http.PostAsync(
@@ -36,6 +36,10 @@ public class PublicTrafficTests
         Assert.Equal(201, (int)response.StatusCode);
         Assert.Equal("POST", Assert.Single(response.Headers.GetValues("X-Echo-Method")));
         Assert.Equal("/base/items/7?x=1|hello body", await response.Content.ReadAsStringAsync());
+
+        await DeletePublicEndpointAsync(agent, saved.Endpoint!.Id);
+        using var afterDelete = await http.GetAsync(stub.BaseUrl + "/public/post.app.localhost/items/7");
+        Assert.Equal(404, (int)afterDelete.StatusCode);
     }
 
     [Fact]

@@ -30,8 +30,16 @@ internal static class TrafficHarness
         return agent;
     }
 
-    public static async Task<ClientPublicEndpointAckMessage> SavePublicEndpointAsync(
+    public static Task<ClientPublicEndpointAckMessage> SavePublicEndpointAsync(
         ProxyClientAgent agent, string mode, string? publicHost, string targetHost, int targetPort, string? pathPrefix = null)
+        => SendAndAwaitAckAsync(agent, requestId => agent.SavePublicEndpointAsync(new ClientPublicEndpointSaveMessage(
+            requestId, string.Empty, true, mode, publicHost, null, null, null, null, null, null,
+            "http", targetHost, targetPort, pathPrefix, "Direct", "public", null, null, []), CancellationToken.None));
+
+    public static Task<ClientPublicEndpointAckMessage> DeletePublicEndpointAsync(ProxyClientAgent agent, string endpointId)
+        => SendAndAwaitAckAsync(agent, requestId => agent.DeletePublicEndpointAsync(new ClientPublicEndpointDeleteMessage(requestId, endpointId), CancellationToken.None));
+
+    private static async Task<ClientPublicEndpointAckMessage> SendAndAwaitAckAsync(ProxyClientAgent agent, Func<Guid, Task> send)
     {
         var requestId = Guid.NewGuid();
         var ack = new TaskCompletionSource<ClientPublicEndpointAckMessage>(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -42,9 +50,7 @@ internal static class TrafficHarness
                 ack.TrySetResult(message);
             }
         };
-        await agent.SavePublicEndpointAsync(new ClientPublicEndpointSaveMessage(
-            requestId, string.Empty, true, mode, publicHost, null, null, null, null, null, null,
-            "http", targetHost, targetPort, pathPrefix, "Direct", "public", null, null, []), CancellationToken.None);
+        await send(requestId);
         var result = await ack.Task.WaitAsync(Wait);
         Assert.True(result.Success, result.Message);
         return result;
