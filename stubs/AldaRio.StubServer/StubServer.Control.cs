@@ -92,7 +92,7 @@ public sealed partial class StubServer
             Convert.ToBase64String(serverPublicKey),
             Convert.ToBase64String(serverNonce),
             SessionCrypto.CreateProof(keyBytes, serverNonce, serverPublicKey, clientNonce)), cancellationToken);
-        channel.EnableEncryption(new SessionCrypto(SessionCrypto.DeriveKey(ecdh.DeriveKeyMaterial(peer.PublicKey), keyBytes, clientNonce, serverNonce)));
+        channel.EnableEncryption(new SessionCrypto(SessionCrypto.DeriveKey(ecdh.DeriveKeyMaterial(peer.PublicKey), keyBytes, clientNonce, serverNonce), isServer: true));
 
         // The client always takes the agreement prompt (SupportsAgreementPrompt): AgreementStatus comes first.
         var connection = new StubNodeConnection(socket, channel, accessKey, hello, baseUrl);

@@ -57,7 +57,7 @@ public sealed class SharedProtocolTests
 
         var key = RandomNumberGenerator.GetBytes(32);
         client.EnableEncryption(new SessionCrypto(key));
-        server.EnableEncryption(new SessionCrypto(key));
+        server.EnableEncryption(new SessionCrypto(key, isServer: true));
         await server.SendAsync(ProxyMessageKind.CloseTunnel, new CloseTunnelMessage(tunnelId, "done"), ct);
         var close = await client.ReceiveAsync(ct);
         Assert.Equal("done", close!.Deserialize<CloseTunnelMessage>().Reason);
@@ -66,11 +66,19 @@ public sealed class SharedProtocolTests
         Assert.Equal(new byte[] { 9 }, encrypted.Payload);
 
         // A frame sealed with another key does not open.
-        server.EnableEncryption(new SessionCrypto(RandomNumberGenerator.GetBytes(32)));
+        server.EnableEncryption(new SessionCrypto(RandomNumberGenerator.GetBytes(32), isServer: true));
         await client.SendAsync(ProxyMessageKind.SnapshotRequest, new { }, ct);
         await Assert.ThrowsAnyAsync<CryptographicException>(() => server.ReceiveAsync(ct));
         done.SetResult();
         await client.DisposeAsync();
+
+        // The two directions never share a nonce, and a frame opens once, in its turn.
+        using var clientCrypto = new SessionCrypto(key);
+        using var serverCrypto = new SessionCrypto(key, isServer: true);
+        var sealedByClient = clientCrypto.Encrypt("first"u8);
+        Assert.NotEqual(sealedByClient[..12], serverCrypto.Encrypt("first"u8)[..12]);
+        Assert.Equal("first"u8.ToArray(), serverCrypto.Decrypt(sealedByClient));
+        Assert.ThrowsAny<CryptographicException>(() => serverCrypto.Decrypt(sealedByClient));
     }
 
     [Fact]

@@ -235,12 +235,15 @@ namespace AldaRio.Shared
     public sealed class SessionCrypto : IDisposable
     {
         private readonly AesGcm _aes;
+        private readonly byte _sendDirection;
         private long _sendCounter;
         private long _receiveCounter;
 
-        public SessionCrypto(byte[] key)
+        // Each side seals with its own nonce prefix (client 0, server 1), so the two directions never share a nonce.
+        public SessionCrypto(byte[] key, bool isServer = false)
         {
             _aes = new AesGcm(key, 16);
+            _sendDirection = isServer ? (byte)1 : (byte)0;
         }
 
         public byte[] Encrypt(ReadOnlySpan<byte> plain)
@@ -249,7 +252,7 @@ namespace AldaRio.Shared
             var nonce = output.AsSpan(0, 12);
             var tag = output.AsSpan(12, 16);
             var cipher = output.AsSpan(28);
-            WriteNonce(Interlocked.Increment(ref _sendCounter), nonce);
+            WriteNonce(Interlocked.Increment(ref _sendCounter), _sendDirection, nonce);
             lock (_aes)
                 _aes.Encrypt(nonce, plain, cipher, tag);
             return output;
@@ -259,6 +262,10 @@ namespace AldaRio.Shared
         {
             if (frame.Length < 28)
                 throw new InvalidOperationException("Encrypted frame is too short.");
+            Span<byte> expectedNonce = stackalloc byte[12];
+            WriteNonce(Interlocked.Read(ref _receiveCounter) + 1, (byte)(1 - _sendDirection), expectedNonce);
+            if (!frame[..12].SequenceEqual(expectedNonce))
+                throw new CryptographicException("Encrypted frame is out of order or replayed.");
             var plain = new byte[frame.Length - 28];
             lock (_aes)
                 _aes.Decrypt(frame[..12], frame[28..], frame[12..28], plain);
@@ -266,9 +273,10 @@ namespace AldaRio.Shared
             return plain;
         }
 
-        private static void WriteNonce(long counter, Span<byte> nonce)
+        private static void WriteNonce(long counter, byte direction, Span<byte> nonce)
         {
             nonce.Clear();
+            nonce[0] = direction;
             if (!BitConverter.TryWriteBytes(nonce[4..], counter))
                 throw new InvalidOperationException("Unable to write AES-GCM nonce.");
             if (BitConverter.IsLittleEndian)
