@@ -1,6 +1,8 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
+using System.Net;
 using System.Net.Http.Json;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Reflection.Emit;
 using AldaRio.Client;
@@ -32,6 +34,20 @@ public class ClientUpdateAgentTests
         Assert.Equal(("traffic-2.4.0-b7", "2.4.0"), (latest.ServedVersionId, latest.ServedVersion));
         Assert.Equal("/api/client/package/traffic-2.4.0-b7", latest.DownloadPath);
         Assert.Equal(("traffic-2.4.0-b7", "2.4.0"), bootstrap);
+
+        // An https server URL keeps the API request, and the access key it carries, on https.
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var overHttps = agent.TryGetClientBootstrapAsync($"https://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/ws", AccessKey);
+        using (var accepted = await listener.AcceptTcpClientAsync().WaitAsync(Wait))
+        {
+            var first = new byte[1];
+            await accepted.GetStream().ReadExactlyAsync(first).AsTask().WaitAsync(Wait);
+            Assert.Equal(0x16, first[0]); // a TLS handshake record, not a plain "GET"
+        }
+
+        listener.Stop();
+        await Assert.ThrowsAnyAsync<Exception>(() => overHttps);
     }
 
     [Fact]

@@ -1239,7 +1239,10 @@ public sealed partial class ProxyClientAgent : IAsyncDisposable
             : "/" + downloadPath;
         return new UriBuilder(server)
         {
-            Scheme = string.Equals(server.Scheme, "wss", StringComparison.OrdinalIgnoreCase) ? Uri.UriSchemeHttps : Uri.UriSchemeHttp,
+            Scheme = string.Equals(server.Scheme, "wss", StringComparison.OrdinalIgnoreCase)
+                     || string.Equals(server.Scheme, Uri.UriSchemeHttps, StringComparison.OrdinalIgnoreCase)
+                ? Uri.UriSchemeHttps
+                : Uri.UriSchemeHttp,
             Port = server.IsDefaultPort ? -1 : server.Port,
             Path = relative,
             Query = string.Empty,

@@ -454,6 +454,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         var builder = new UriBuilder(parsed)
         {
             Scheme = parsed.Scheme.Equals("wss", StringComparison.OrdinalIgnoreCase)
+                     || parsed.Scheme.Equals(Uri.UriSchemeHttps, StringComparison.OrdinalIgnoreCase)
                 ? Uri.UriSchemeHttps
                 : Uri.UriSchemeHttp,
             Path = string.Empty,
