@@ -139,7 +139,7 @@ public sealed class AgentTunnelTests
         });
         var listenPort = FreeUdpPort();
         await harness.ConnectAsync("udp-b", [Publish("udp-echo", ((IPEndPoint)echo.Client.LocalEndPoint!).Port, TransportKind.Udp)]);
-        await harness.ConnectAsync("udp-a", [Listen("udp-echo", listenPort, TransportKind.Udp)]);
+        var consumer = await harness.ConnectAsync("udp-a", [Listen("udp-echo", listenPort, TransportKind.Udp)]);
 
         using var client = new UdpClient();
         client.Connect(IPAddress.Loopback, listenPort);
@@ -149,5 +149,15 @@ public sealed class AgentTunnelTests
             var reply = await client.ReceiveAsync().WaitAsync(WaitTime);
             Assert.Equal(text, Encoding.UTF8.GetString(reply.Buffer));
         }
+
+        // With the server gone, each datagram that cannot be forwarded is dropped on its own; the listener keeps receiving.
+        var reconnecting = NextAsync<string>(h => consumer.ConnectionStateChanged += h, state => state.StartsWith("Reconnecting", StringComparison.Ordinal));
+        await harness.Server.DisposeAsync();
+        await reconnecting;
+        var drops = 0;
+        var secondDrop = NextAsync<string>(h => consumer.LogReceived += h, line => line.Contains("dropped") && Interlocked.Increment(ref drops) == 2);
+        await client.SendAsync("first lost"u8.ToArray());
+        await client.SendAsync("second lost"u8.ToArray());
+        await secondDrop;
     }
 }

@@ -19,7 +19,15 @@ public sealed partial class ProxyClientAgent : IAsyncDisposable
             while (!registration.Cancellation.IsCancellationRequested)
             {
                 var result = await registration.UdpSocket.ReceiveAsync(registration.Cancellation.Token);
-                await HandleAcceptedUdpDatagramAsync(registration, result, registration.Cancellation.Token);
+                try
+                {
+                    await HandleAcceptedUdpDatagramAsync(registration, result, registration.Cancellation.Token);
+                }
+                catch (Exception ex) when (ex is not OperationCanceledException)
+                {
+                    // One datagram that cannot be forwarded does not stop the listener for every peer.
+                    Log($"UDP datagram from {result.RemoteEndPoint} on {registration.Route.DisplayName} dropped: {ex.Message}");
+                }
             }
         }
         catch (OperationCanceledException)
@@ -57,12 +65,20 @@ public sealed partial class ProxyClientAgent : IAsyncDisposable
 
             registration.UdpBindings[peerKey] = tunnelId;
 
-            await SendAsync(ProxyMessageKind.OpenTunnelRequest, new OpenTunnelRequestMessage(
-                tunnelId,
-                registration.Route.RemoteRouteKey.Trim(),
-                _nodeId!,
-                $"{Environment.MachineName}:{registration.Route.LocalPort}/{result.RemoteEndPoint}",
-                registration.Route.Transport), cancellationToken);
+            try
+            {
+                await SendAsync(ProxyMessageKind.OpenTunnelRequest, new OpenTunnelRequestMessage(
+                    tunnelId,
+                    registration.Route.RemoteRouteKey.Trim(),
+                    _nodeId!,
+                    $"{Environment.MachineName}:{registration.Route.LocalPort}/{result.RemoteEndPoint}",
+                    registration.Route.Transport), cancellationToken);
+            }
+            catch
+            {
+                CleanupTunnel(tunnelId);
+                throw;
+            }
             Log($"Opened UDP tunnel {tunnelId} for {result.RemoteEndPoint} -> {registration.Route.RemoteRouteKey}");
         }
 
