@@ -131,11 +131,13 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
             requestedPublicPort = publicPort;
         }
 
+        // An edited publication keeps its own TCP host and address zone; a new one takes the policy default.
+        var isEditing = !string.IsNullOrWhiteSpace(_editingPublicEndpointId);
         var wildcardToSend = string.Equals(normalizedMode, "tcp", StringComparison.OrdinalIgnoreCase)
             ? string.Empty
-            : ResolvePublicEndpointHostWildcardForMode(normalizedMode);
+            : isEditing ? NewPublicEndpointHostWildcard : ResolvePublicEndpointHostWildcardForMode(normalizedMode);
         var tcpHostToSend = string.Equals(normalizedMode, "tcp", StringComparison.OrdinalIgnoreCase)
-            ? ResolvePublicEndpointTcpHost()
+            ? isEditing ? NewPublicEndpointTcpHost : ResolvePublicEndpointTcpHost()
             : string.Empty;
         message = new ClientPublicEndpointSaveMessage(
             Guid.NewGuid(),
@@ -175,7 +177,9 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
             ? string.Empty
             : BuildPublicEndpointRouteSelectionCode(endpoint.NodeId, endpoint.TargetRouteKey!);
         NewPublicEndpointPublicHost = endpoint.PublicHost;
-        NewPublicEndpointHostWildcard = ResolvePublicEndpointHostWildcardForMode(endpoint.Mode);
+        NewPublicEndpointHostWildcard = (_publicEndpointPolicy?.HostWildcards ?? Array.Empty<string>())
+            .FirstOrDefault(wildcard => !string.IsNullOrEmpty(ExtractPublicEndpointHostLabel(endpoint.PublicHost, wildcard)))?.Trim()
+            ?? ResolvePublicEndpointHostWildcardForMode(endpoint.Mode);
         NewPublicEndpointTcpHost = string.Equals(endpoint.Mode, "tcp", StringComparison.OrdinalIgnoreCase)
             ? endpoint.PublicHost
             : ResolvePublicEndpointTcpHost();
