@@ -134,8 +134,11 @@ internal static class ClientUiLocalizer
             return;
 
         var sources = GetOrCreateSources(target);
+        var appliedSlot = slot + ".Applied";
         string original;
-        if (!sources.TryGetValue(slot, out original!))
+        // A text that differs from the one last applied was set by code since: it becomes the new source.
+        if (!sources.TryGetValue(slot, out original!)
+            || !string.Equals(current, sources.GetValueOrDefault(appliedSlot), StringComparison.Ordinal))
         {
             original = ClientLocalization.ResolveSourceText(current);
             sources[slot] = original;
@@ -146,7 +149,8 @@ internal static class ClientUiLocalizer
             sources[slot] = original;
         }
 
-        setter(ClientLocalization.Translate(original));
+        sources[appliedSlot] = ClientLocalization.Translate(original);
+        setter(sources[appliedSlot]);
     }
 
     private static Dictionary<string, string> GetOrCreateSources(DependencyObject target)
