@@ -138,7 +138,7 @@ internal sealed class ClientUpdateSafetyStore
 
         lock (_sync)
         {
-            var state = LoadHistoryStateLocked();
+            var state = LoadHistoryStateLocked(forUpdate: true);
             var suppressions = state.AutoUpdateSuppressions
                 .Where(item => !MatchesVersion(item.VersionId, item.Version, versionId, version))
                 .ToList();
@@ -194,7 +194,7 @@ internal sealed class ClientUpdateSafetyStore
     {
         lock (_sync)
         {
-            var state = LoadHistoryStateLocked();
+            var state = LoadHistoryStateLocked(forUpdate: true);
             var index = state.Entries.FindIndex(candidate => string.Equals(candidate.AttemptId, entry.AttemptId, StringComparison.OrdinalIgnoreCase));
             if (index >= 0)
             {
@@ -363,7 +363,9 @@ internal sealed class ClientUpdateSafetyStore
             Environment.ProcessorCount);
     }
 
-    private ClientUpdateHistoryState LoadHistoryStateLocked()
+    // A caller that saves the state back (forUpdate) gets a read error: a file that cannot be read just now is not overwritten
+    // with an empty state. Content that is not valid JSON still reads as empty, so updates and rollbacks go on past it.
+    private ClientUpdateHistoryState LoadHistoryStateLocked(bool forUpdate = false)
     {
         if (!File.Exists(_historyPath))
         {
@@ -396,7 +398,7 @@ internal sealed class ClientUpdateSafetyStore
             SaveHistoryStateLocked(merged);
             return merged;
         }
-        catch
+        catch (Exception ex) when (!forUpdate || ex is JsonException)
         {
             return new ClientUpdateHistoryState(new List<ClientUpdateHistoryEntry>(), new List<ClientAutoUpdateSuppression>());
         }
