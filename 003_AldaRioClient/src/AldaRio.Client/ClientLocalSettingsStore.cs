@@ -89,7 +89,8 @@ internal sealed class ClientLocalSettingsStore
         }
         catch
         {
-            return LoadSeedSettings();
+            // The current file exists but cannot be read: seed settings are not saved over it.
+            return LoadSeedSettings(saveMigrated: false);
         }
     }
 
@@ -200,7 +201,7 @@ internal sealed class ClientLocalSettingsStore
         return builder.Length == 0 ? "unknown" : builder.ToString();
     }
 
-    private ClientLocalSettings LoadSeedSettings()
+    private ClientLocalSettings LoadSeedSettings(bool saveMigrated = true)
     {
         if (!string.Equals(_settingsPath, _volatileSettingsPath, StringComparison.OrdinalIgnoreCase) && File.Exists(_volatileSettingsPath))
         {
@@ -209,7 +210,11 @@ internal sealed class ClientLocalSettingsStore
                 var json = File.ReadAllText(_volatileSettingsPath, Encoding.UTF8);
                 var settings = System.Text.Json.JsonSerializer.Deserialize<ClientLocalSettings>(json, ProxyJsonContext.Options);
                 var migrated = NormalizeLoadedSettings(settings, fromLegacySettings: false);
-                Save(migrated);
+                if (saveMigrated)
+                {
+                    Save(migrated);
+                }
+
                 return migrated;
             }
             catch
@@ -444,7 +449,8 @@ internal sealed class ClientLocalSettingsStore
     private static string ResolveStableBaseDirectory(string baseDirectory)
     {
         var fullPath = Path.GetFullPath(baseDirectory).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
-        var parts = fullPath.Split([Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar])
+        var root = Path.GetPathRoot(fullPath) ?? string.Empty;
+        var parts = fullPath[root.Length..].Split([Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar])
             .Where(part => !string.IsNullOrWhiteSpace(part))
             .ToArray();
         for (var index = 0; index < parts.Length - 2; index++)
@@ -462,7 +468,7 @@ internal sealed class ClientLocalSettingsStore
             {
                 return fullPath;
             }
-            return string.Join(Path.DirectorySeparatorChar, stableParts);
+            return Path.Combine(root, string.Join(Path.DirectorySeparatorChar, stableParts));
         }
         return fullPath;
     }

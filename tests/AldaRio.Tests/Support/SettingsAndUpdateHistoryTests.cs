@@ -46,6 +46,12 @@ public class SettingsAndUpdateHistoryTests
             var profile = Assert.Single(loaded.RouteProfiles);
             Assert.Equal((AccessControlHelpers.ComputeAccessKeyId("support-key"), "support-node"), (profile.AccessKeyId, profile.NodeId));
             Assert.Equal(loaded.Routes, profile.Routes);
+
+            // A current file that cannot be read is not overwritten by the copy an earlier run left in the instance folder.
+            File.Copy(store.SettingsPath, Path.Combine(ClientLocalSettingsStore.SharedRoot, "instances", store.InstanceKey, "client-settings.json"), overwrite: true);
+            File.WriteAllText(store.SettingsPath, "{ unreadable");
+            store.Load();
+            Assert.Equal("{ unreadable", File.ReadAllText(store.SettingsPath));
         }
         finally
         {
