@@ -36,6 +36,7 @@ internal static class RestartHelper
     {
         ClientRestartPlan? plan = null;
         ClientUpdateAttemptContext? attemptContext = null;
+        Process? restartedProcess = null;
         try
         {
             var json = File.ReadAllText(planPath, Encoding.UTF8);
@@ -67,7 +68,7 @@ internal static class RestartHelper
                 }
             }
 
-            var restartedProcess = StartClientProcess(
+            restartedProcess = StartClientProcess(
                 plan.TargetExecutablePath,
                 plan.TargetWorkingDirectory,
                 targetArguments,
@@ -87,7 +88,8 @@ internal static class RestartHelper
         catch (Exception ex)
         {
             AppendLog(plan?.LogPath ?? GetFallbackLogPath(planPath), $"Restart helper failed: {ex}");
-            if (plan != null && attemptContext != null)
+            // Once the target runs, a later failure (history, clean-up) is no launch failure: no crash report, no rollback.
+            if (plan != null && attemptContext != null && restartedProcess == null)
             {
                 return HandleUpdatedClientLaunchFailure(planPath, plan, attemptContext, ex);
             }
@@ -195,8 +197,8 @@ internal static class RestartHelper
 
         AppendLog(plan.LogPath, $"Updated client exited early for attempt '{attemptContext.AttemptId}' with code {exitCode?.ToString() ?? "unknown"}.");
 
-        var crashReportDelivered = TrySendCrashReport(attemptContext, startupCrashDetails, plan.LogPath);
         var rollbackStarted = TryStartRollback(attemptContext, plan.LogPath);
+        var crashReportDelivered = TrySendCrashReport(attemptContext, startupCrashDetails, rollbackStarted, plan.LogPath);
 
         updateSafetyStore.UpsertHistoryEntry(new ClientUpdateHistoryEntry(
             attemptContext.AttemptId,
@@ -240,8 +242,8 @@ internal static class RestartHelper
 
         updateSafetyStore.WriteCrashDetails(attemptContext.AttemptId, startupCrashDetails);
 
-        var crashReportDelivered = TrySendCrashReport(attemptContext, startupCrashDetails, plan.LogPath);
         var rollbackStarted = TryStartRollback(attemptContext, plan.LogPath);
+        var crashReportDelivered = TrySendCrashReport(attemptContext, startupCrashDetails, rollbackStarted, plan.LogPath);
         updateSafetyStore.UpsertHistoryEntry(new ClientUpdateHistoryEntry(
             attemptContext.AttemptId,
             attemptContext.RequestedAtUtc,
@@ -264,7 +266,7 @@ internal static class RestartHelper
         return rollbackStarted ? 0 : 1;
     }
 
-    private static bool TrySendCrashReport(ClientUpdateAttemptContext attemptContext, ClientStartupCrashDetails crashDetails, string logPath)
+    private static bool TrySendCrashReport(ClientUpdateAttemptContext attemptContext, ClientStartupCrashDetails crashDetails, bool rollbackStarted, string logPath)
     {
         try
         {
@@ -281,7 +283,7 @@ internal static class RestartHelper
                 "startupCrash",
                 crashDetails.FailureStage,
                 crashDetails.Summary,
-                true,
+                rollbackStarted,
                 crashDetails.ExitCode,
                 crashDetails.Machine,
                 crashDetails.Exception,
