@@ -184,8 +184,8 @@ internal static class RestartHelper
                 safetyStore.ReadStartupLogTail(attemptContext.AttemptId, 40));
 
         AppendLog(plan.LogPath, $"Updated client exited early for attempt '{attemptContext.AttemptId}' with code {(exitCode.HasValue ? exitCode.Value.ToString() : "unknown")}.");
-        var reportSent = TrySendCrashReport(attemptContext, crashDetails, plan.LogPath);
         var rollbackStarted = TryStartRollback(attemptContext, plan.LogPath);
+        var reportSent = TrySendCrashReport(attemptContext, crashDetails, rollbackStarted, plan.LogPath);
         safetyStore.UpsertHistoryEntry(new ClientUpdateHistoryEntry(
             attemptContext.AttemptId,
             attemptContext.RequestedAtUtc,
@@ -210,6 +210,7 @@ internal static class RestartHelper
     private static bool TrySendCrashReport(
         ClientUpdateAttemptContext attemptContext,
         ClientStartupCrashDetails crashDetails,
+        bool rollbackStarted,
         string logPath)
     {
         try
@@ -227,7 +228,7 @@ internal static class RestartHelper
                 "startupCrash",
                 crashDetails.FailureStage,
                 crashDetails.Summary,
-                AutomaticRollbackStarted: true,
+                AutomaticRollbackStarted: rollbackStarted,
                 crashDetails.ExitCode,
                 crashDetails.Machine,
                 crashDetails.Exception,
