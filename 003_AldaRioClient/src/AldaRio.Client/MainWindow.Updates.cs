@@ -30,6 +30,7 @@ public partial class MainWindow
         }
 
         _isCheckingClientUpdate = true;
+        var previousStatus = _clientUpdateStatus;
         _clientUpdateStatus = T("Checking latest client package...");
         NotifyClientUpdateUi();
 
@@ -74,6 +75,10 @@ public partial class MainWindow
             else if (string.IsNullOrWhiteSpace(_latestClientVersion))
             {
                 _clientUpdateStatus = T("Update server is temporarily unavailable.");
+            }
+            else
+            {
+                _clientUpdateStatus = previousStatus;
             }
         }
         finally

@@ -218,7 +218,12 @@ public sealed partial class ProxyClientAgent : IAsyncDisposable
 
     private async Task HandlePublicHttpRequestBodyAsync(PublicHttpRequestBodyMessage message, CancellationToken cancellationToken)
     {
-        var exchange = _publicHttpRequests.GetOrAdd(message.RequestId, requestId => new PublicHttpClientExchange(requestId));
+        // The receive loop adds the exchange with its start message; a body after the exchange has ended is dropped.
+        if (!_publicHttpRequests.TryGetValue(message.RequestId, out var exchange))
+        {
+            return;
+        }
+
         if (!string.IsNullOrEmpty(message.Data))
         {
             await exchange.WriteBodyAsync(Convert.FromBase64String(message.Data), cancellationToken);

@@ -112,7 +112,14 @@ public sealed class LocalRouteEntry : INotifyPropertyChanged
     public TransportKind Transport
     {
         get => _transport;
-        set => SetField(ref _transport, value);
+        set
+        {
+            if (!EqualityComparer<TransportKind>.Default.Equals(_transport, value))
+            {
+                SetField(ref _transport, value);
+                NotifyRouteProxyDisplayChanged();
+            }
+        }
     }
 
     public string DisplayName

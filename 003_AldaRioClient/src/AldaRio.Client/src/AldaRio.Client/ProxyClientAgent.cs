@@ -239,7 +239,9 @@ public sealed partial class ProxyClientAgent : IAsyncDisposable
                         _ = Task.Run(() => HandleOpenTunnelCommandAsync(envelope.Deserialize<OpenTunnelCommandMessage>(), cancellationToken), cancellationToken);
                         break;
                     case ProxyMessageKind.PublicHttpRequestStart:
-                        _ = Task.Run(() => HandlePublicHttpRequestStartAsync(envelope.Deserialize<PublicHttpRequestStartMessage>(), cancellationToken), cancellationToken);
+                        var publicHttpStart = envelope.Deserialize<PublicHttpRequestStartMessage>();
+                        _publicHttpRequests.GetOrAdd(publicHttpStart.RequestId, requestId => new PublicHttpClientExchange(requestId));
+                        _ = Task.Run(() => HandlePublicHttpRequestStartAsync(publicHttpStart, cancellationToken), cancellationToken);
                         break;
                     case ProxyMessageKind.PublicHttpRequestBody:
                         await HandlePublicHttpRequestBodyAsync(envelope.Deserialize<PublicHttpRequestBodyMessage>(), cancellationToken);
