@@ -149,7 +149,7 @@ public sealed partial class StubServer : IAsyncDisposable
         }
     }
 
-    // Copied from 003_AldaRioClient/src/client/AldaRio.Client/Services/AccessControlHelpers.cs (ComputeAccessKeyId).
+    // Copied from AldaRio.Client/AccessControlHelpers.cs (ComputeAccessKeyId).
     internal static string ComputeAccessKeyId(string accessKey)
     {
         using var sha256 = SHA256.Create();
