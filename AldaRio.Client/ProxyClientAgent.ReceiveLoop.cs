@@ -211,7 +211,7 @@ public sealed partial class ProxyClientAgent : IAsyncDisposable
         }
     }
 
-    private async Task ConnectLoopAsync(CancellationToken cancellationToken)
+    private async Task ReceiveLoopAsync(CancellationToken cancellationToken)
     {
         var connectionClosedUnexpectedly = false;
         try

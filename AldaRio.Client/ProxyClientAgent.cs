@@ -459,7 +459,7 @@ public sealed partial class ProxyClientAgent : IAsyncDisposable
             await SendAsync(ProxyMessageKind.RegisterRoutes, new RegisterRoutesMessage(BuildRouteRegistrations()), cancellationToken);
             var connectionCts = new CancellationTokenSource();
             _connectionCts = connectionCts;
-            _receiveLoopTask = Task.Run(() => ConnectLoopAsync(connectionCts.Token));
+            _receiveLoopTask = Task.Run(() => ReceiveLoopAsync(connectionCts.Token));
         }
         catch
         {
