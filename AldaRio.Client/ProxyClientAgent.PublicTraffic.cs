@@ -910,7 +910,7 @@ public sealed partial class ProxyClientAgent : IAsyncDisposable
 
         try
         {
-            await DownloadClientPackageAsync(
+            await ApplyClientUpdateAsync(
                 latest.ServedVersionId,
                 string.IsNullOrWhiteSpace(latest.ServedVersion) ? null : latest.ServedVersion,
                 profile,
@@ -978,7 +978,7 @@ public sealed partial class ProxyClientAgent : IAsyncDisposable
                     await SendNodeControlAckAsync(command.Action, true, "updating", $"Updating to {command.TargetVersion ?? command.TargetVersionId}.");
                     try
                     {
-                        await DownloadClientPackageAsync(
+                        await ApplyClientUpdateAsync(
                             command.TargetVersionId,
                             command.TargetVersion,
                             profile,

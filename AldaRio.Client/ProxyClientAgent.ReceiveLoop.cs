@@ -18,7 +18,7 @@ public sealed partial class ProxyClientAgent : IAsyncDisposable
         Close
     }
 
-    private async Task DownloadClientPackageAsync(
+    private async Task ApplyClientUpdateAsync(
         string targetVersionId,
         string? targetVersion,
         ConnectionProfile profile,
