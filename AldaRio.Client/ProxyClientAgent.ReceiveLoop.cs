@@ -33,8 +33,8 @@ public sealed partial class ProxyClientAgent : IAsyncDisposable
         var settingsStore = new ClientLocalSettingsStore();
         var settings = settingsStore.Load();
         settingsStore.Save(settings);
-        var updateOnly = ShouldResolveUpdateDirectoryAfterDownload(targetVersionId, targetVersion);
-        var stagingDirectory = ResolveSafeUpdateDirectory(updateOnly
+        var resolveDirectoryAfterDownload = ShouldResolveUpdateDirectoryAfterDownload(targetVersionId, targetVersion);
+        var stagingDirectory = ResolveSafeUpdateDirectory(resolveDirectoryAfterDownload
             ? ClientLocalSettingsStore.ResolveUpdateStagingDirectory(targetVersionId, settings)
             : ClientLocalSettingsStore.ResolveVersionAppDirectory(targetVersionId, targetVersion, settings));
         _lastConnectionProfile = profile;
@@ -56,7 +56,7 @@ public sealed partial class ProxyClientAgent : IAsyncDisposable
             return;
         }
 
-        var appDirectoryToRun = updateOnly
+        var appDirectoryToRun = resolveDirectoryAfterDownload
             ? ResolveSafeUpdateDirectory(ResolveFinalUpdateDirectory(targetVersionId, downloadedVersion ?? targetVersion, settings))
             : stagingDirectory;
 
