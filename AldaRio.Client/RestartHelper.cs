@@ -79,7 +79,7 @@ internal static class RestartHelper
 
             if (attemptContext != null)
             {
-                return MonitorUpdatedClientAsync(planPath, plan, attemptContext, restartedProcess);
+                return MonitorUpdatedClient(planPath, plan, attemptContext, restartedProcess);
             }
 
             TryDelete(planPath, plan.LogPath);
@@ -148,7 +148,7 @@ internal static class RestartHelper
         return Path.Combine(directoryPath, "client-restart.log");
     }
 
-    private static int MonitorUpdatedClientAsync(
+    private static int MonitorUpdatedClient(
         string planPath,
         ClientRestartPlan plan,
         ClientUpdateAttemptContext attemptContext,
