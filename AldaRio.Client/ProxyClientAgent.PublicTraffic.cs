@@ -32,11 +32,11 @@ public sealed partial class ProxyClientAgent : IAsyncDisposable
     private DateTimeOffset _lastSnapshotLogUtc = DateTimeOffset.MinValue;
 
     private string SaveResumeState(
-        string sharedRoot,
+        string instanceRoot,
         ConnectionProfile connectionProfile,
         IReadOnlyCollection<LocalRouteEntry> routes)
     {
-        var stateRoot = Path.Combine(sharedRoot, "state");
+        var stateRoot = Path.Combine(instanceRoot, "state");
         Directory.CreateDirectory(stateRoot);
         var state = new ClientResumeState(
             connectionProfile.ServerUrl,
@@ -951,7 +951,7 @@ public sealed partial class ProxyClientAgent : IAsyncDisposable
                         return;
                     }
 
-                    var resumeFile = SaveResumeState(ResolveClientSharedRoot(AppContext.BaseDirectory), profile, routes);
+                    var resumeFile = SaveResumeState(ResolveClientInstanceRoot(AppContext.BaseDirectory), profile, routes);
                     var launch = ResolveCurrentClientLaunch();
                     await SendNodeControlAckAsync(command.Action, true, "restarting", command.Reason);
                     ScheduleClientRestart(launch, launch.ExecutablePath, launch.WorkingDirectory, launch.Arguments, resumeFile, Math.Max(1, command.DelaySeconds), string.Empty);
@@ -1096,7 +1096,7 @@ public sealed partial class ProxyClientAgent : IAsyncDisposable
         AppendRestartTrace(logPath, $"Restart helper process started with pid={process.Id}.");
     }
 
-    private static string ResolveClientSharedRoot(string baseDirectory)
+    private static string ResolveClientInstanceRoot(string baseDirectory)
     {
         return new ClientLocalSettingsStore().InstanceRoot;
     }

@@ -29,7 +29,7 @@ public sealed partial class ProxyClientAgent : IAsyncDisposable
         int delaySeconds,
         CancellationToken cancellationToken)
     {
-        var sharedRoot = ResolveClientSharedRoot(AppContext.BaseDirectory);
+        var instanceRoot = ResolveClientInstanceRoot(AppContext.BaseDirectory);
         var settingsStore = new ClientLocalSettingsStore();
         var settings = settingsStore.Load();
         settingsStore.Save(settings);
@@ -75,7 +75,7 @@ public sealed partial class ProxyClientAgent : IAsyncDisposable
         }
 
         var resumeFile = preserveResumeState
-            ? SaveResumeState(sharedRoot, profile, routes)
+            ? SaveResumeState(instanceRoot, profile, routes)
             : null;
 
         var launch = ResolveCurrentClientLaunch();
@@ -162,8 +162,8 @@ public sealed partial class ProxyClientAgent : IAsyncDisposable
 
         try
         {
-            var sharedRoot = ResolveClientSharedRoot(AppContext.BaseDirectory);
-            var resumeFile = SaveResumeState(sharedRoot, profile, routes);
+            var instanceRoot = ResolveClientInstanceRoot(AppContext.BaseDirectory);
+            var resumeFile = SaveResumeState(instanceRoot, profile, routes);
             var launch = ResolveCurrentClientLaunch();
             var sourceRecord = _updateSafetyStore.TryGetCurrentInstalledVersion(launch.ExecutablePath, CurrentClientVersion);
             var attemptId = Guid.NewGuid().ToString("N");
