@@ -17,10 +17,10 @@ internal sealed class ClientUpdateSafetyStore
 
     public ClientUpdateSafetyStore()
     {
-        var localSettings = new ClientLocalSettingsStore();
-        _instanceKey = localSettings.InstanceKey;
-        _stateRoot = localSettings.StateRoot;
-        _logsRoot = localSettings.LogsRoot;
+        var settingsStore = new ClientLocalSettingsStore();
+        _instanceKey = settingsStore.InstanceKey;
+        _stateRoot = settingsStore.StateRoot;
+        _logsRoot = settingsStore.LogsRoot;
         _historyPath = Path.Combine(_stateRoot, "client-update-history.json");
 
         Directory.CreateDirectory(_stateRoot);

@@ -1060,12 +1060,12 @@ public sealed partial class ProxyClientAgent : IAsyncDisposable
             int delaySeconds,
             string updateAttemptContextPath)
     {
-        var settings = new ClientLocalSettingsStore();
-        var stateRoot = settings.StateRoot;
+        var settingsStore = new ClientLocalSettingsStore();
+        var stateRoot = settingsStore.StateRoot;
         Directory.CreateDirectory(stateRoot);
-        Directory.CreateDirectory(settings.LogsRoot);
+        Directory.CreateDirectory(settingsStore.LogsRoot);
 
-        var logPath = Path.Combine(settings.LogsRoot, "client-restart.log");
+        var logPath = Path.Combine(settingsStore.LogsRoot, "client-restart.log");
         var planPath = Path.Combine(stateRoot, $"client-restart-plan-{DateTimeOffset.UtcNow:yyyyMMddHHmmssfff}.json");
         var plan = new ClientRestartPlan(
             Environment.ProcessId,
