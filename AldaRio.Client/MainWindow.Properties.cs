@@ -18,7 +18,7 @@ using ComboBox = System.Windows.Controls.ComboBox;
 using KeyEventArgs = System.Windows.Input.KeyEventArgs;
 using MessageBox = System.Windows.MessageBox;
 using Path = System.IO.Path;
-using RegionControl = System.Windows.Controls.Control;
+using Control = System.Windows.Controls.Control;
 
 namespace AldaRio.Client;
 

@@ -12,7 +12,7 @@ using WpfApp = System.Windows.Application;
 using WpfBrushes = System.Windows.Media.Brushes;
 using WpfButton = System.Windows.Controls.Button;
 using WpfClipboard = System.Windows.Clipboard;
-using WpfFileDialog = Microsoft.Win32.OpenFileDialog;
+using WpfOpenFileDialog = Microsoft.Win32.OpenFileDialog;
 using WpfSaveFileDialog = Microsoft.Win32.SaveFileDialog;
 using WpfTextBox = System.Windows.Controls.TextBox;
 

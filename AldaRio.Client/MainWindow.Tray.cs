@@ -17,7 +17,7 @@ using Microsoft.Win32;
 using Application = System.Windows.Application;
 using Button = System.Windows.Controls.Button;
 using CheckBox = System.Windows.Controls.CheckBox;
-using ClipboardTextBox = System.Windows.Controls.TextBox;
+using WpfTextBox = System.Windows.Controls.TextBox;
 using ComboBox = System.Windows.Controls.ComboBox;
 using ComboBoxItem = System.Windows.Controls.ComboBoxItem;
 using ListBox = System.Windows.Controls.ListBox;

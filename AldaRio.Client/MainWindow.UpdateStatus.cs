@@ -11,7 +11,7 @@ using System.Windows.Controls.Primitives;
 using System.IO.Compression;
 using Forms = System.Windows.Forms;
 using Microsoft.Win32;
-using Forms2 = System.Windows.Forms;
+using WinForms = System.Windows.Forms;
 using AldaRio.Client;
 using AldaRio.Shared;
 
