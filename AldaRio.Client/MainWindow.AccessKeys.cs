@@ -495,21 +495,21 @@ public partial class MainWindow
         var oldAccessKeyId = AccessControlHelpers.ComputeAccessKeyId(currentSavedAccessKey!);
         var newAccessKeyId = AccessControlHelpers.ComputeAccessKeyId(normalizedNewAccessKey);
         foreach (var routeProfileKey in _routeProfiles.Keys
-                     .Where(key => key.StartsWith(oldAccessKeyId + PublicEndpointRouteSelectionSeparator, StringComparison.OrdinalIgnoreCase))
+                     .Where(key => key.StartsWith(oldAccessKeyId + CompositeKeySeparator, StringComparison.OrdinalIgnoreCase))
                      .ToList())
         {
-            var suffix = routeProfileKey[(oldAccessKeyId.Length + 2)..];
-            _routeProfiles[newAccessKeyId + PublicEndpointRouteSelectionSeparator + suffix] = _routeProfiles[routeProfileKey]
+            var suffix = routeProfileKey[(oldAccessKeyId.Length + CompositeKeySeparator.Length)..];
+            _routeProfiles[newAccessKeyId + CompositeKeySeparator + suffix] = _routeProfiles[routeProfileKey]
                 .Select(CloneRouteState)
                 .ToList();
             _routeProfiles.Remove(routeProfileKey);
         }
 
         if (!string.IsNullOrWhiteSpace(_activeRouteProfileKey) &&
-            _activeRouteProfileKey.StartsWith(oldAccessKeyId + PublicEndpointRouteSelectionSeparator, StringComparison.OrdinalIgnoreCase))
+            _activeRouteProfileKey.StartsWith(oldAccessKeyId + CompositeKeySeparator, StringComparison.OrdinalIgnoreCase))
         {
-            _activeRouteProfileKey = newAccessKeyId + PublicEndpointRouteSelectionSeparator +
-                                     _activeRouteProfileKey[(oldAccessKeyId.Length + 2)..];
+            _activeRouteProfileKey = newAccessKeyId + CompositeKeySeparator +
+                                     _activeRouteProfileKey[(oldAccessKeyId.Length + CompositeKeySeparator.Length)..];
         }
 
         RefreshSavedAccessKeyOptions();

@@ -592,7 +592,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     private static string BuildPublicEndpointRouteSelectionCode(string nodeId, string routeKey)
     {
         return (nodeId ?? string.Empty).Trim()
-               + PublicEndpointRouteSelectionSeparator
+               + CompositeKeySeparator
                + (routeKey ?? string.Empty).Trim();
     }
 
@@ -610,11 +610,11 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             return false;
         }
 
-        var separatorIndex = trimmed.IndexOf(PublicEndpointRouteSelectionSeparator, StringComparison.Ordinal);
+        var separatorIndex = trimmed.IndexOf(CompositeKeySeparator, StringComparison.Ordinal);
         if (separatorIndex >= 0)
         {
             sourceNodeId = trimmed[..separatorIndex].Trim();
-            routeKey = trimmed[(separatorIndex + PublicEndpointRouteSelectionSeparator.Length)..].Trim();
+            routeKey = trimmed[(separatorIndex + CompositeKeySeparator.Length)..].Trim();
             return !string.IsNullOrWhiteSpace(routeKey);
         }
 

@@ -115,7 +115,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
 
     private static string BuildRouteProfileKey(string accessKeyId, string? nodeId)
     {
-        return accessKeyId.Trim() + PublicEndpointRouteSelectionSeparator + NormalizeRouteProfileNodeId(nodeId);
+        return accessKeyId.Trim() + CompositeKeySeparator + NormalizeRouteProfileNodeId(nodeId);
     }
 
     private static string BuildRouteProfileKeyForAccessKey(string? accessKey, string? nodeId)
@@ -191,9 +191,9 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             .OrderBy(profile => profile.Key, StringComparer.OrdinalIgnoreCase)
             .Select(profile =>
             {
-                var separatorIndex = profile.Key.IndexOf(PublicEndpointRouteSelectionSeparator, StringComparison.Ordinal);
+                var separatorIndex = profile.Key.IndexOf(CompositeKeySeparator, StringComparison.Ordinal);
                 var accessKeyId = separatorIndex > 0 ? profile.Key[..separatorIndex] : profile.Key;
-                var nodeId = separatorIndex > 0 ? profile.Key[(separatorIndex + 2)..] : string.Empty;
+                var nodeId = separatorIndex > 0 ? profile.Key[(separatorIndex + CompositeKeySeparator.Length)..] : string.Empty;
                 return new RouteProfileState(accessKeyId, nodeId, profile.Value.Select(CloneRouteState).ToList());
             })
             .ToList();

@@ -23,7 +23,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
 {
     private const string PublicEndpointTargetModeDirect = "direct";
     private const string PublicEndpointTargetModeRoute = "route";
-    private const string PublicEndpointRouteSelectionSeparator = "::";
+    private const string CompositeKeySeparator = "::";
 
     private readonly ProxyClientAgent _agent = new();
     private readonly ClientLocalSettingsStore _settingsStore = new();
