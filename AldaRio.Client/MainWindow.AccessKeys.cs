@@ -484,12 +484,12 @@ public partial class MainWindow
             _retiredAccessKeys.Add(currentSavedAccessKey);
         }
 
-        foreach (var apps in _appAccessKeyBindings
+        foreach (var appId in _appAccessKeyBindings
                      .Where(pair => string.Equals(pair.Value, currentSavedAccessKey, StringComparison.OrdinalIgnoreCase))
                      .Select(pair => pair.Key)
                      .ToList())
         {
-            _appAccessKeyBindings[apps] = normalizedNewAccessKey;
+            _appAccessKeyBindings[appId] = normalizedNewAccessKey;
         }
 
         var oldAccessKeyId = AccessControlHelpers.ComputeAccessKeyId(currentSavedAccessKey!);

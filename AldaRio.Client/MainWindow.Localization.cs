@@ -579,9 +579,9 @@ public partial class MainWindow : Window, INotifyPropertyChanged
 
         RefreshNetworkRouteProxyLinks();
 
-        foreach (var route in PublicEndpoints)
+        foreach (var endpoint in PublicEndpoints)
         {
-            route.RefreshLocalization();
+            endpoint.RefreshLocalization();
         }
 
         foreach (var session in Sessions)
