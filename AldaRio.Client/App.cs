@@ -47,8 +47,8 @@ public partial class App : Application
         ClientStartupCrashMonitor.LogStage("Registering URI protocol and activation broker.");
         ClientUriProtocolRegistrar.TryRegisterCurrentApplication();
         ClientActivationRequest? activationRequest = null;
-        var activationSettings = new ClientLocalSettingsStore().InstanceKey;
-        var currentRuntimeInstanceId = ClientActivationBroker.BuildRuntimeInstanceId(activationSettings);
+        var instanceKey = new ClientLocalSettingsStore().InstanceKey;
+        var currentRuntimeInstanceId = ClientActivationBroker.BuildRuntimeInstanceId(instanceKey);
         if (ClientActivationBroker.TryResolveFromArgs(e.Args, out var resolvedActivationRequest))
         {
             activationRequest = resolvedActivationRequest;
