@@ -344,8 +344,7 @@ internal static class ClientProxyUtility
             return null;
         }
 
-        var info = new WinHttpProxyInfo();
-        if (!WinHttpGetDefaultProxyConfiguration(out info))
+        if (!WinHttpGetDefaultProxyConfiguration(out var info))
         {
             detail = $"WinHttpGetDefaultProxyConfiguration failed with error {Marshal.GetLastWin32Error()}";
             return null;
