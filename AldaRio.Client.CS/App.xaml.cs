@@ -73,7 +73,7 @@ public partial class App : Application
         ClientStartupCrashMonitor.LogStage("Main window shown.");
         if (activationRequest is not null)
         {
-            _ = mainWindow.HandleActivationRequestAsync(activationRequest, startBackgroundIfAlreadyRunning: false);
+            _ = mainWindow.HandleActivationRequestAsync(activationRequest, allowOnlyWhenDisconnected: false);
         }
 
         if (TryResolveResumeState(e.Args, out var resumeStatePath))

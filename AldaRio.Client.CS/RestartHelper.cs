@@ -75,7 +75,7 @@ internal static class RestartHelper
             AppendLog(plan.LogPath, $"Restart helper started target pid={restartedProcess.Id} at '{plan.TargetExecutablePath}'.");
             if (attemptContext is not null)
             {
-                return MonitorUpdatedClientAsync(planPath, plan, attemptContext, restartedProcess);
+                return MonitorUpdatedClient(planPath, plan, attemptContext, restartedProcess);
             }
 
             TryDelete(planPath, plan.LogPath);
@@ -137,7 +137,7 @@ internal static class RestartHelper
         return Path.Combine(directory, "client-restart.log");
     }
 
-    private static int MonitorUpdatedClientAsync(
+    private static int MonitorUpdatedClient(
         string planPath,
         ClientRestartPlan plan,
         ClientUpdateAttemptContext attemptContext,
@@ -165,7 +165,7 @@ internal static class RestartHelper
                 attemptContext.TargetExecutablePath,
                 "The updated client stayed alive through the startup validation window.",
                 false));
-            safetyStore.DeleteAttemptArtifacts(attemptContext.AttemptId, removeCrashArtifacts: false);
+            safetyStore.DeleteAttemptArtifacts(attemptContext.AttemptId, keepStartupLog: false);
             TryDelete(planPath, plan.LogPath);
             return 0;
         }
@@ -228,7 +228,7 @@ internal static class RestartHelper
                 "startupCrash",
                 crashDetails.FailureStage,
                 crashDetails.Summary,
-                AutomaticRollbackStarted: rollbackStarted,
+                AutoRolledBack: rollbackStarted,
                 crashDetails.ExitCode,
                 crashDetails.Machine,
                 crashDetails.Exception,
