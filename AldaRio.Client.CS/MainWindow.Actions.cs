@@ -300,7 +300,7 @@ public partial class MainWindow : Window
             : NewRouteTargetProxyProfileName.Trim();
         route.IsEnabled = NewRouteEnabled;
         ClearRouteProxyFieldsWhenUnused(route);
-        if (route.Kind == RouteKind.Tcp &&
+        if (route.Kind == RouteKind.Publish &&
             route.TargetProxyMode == RouteTargetProxyMode.Manual)
         {
             if (string.IsNullOrWhiteSpace(route.TargetProxyProfileName))
