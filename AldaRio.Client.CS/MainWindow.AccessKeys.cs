@@ -655,7 +655,7 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
 
     private void RefreshRouteSuggestions()
     {
-        var kindSuggestions = Routes
+        var publishSuggestions = Routes
             .Where(route => route.Kind == RouteKind.Publish && !string.IsNullOrWhiteSpace(route.RouteKey))
             .Select(route => route.RouteKey.Trim())
             .Concat(NetworkRoutes
@@ -677,8 +677,8 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
             .OrderBy(value => value, StringComparer.OrdinalIgnoreCase)
             .ToList();
 
-        ReplaceSuggestions(RouteKeySuggestions, IsPublishMode ? remoteSuggestions : kindSuggestions);
-        ReplaceSuggestions(RemoteRouteKeySuggestions, kindSuggestions);
+        ReplaceSuggestions(RouteKeySuggestions, IsPublishMode ? remoteSuggestions : publishSuggestions);
+        ReplaceSuggestions(RemoteRouteKeySuggestions, publishSuggestions);
         UpdateFilteredRouteKeySuggestions(false);
     }
 

@@ -251,15 +251,15 @@ public partial class MainWindow : WpfWindow, INotifyPropertyChanged
 
     private void ApplyClientUpdateSignal(SnapshotResponseMessage snapshot)
     {
-        var servedKnoxId = snapshot.ServedClientVersionId?.Trim() ?? string.Empty;
+        var servedVersionId = snapshot.ServedClientVersionId?.Trim() ?? string.Empty;
         var latest = ExtractVersion(snapshot.ServedClientVersion);
-        var latestKey = string.IsNullOrWhiteSpace(servedKnoxId) ? latest : servedKnoxId;
+        var latestKey = string.IsNullOrWhiteSpace(servedVersionId) ? latest : servedVersionId;
         if (!string.Equals(GetLatestClientVersionKey(), latestKey, StringComparison.OrdinalIgnoreCase))
         {
             _autoUpdateTriggeredVersion = string.Empty;
         }
 
-        _latestClientVersionId = servedKnoxId;
+        _latestClientVersionId = servedVersionId;
         _latestClientVersion = latest;
         if (string.IsNullOrWhiteSpace(latest))
         {
