@@ -255,7 +255,7 @@ public partial class MainWindow : System.Windows.Window, INotifyPropertyChanged
             ? WpfBrushes.White
             : new WpfSolidColorBrush(WpfColor.FromRgb(0xF8, 0xFA, 0xFC));
 
-    public string RefreshButtonText => _isRefreshing ? "Refreshing..." : _agent.IsConnected ? "Refresh" : "Refresh";
+    public string RefreshButtonText => _isRefreshing ? "Refreshing..." : "Refresh";
 
     public bool IsRefreshButtonEnabled => !_isRefreshing && _agent.IsConnected;
 
