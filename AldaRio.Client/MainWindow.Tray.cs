@@ -32,7 +32,6 @@ using System.Net.WebSockets;
 using System.Collections.Concurrent;
 using System.Text;
 using System.Windows.Forms;
-using System.Windows.Media;
 using DrawingIcon = System.Drawing.Icon;
 using SystemMessageBoxButton = System.Windows.MessageBoxButton;
 using SystemMessageBoxImage = System.Windows.MessageBoxImage;
@@ -41,7 +40,6 @@ using UiMessageBox = System.Windows.MessageBox;
 using Timer = System.Windows.Threading.DispatcherTimer;
 using SaveFileDialog = Microsoft.Win32.SaveFileDialog;
 using OpenFileDialog = Microsoft.Win32.OpenFileDialog;
-using System.Windows.Forms;
 using System.Drawing;
 
 namespace AldaRio.Client;
@@ -205,7 +203,6 @@ public partial class MainWindow : Window, INotifyPropertyChanged
 
         return null;
     }
-
 
     private static bool TryBuildRouteEntry(
         string routeKind,

@@ -182,7 +182,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         ProxyProfiles = new ObservableCollection<SavedProxyProfile>();
         Nodes = new ObservableCollection<ConnectedNodeView>();
         NetworkRoutes = new ObservableCollection<NetworkRouteView>();
-    PublicEndpoints = new ObservableCollection<PublicEndpointEntryView>();
+        PublicEndpoints = new ObservableCollection<PublicEndpointEntryView>();
         Sessions = new ObservableCollection<SessionView>();
         _activityLogTimer = new System.Windows.Threading.DispatcherTimer(System.Windows.Threading.DispatcherPriority.Background)
         {
@@ -255,7 +255,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     public ObservableCollection<SavedProxyProfile> ProxyProfiles { get; }
     public ObservableCollection<ConnectedNodeView> Nodes { get; }
     public ObservableCollection<NetworkRouteView> NetworkRoutes { get; }
-        public ObservableCollection<PublicEndpointEntryView> PublicEndpoints { get; }
+    public ObservableCollection<PublicEndpointEntryView> PublicEndpoints { get; }
     public ObservableCollection<SessionView> Sessions { get; }
 
     public string ServerUrl

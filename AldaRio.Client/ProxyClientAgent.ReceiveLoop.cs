@@ -144,7 +144,6 @@ public sealed partial class ProxyClientAgent : IAsyncDisposable
         var rollbackCandidate = GetRollbackCandidate()
             ?? throw new InvalidOperationException("A previous client version is not available for rollback.");
 
-
         var profile = new ConnectionProfile(
             serverUrl.Trim(),
             accessKey?.Trim() ?? string.Empty,
